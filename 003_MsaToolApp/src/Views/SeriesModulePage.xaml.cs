@@ -1,0 +1,28 @@
+using System.Windows;
+using System.Windows.Controls;
+using MsaTool.App.ViewModels;
+
+namespace MsaTool.App.Views;
+
+public partial class SeriesModulePage : Page
+{
+    private readonly Frame _hostFrame;
+
+    public SeriesModulePage(Frame hostFrame, SeriesViewModel viewModel)
+    {
+        InitializeComponent();
+        _hostFrame = hostFrame;
+        // Loaded and Unloaded can fire more than once for one page, so start and stop on the view
+        // model must tolerate repeated calls.
+        DataContext = viewModel;
+        // Prüft, solange die Ansicht geladen ist, auf fremde Änderungen am Datenstand.
+        Loaded += (_, _) => viewModel.StartePruefungAufAenderungen();
+        // Beobachtung endet, sobald die Ansicht diesen Bildschirm verlaesst.
+        Unloaded += (_, _) => viewModel.StoppePruefungAufAenderungen();
+    }
+
+    private void BackButton_Click(object sender, RoutedEventArgs e)
+    {
+        _hostFrame.Navigate(new StartPage(_hostFrame));
+    }
+}

@@ -1,0 +1,14 @@
+namespace MsaTool.App.En.ViewModels;
+
+/// <summary>
+/// Datenart des MSA-Stammdatensatzes; <c>None</c> bedeutet "nicht starten".
+/// </summary>
+public enum WizardDataType
+{
+    /// <summary>Kein MSA ausgewählt.</summary>
+    None,
+    /// <summary>Stetige Datenart.</summary>
+    Variable,
+    /// <summary>Diskrete Datenart.</summary>
+    Attributive
+}
