@@ -14,7 +14,7 @@ namespace MsaTool.App.En.Reports;
 
 public static class CpCpkReportDocument
 {
-    public static IDocument Build(CpCpkViewModel vm, CapabilityResult result, int reportNumber, MsaTool.App.En.Administration.CompanyBranding branding)
+    public static IDocument Build(CpCpkViewModel vm, CapabilityResult result, int reportNumber, MsaTool.App.Administration.CompanyBranding branding)
     {
         // Every measurement must hold a value here. A null Value throws at Build time, not when
         // the PDF is generated. This array is a snapshot taken at Build, while the other

@@ -20,7 +20,7 @@ public static class Msa2ReportDocument
         Msa2ViewModel vm,
         GageRRResult result,
         int reportNumber,
-        MsaTool.App.En.Administration.CompanyBranding branding)
+        MsaTool.App.Administration.CompanyBranding branding)
     {
         // Every measurement must carry a value, because Value!.Value throws on a null entry before
         // any layout starts. The array is built once and shared by the range chart and the X-bar

@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace MsaTool.App.En.Administration;
+namespace MsaTool.App.Administration;
 
 /// <summary>
 /// Ermittelt den aktuell hinterlegten MSA-Arbeitsordner aus den lokalen Admin-Einstellungen.

@@ -1,4 +1,4 @@
-namespace MsaTool.App.En.ViewModels;
+namespace MsaTool.App.ViewModels;
 
 /// <summary>
 /// Datenart des MSA-Stammdatensatzes; <c>None</c> bedeutet "nicht starten".

@@ -3,7 +3,7 @@ using System.Text.Json;
 using MsaTool.Core.Administration;
 using MsaTool.Core.DataStorage;
 
-namespace MsaTool.App.En.Administration;
+namespace MsaTool.App.Administration;
 
 /// <summary>
 /// Lädt und speichert Admin-Einstellungen in der produktspezifischen JSON-Datei

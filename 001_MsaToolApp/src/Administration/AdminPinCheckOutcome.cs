@@ -1,4 +1,4 @@
-namespace MsaTool.App.En.Administration;
+namespace MsaTool.App.Administration;
 
 /// <summary>
 /// Klassifikation einer Pruefung des Entsperr-PINs.

@@ -1,4 +1,4 @@
-namespace MsaTool.App.En.Administration;
+namespace MsaTool.App.Administration;
 
 /// <summary>
 /// Standardanforderungsindex fuer neue MSA-Sitzungen; liest direkt aus

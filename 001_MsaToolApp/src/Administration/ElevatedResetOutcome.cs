@@ -1,4 +1,4 @@
-namespace MsaTool.App.En.Administration;
+namespace MsaTool.App.Administration;
 
 /// <summary>
 /// Ergebnisklassifikation eines erhoeht ausgefuehrten Zuruecksetzens der Admin-Einstellungen.

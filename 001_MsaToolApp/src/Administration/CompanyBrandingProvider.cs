@@ -1,7 +1,7 @@
 using System.IO;
 using MsaTool.Core.Administration;
 
-namespace MsaTool.App.En.Administration;
+namespace MsaTool.App.Administration;
 
 /// <summary>
 /// Aufbereitete Unternehmensdaten fuer die PDF-Kopf-/Fusszeile.
