@@ -9,7 +9,7 @@ public class DataStorageException : Exception
     {
     }
 
-    public DataStorageException(string message, Exception inner) : base(message, inner)
+    public DataStorageException(string message, Exception? inner) : base(message, inner)
     {
     }
 }
@@ -121,9 +121,9 @@ public sealed class DataFormatUnreadableException : DataStorageException
     private static string BuildMessage(string pfad, DataFormatProblem problem, bool gemeinsam)
     {
         var bereich = gemeinsam ? "gemeinsame" : "lokale";
-        // NoAccess gets its own text; every other DataFormatProblem value is reported as an empty
-        // or damaged file.
-        if (problem == DataFormatProblem.NoAccess)
+        // ReadAccessDenied gets its own text; every other DataFormatProblem value is reported as an
+        // empty or damaged file.
+        if (problem == DataFormatProblem.ReadAccessDenied)
         {
             return $"Der {bereich} Datenbestand kann nicht geprüft werden. " +
                    "Bitte lassen Sie die Zugriffsrechte durch Ihre IT prüfen.\n\n" +

@@ -80,7 +80,7 @@ public sealed class SeriesRepository
     }
 
     /// <summary>Letzte Aenderung der Teilenummer.</summary>
-    public RevisionInfo GetLastChange(string teilenummer)
+    public RevisionInfo? GetLastChange(string teilenummer)
     {
         EnsureAvailable();
         return _guard.ReadInfo(KeyOf(teilenummer));
