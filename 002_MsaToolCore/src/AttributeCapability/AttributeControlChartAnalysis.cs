@@ -87,7 +87,7 @@ public static class AttributeControlChartAnalysis
                     SubgroupLabel = points[i].Label,
                     SubgroupNumber = i + 1,
                     Value = points[i].Value,
-                    Side = points[i].Value > points[i].UpperControlLimit ? ControlChartSide.Above : ControlChartSide.Below
+                    Side = points[i].Value > points[i].UpperControlLimit ? ControlChartSide.Upper : ControlChartSide.Lower
                 });
             }
         }
@@ -110,7 +110,7 @@ public static class AttributeControlChartAnalysis
                 {
                     Kind = AttributeControlChartViolationKind.RunOnOneSide,
                     SubgroupNumber = i + 1,
-                    Side = currentSign > 0 ? ControlChartSide.Above : ControlChartSide.Below,
+                    Side = currentSign > 0 ? ControlChartSide.Upper : ControlChartSide.Lower,
                     RunLength = RunLength
                 });
             }

@@ -1,28 +1,6 @@
 namespace MsaTool.Core.AttributeMsa;
 
 /// <summary>
-/// Ergebnis der Attribut-Vergleichsbeurteilung (Uebereinstimmungs- und
-/// Wiederholungsgenauigkeit, Cohens Kappa gegen den Referenzwert, je Pruefer und gesamt).
-/// </summary>
-public sealed class AttributeMsaResult
-{
-    /// <summary>Gesamt-Uebereinstimmung mit dem Referenzwert ueber alle Pruefer (0..1)</summary>
-    public double OverallAgreementPercent { get; init; }
-
-    /// <summary>Gesamt-Wiederholungsgenauigkeit ueber alle Pruefer (0..1)</summary>
-    public double OverallRepeatabilityPercent { get; init; }
-
-    /// <summary>Ergebnisse je Pruefer</summary>
-    public required IReadOnlyList<AttributeMsaAppraiserResult> AppraiserResults { get; init; }
-
-    /// <summary>Vergleichsdaten je Teil × Pruefer</summary>
-    public required IReadOnlyList<AttributeMsaPartRow> PartRows { get; init; }
-
-    /// <summary>Cohens Kappa gegen den Referenzwert ueber alle Ablesungen — null, falls nicht berechenbar</summary>
-    public double? OverallKappaVsReference { get; init; }
-}
-
-/// <summary>
 /// Per-operator result; both rates are fractions in 0..1 over that operator's parts, not
 /// percentages.
 /// </summary>

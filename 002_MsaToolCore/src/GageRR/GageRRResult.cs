@@ -11,46 +11,6 @@ public sealed record GageRRAnovaRow
 }
 
 /// <summary>
-/// AIAG 4th Edition rating of the study, based on the % Study Variation Gage R&amp;R.
-/// Values: Good &lt;= 10%, Conditional 10-30%, Unsuitable &gt; 30%.
-/// </summary>
-public enum GageRRStudyVarRatingCategory
-{
-    /// <summary>&lt;= 10% - acceptable, the measurement system is able to evaluate the part.</summary>
-    Good,
-    /// <summary>10-30% - conditionally acceptable, e.g. appropriate for unimportant measurements.</summary>
-    Conditional,
-    /// <summary>&gt; 30% - not suitable, the measurement system must be improved.</summary>
-    NotSuitable
-}
-
-/// <summary>
-/// VDA 5th Edition rating of the study, based on %P/TV (tolerance complete evaluation).
-/// Values: Capable &lt;= 10%, Conditionally capable 10-30%, Not capable &gt; 30%.
-/// </summary>
-public enum GageRRRatingCategory
-{
-    /// <summary>&lt;= 10% - capable/acceptable.</summary>
-    Capable,
-    /// <summary>10-30% - conditionally capable.</summary>
-    ConditionallyCapable,
-    /// <summary>&gt; 30% - not capable/unacceptable.</summary>
-    NotCapable
-}
-
-/// <summary>
-/// Which percentage metric the rating was based on: <see cref="Tolerance"/> when a tolerance is
-/// specified and <see cref="StudyVar"/> otherwise.
-/// </summary>
-public enum GageRRRatingBasis
-{
-    /// <summary>Rated against the % Study Variation Gage R&amp;R.</summary>
-    StudyVar,
-    /// <summary>Rated against the % Tolerance Gage R&amp;R.</summary>
-    Tolerance
-}
-
-/// <summary>
 /// Result of a Gage R&amp;R study: standard deviations of the variation components, percent study
 /// variation (% Study Var), optional percent of tolerance, the number of
 /// distinct categories and the AIAG/VDA ratings.

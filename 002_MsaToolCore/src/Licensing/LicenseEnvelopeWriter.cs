@@ -28,8 +28,8 @@ public static class LicenseEnvelopeWriter
             writer.WriteString("issuedUtc", payload.IssuedUtc.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
             writer.WriteString("validFromDate", payload.ValidFromDate.ToString("yyyy-MM-dd"));
             writer.WriteString("validThroughDate", payload.ValidThroughDate.ToString("yyyy-MM-dd"));
-            // Any type other than Monthly1Or6 is written as ANNUAL.
-            writer.WriteString("licenseType", payload.LicenseType == LicenseType.Monthly1Or6 ? "MONTHLY" : "ANNUAL");
+            // Any type other than Monthly is written as ANNUAL.
+            writer.WriteString("licenseType", payload.LicenseType == LicenseType.Monthly ? "MONTHLY" : "ANNUAL");
             writer.WriteString("installationId", payload.InstallationId);
             writer.WriteNumber("machineIdVersion", payload.MachineIdVersion);
 

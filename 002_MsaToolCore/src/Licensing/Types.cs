@@ -1,22 +1,5 @@
 namespace MsaTool.Core.Licensing;
 
-public enum LicenseStatus
-{
-    Valid = 0,
-    ExpiredValid = 1,
-    MonthlyWarning = 2,
-    AnnualWarning = 3,
-    MonthlyLimitReached = 4,
-    AnnualLimitReached = 5,
-    NotYetValid = 6
-}
-
-public enum LicenseType
-{
-    Monthly1Or6 = 0,
-    Annual1Through10 = 1
-}
-
 public sealed record LicenseCheckResult
 {
     public required LicenseStatus Status { get; init; }

@@ -233,9 +233,9 @@ public sealed class CpCpkSetupRepository
         // error mapper.
         if (string.IsNullOrWhiteSpace(record.Teilenummer))
             throw new ArgumentException("Teilenummer darf nicht leer sein.", nameof(record));
-        if (record.Werkzeugmodus == CpCpkWerkzeugModus.Einzelmerkmal && record.Cavities is not null)
+        if (record.Werkzeugmodus == CpCpkWerkzeugModus.Einzelmerkmal && record.Cavities is { Count: > 0 })
             throw new ArgumentException("Einzelmerkmal-Setup darf keine Kavitaeten-Messwerte enthalten.", nameof(record));
-        if (record.Werkzeugmodus == CpCpkWerkzeugModus.Mehrfachwerkzeug && record.Measurements is not null)
+        if (record.Werkzeugmodus == CpCpkWerkzeugModus.Mehrfachwerkzeug && record.Measurements is { Count: > 0 })
             throw new ArgumentException("Mehrfachwerkzeug-Setup darf keine Einzelmerkmal-Messwerte enthalten.", nameof(record));
 
         var path = PathFor(record.Werkzeugmodus, record.Teilenummer);
