@@ -209,7 +209,7 @@ namespace QuestPDF.Elements
             {
                 var p = Items[i].Measure(c, w, Math.Max(0, h - used));
                 if (p.Kind == Fit.Wrap)
-                    return i == _current ? Plan.Wrap : new Plan(Fit.Partial, width, used);
+                    return used <= 0 ? Plan.Wrap : new Plan(Fit.Partial, width, used);
                 width = Math.Max(width, p.W);
                 used += p.H;
                 if (p.Kind == Fit.Partial)
