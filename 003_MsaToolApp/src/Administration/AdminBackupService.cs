@@ -71,7 +71,7 @@ public sealed class AdminBackupService
 
     /// <summary>
     /// Legt ein zeitgestempeltes (bei Namensgleichheit nummeriertes) ZIP-Archiv mit Manifest im
-    /// angegebenen Zielverzeichnis an. Laeuft als Wartungsvorgang ohne exklusiven Lesezugriff.
+    /// angegebenen Zielverzeichnis an. Laeuft als Wartungsvorgang ohne Revisionsfortschreibung.
     /// </summary>
     public string CreateBackup(string destinationDirectory, string grund)
     {
@@ -79,7 +79,7 @@ public sealed class AdminBackupService
         return MaintenanceOperation.Run(
             _root?.SystemDirectory,
             _sourceDirectoriesByName,
-            exclusiveRead: false,
+            continueRevisions: false,
             () => CreateBackupCore(destinationDirectory, grund));
     }
 
@@ -154,7 +154,7 @@ public sealed class AdminBackupService
     /// <summary>
     /// Stellt eine Sicherung wieder her - prueft Struktur und Checksummen, legt immer vorher eine
     /// automatische Sicherung an (Name im Ergebnis), bevor die bestehenden Daten ersetzt werden.
-    /// Laeuft als Wartungsvorgang mit exklusivem Lesezugriff.
+    /// Laeuft als Wartungsvorgang mit Revisionsfortschreibung.
     /// </summary>
     public AdminRestoreResult RestoreBackup(string backupZipPath, string autoBackupDestinationDirectory)
     {
@@ -162,7 +162,7 @@ public sealed class AdminBackupService
         return MaintenanceOperation.Run(
             _root?.SystemDirectory,
             _sourceDirectoriesByName,
-            exclusiveRead: true,
+            continueRevisions: true,
             () => RestoreBackupCore(backupZipPath, autoBackupDestinationDirectory));
     }
 

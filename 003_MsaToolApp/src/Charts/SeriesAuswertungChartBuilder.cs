@@ -88,7 +88,7 @@ public static class SeriesAuswertungChartBuilder
         var maxWert = serien.SelectMany(l => l.Werte).DefaultIfEmpty(nominal).Max();
         var yMin = Math.Min(lsl, minWert);
         var yMax = Math.Max(usl, maxWert);
-        if (regelkarte is not null && regelkarte.Status == SeriesControlChartStatus.Ausgewertet)
+        if (regelkarte is not null && regelkarte.Status == SeriesControlChartStatus.Eingefroren)
         {
             // Relies on both limits being set whenever Status is Ausgewertet; a null limit here
             // throws InvalidOperationException.
@@ -132,7 +132,7 @@ public static class SeriesAuswertungChartBuilder
             ZeichneReferenzlinie(dc, usl, "OSG", Colors.Firebrick, plotLeft, plotRight, YFuer);
             ZeichneReferenzlinie(dc, nominal, "Nominal", Colors.DimGray, plotLeft, plotRight, YFuer);
             ZeichneReferenzlinie(dc, lsl, "USG", Colors.Firebrick, plotLeft, plotRight, YFuer);
-            if (regelkarte is not null && regelkarte.Status == SeriesControlChartStatus.Ausgewertet)
+            if (regelkarte is not null && regelkarte.Status == SeriesControlChartStatus.Eingefroren)
             {
                 ZeichneEingriffsgrenzenlinie(dc, regelkarte.UpperControlLimit!.Value, "OEG", plotLeft, plotRight, YFuer);
                 ZeichneEingriffsgrenzenlinie(dc, regelkarte.LowerControlLimit!.Value, "UEG", plotLeft, plotRight, YFuer);

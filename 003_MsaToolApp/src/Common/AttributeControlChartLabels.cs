@@ -11,9 +11,9 @@ public static class AttributeControlChartLabels
     /// </summary>
     public static string StatusText(AttributeControlChartStatusCategory category) => category switch
     {
-        AttributeControlChartStatusCategory.NotStable => "NICHT STABIL (Sonderursachen erkennbar)",
-        AttributeControlChartStatusCategory.StabilityNotApplicableZeroDefectsOnly => "Stabilität nicht separat bewertbar - in allen Untergruppen wurden 0 Fehler beobachtet.",
-        AttributeControlChartStatusCategory.StabilityNotApplicableAllDefective => "Stabilität nicht separat bewertbar - in allen Untergruppen wurden ausschließlich fehlerhafte Teile beobachtet.",
+        AttributeControlChartStatusCategory.Unstable => "NICHT STABIL (Sonderursachen erkennbar)",
+        AttributeControlChartStatusCategory.DegenerateAllGood => "Stabilität nicht separat bewertbar - in allen Untergruppen wurden 0 Fehler beobachtet.",
+        AttributeControlChartStatusCategory.DegenerateAllDefective => "Stabilität nicht separat bewertbar - in allen Untergruppen wurden ausschließlich fehlerhafte Teile beobachtet.",
         AttributeControlChartStatusCategory.Stable => "STABIL (keine Sonderursachen erkennbar)",
         _ => "-",
     };
@@ -24,9 +24,9 @@ public static class AttributeControlChartLabels
     /// </summary>
     public static string FormatViolation(AttributeControlChartViolation v) => v.Kind switch
     {
-        AttributeControlChartViolationKind.BeyondLimit =>
+        AttributeControlChartViolationKind.PointOutOfLimits =>
             $"Subgruppe \"{v.SubgroupLabel}\" (Nr. {v.SubgroupNumber}): Wert {v.Value:0.0000} liegt außerhalb der Eingriffsgrenzen.",
-        AttributeControlChartViolationKind.Run =>
+        AttributeControlChartViolationKind.RunOnOneSide =>
             $"Lauf von {v.RunLength} Subgruppen in Folge auf {(v.Side == ControlChartSide.Upper ? "oberer" : "unterer")} Seite der Mittellinie (bis Nr. {v.SubgroupNumber}).",
         _ => "",
     };

@@ -12,14 +12,14 @@ public static class AttributeMsaLabels
     {
         AgreementCategory.VeryGood => "Sehr gute Übereinstimmung",
         AgreementCategory.Good => "Gute Übereinstimmung",
-        AgreementCategory.Insufficient => "Verbesserungsbedarf",
+        AgreementCategory.NeedsImprovement => "Verbesserungsbedarf",
         _ => "-",
     };
 
     public static string RepeatabilityText(RepeatabilityCategory category) => category switch
     {
         RepeatabilityCategory.Stable => "Stabil",
-        RepeatabilityCategory.ConditionallyStable => "Eingeschränkt stabil",
+        RepeatabilityCategory.LimitedStable => "Eingeschränkt stabil",
         RepeatabilityCategory.Unstable => "Instabil",
         _ => "-",
     };
@@ -27,9 +27,9 @@ public static class AttributeMsaLabels
     public static string KappaText(KappaCategory category) => category switch
     {
         KappaCategory.NotDeterminable => "nicht bestimmbar (keine Streuung in den Daten)",
-        KappaCategory.Excellent => "Sehr gute Übereinstimmung (Kappa)",
-        KappaCategory.Acceptable => "Bedingt akzeptabel (Kappa)",
-        KappaCategory.Unacceptable => "Nicht akzeptabel (Kappa)",
+        KappaCategory.VeryGood => "Sehr gute Übereinstimmung (Kappa)",
+        KappaCategory.ConditionallyAcceptable => "Bedingt akzeptabel (Kappa)",
+        KappaCategory.NotAcceptable => "Nicht akzeptabel (Kappa)",
         _ => "-",
     };
 
@@ -37,7 +37,7 @@ public static class AttributeMsaLabels
     {
         SuitabilityCategory.Suitable => "Messsystem geeignet",
         SuitabilityCategory.NotSuitable => "Messsystem nicht geeignet",
-        SuitabilityCategory.ConditionallySuitable => "Messsystem eingeschränkt geeignet",
+        SuitabilityCategory.LimitedSuitable => "Messsystem eingeschränkt geeignet",
         _ => "-",
     };
 

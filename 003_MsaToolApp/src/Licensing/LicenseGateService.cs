@@ -17,7 +17,7 @@ public sealed class LicenseGateService : INotifyPropertyChanged
     /// Starts as NotFound, so the first Refresh from the constructor logs a status change unless
     /// the store also yields NotFound.
     /// </summary>
-    private LicenseCheckResult _current = new LicenseCheckResult { Status = LicenseStatus.NotFound };
+    private LicenseCheckResult _current = new LicenseCheckResult { Status = LicenseStatus.NoLicense };
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -57,11 +57,11 @@ public sealed class LicenseGateService : INotifyPropertyChanged
             // Any other outcome leaves the validator's status unchanged.
             switch (_clockGuard.CheckExistingBaseline(DateTimeOffset.UtcNow))
             {
-                case ClockCheckOutcome.ClockRollbackDetected:
+                case ClockCheckOutcome.RollbackDetected:
                     LicenseLog.ClockRollbackDetected();
                     result = result with { Status = LicenseStatus.ClockTampered };
                     break;
-                case ClockCheckOutcome.NoBaselineOrCorrupted:
+                case ClockCheckOutcome.RecoveryRequired:
                     LicenseLog.ClockGuardRecoveryRequired();
                     result = result with { Status = LicenseStatus.ClockRecoveryRequired };
                     break;

@@ -13,7 +13,7 @@ public static class LicenseStatusPresenter
     /// </summary>
     public static string GetMessage(LicenseStatus status) => status switch
     {
-        LicenseStatus.NotFound => LicenseStrings.Status_NoLicense,
+        LicenseStatus.NoLicense => LicenseStrings.Status_NoLicense,
         LicenseStatus.CorruptFile => LicenseStrings.Status_CorruptFile,
         LicenseStatus.FormatVersionTooNew => LicenseStrings.Status_FormatVersionTooNew,
         LicenseStatus.UnknownKey => LicenseStrings.Status_UnknownKey,

@@ -114,10 +114,10 @@ public static class CpCpkMultiReportDocument
 
                     col.Item().PaddingTop(6).Row(row =>
                     {
-                        // Group size matters only for the Arrays method: 1 means individual values
+                        // Group size matters only for the ProcessCapability method: 1 means individual values
                         // with moving range, any other value n prints as "n (Sbar/c4)", e.g. "5
                         // (Sbar/c4)". Other methods show "-".
-                        var groupSizeLabel = firstCapability is not null && firstCapability.Method == CapabilityMethod.Arrays
+                        var groupSizeLabel = firstCapability is not null && firstCapability.Method == CapabilityMethod.ProcessCapability
                             ? vm.SampleGroupSize == 1 ? "Einzelteile (Moving Range)" : $"{vm.SampleGroupSize} (Sbar/c4)"
                             : "-";
                         row.RelativeItem().Text($"Methode: {methodLabel}").FontSize(9);

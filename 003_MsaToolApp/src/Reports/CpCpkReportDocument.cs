@@ -194,10 +194,10 @@ public static class CpCpkReportDocument
                         Cell("", ref table);
 
                         var methodLabel = MsaTool.App.Common.CapabilityLabels.MethodLabel(result.Method);
-                        // The group size is shown only for the XBarR method. A size of 1 means
+                        // The group size is shown only for the ProcessCapability method. A size of 1 means
                         // individual values with a moving range, and any other size is shown as
                         // Sbar/c4.
-                        var subgroupText = result.Method == CapabilityMethod.XBarR
+                        var subgroupText = result.Method == CapabilityMethod.ProcessCapability
                             ? (vm.SampleGroupSize == 1 ? "Einzelteile (Moving Range)" : $"{vm.SampleGroupSize} (Sbar/c4)")
                             : "-";
 

@@ -161,9 +161,9 @@ namespace MsaTool.App.Reports
                         // category to red.
                         var ratingColor = vm.IsConditionalRelease
                             ? Colors.Orange.Lighten4
-                            : (result.RatingCategory == GageRRRatingCategory.GreenAcceptable
+                            : (result.RatingCategory == GageRRRatingCategory.Capable
                                 ? Colors.Green.Lighten4
-                                : (result.RatingCategory == GageRRRatingCategory.YellowMarginal ? Colors.Orange.Lighten4
+                                : (result.RatingCategory == GageRRRatingCategory.ConditionallyCapable ? Colors.Orange.Lighten4
                                     : Colors.Red.Lighten4));
 
                         col.Item().PaddingTop(14)
@@ -295,7 +295,7 @@ namespace MsaTool.App.Reports
 
                         // Abweichung/Maßnahme nur bei nicht grüner Bewertung - bei bedingter
                         // Freigabe in Orange, sonst in Rot hervorgehoben.
-                        bool hasDeviation = result.RatingCategory != GageRRRatingCategory.GreenAcceptable;
+                        bool hasDeviation = result.RatingCategory != GageRRRatingCategory.Capable;
                         // The deviation block depends only on `RatingCategory`; conditional
                         // release changes only its colours and heading. The release block below
                         // uses 40 pt top padding when the deviation block is shown and 90 pt when

@@ -210,7 +210,7 @@ public static class SeriesReportDocument
                     col.Item().PaddingTop(28).Text("Regelkarte (statistische Eingriffsgrenzen aus den Prozessdaten)").FontSize(14).Bold();
                     // Any chart type other than IMr is labelled as X-bar/R. The headings and the
                     // data builders below use the same two-way split.
-                    string chartDescription = regelkarte.ChartTyp == SeriesChartTyp.IMr
+                    string chartDescription = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr
                         ? "I-MR-Regelkarte (Einzelwert je Messzeitpunkt)"
                         : "X-quer/R-Regelkarte (Messgruppe)";
                     col.Item().PaddingTop(2).Text(chartDescription).FontSize(9).Italic().FontColor(Colors.Grey.Darken2);
@@ -219,7 +219,7 @@ public static class SeriesReportDocument
                     // dereferences the nullable limits with .Value, which throws
                     // InvalidOperationException if any limit is still null while the status is not
                     // Insufficient.
-                    if (regelkarte.Status == SeriesControlChartStatus.Insufficient)
+                    if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
                     {
                         col.Item().PaddingTop(10).Background(Colors.Grey.Lighten3).Border(0.75f).BorderColor(Colors.Grey.Darken1).Padding(10)
                             .Text($"Einlaufphase - Eingriffsgrenzen noch nicht verfügbar ({regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst).")
@@ -240,7 +240,7 @@ public static class SeriesReportDocument
                         {
                             row.RelativeItem(2).Column(c =>
                             {
-                                c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.IMr ? "Individualwerte" : "Gruppenmittelwerte").FontSize(11).Bold();
+                                c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Individualwerte" : "Gruppenmittelwerte").FontSize(11).Bold();
                                 // The SVG is drawn at 1200x230 and scaled by FitArea into the
                                 // 150-point box, keeping its aspect ratio.
                                 c.Item().PaddingTop(4).Height(150).Svg(CapabilityCharts.BuildControlChartSvg(
@@ -265,7 +265,7 @@ public static class SeriesReportDocument
                         {
                             row.RelativeItem(2).Column(c =>
                             {
-                                c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.IMr ? "Streuung (Moving Range)" : "Streuung (Spannweite R)")
+                                c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Streuung (Moving Range)" : "Streuung (Spannweite R)")
                                     .FontSize(11).Bold();
                                 c.Item().PaddingTop(4).Height(150).Svg(CapabilityCharts.BuildControlChartSvg(
                                     streuungDaten, regelkarte.StreuungCenterLine!.Value, regelkarte.StreuungUpperControlLimit!.Value, regelkarte.StreuungLowerControlLimit!.Value, 1200, 230)).FitArea();
@@ -642,7 +642,7 @@ public static class SeriesReportDocument
             col.Item().PaddingTop(20).Text("Regelkarte mit gepoolten Eingriffsgrenzen aus allen Kavitäten")
                 .FontSize(14).Bold();
 
-            if (regelkarte.Status == SeriesControlChartStatus.Insufficient)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 col.Item().PaddingTop(10).Background(Colors.Grey.Lighten3).Border(0.75f).BorderColor(Colors.Grey.Darken1).Padding(10)
                     .Text($"Einlaufphase - Eingriffsgrenzen noch nicht verfügbar ({regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst).")
@@ -657,7 +657,7 @@ public static class SeriesReportDocument
                 {
                     row.RelativeItem(2).Column(c =>
                     {
-                        c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.IMr ? "Individualwerte" : "Gruppenmittelwerte").FontSize(11).Bold();
+                        c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Individualwerte" : "Gruppenmittelwerte").FontSize(11).Bold();
                         c.Item().PaddingTop(4).Height(150).Svg(CapabilityCharts.BuildControlChartSvg(
                             hauptDaten, regelkarte.CenterLine!.Value, regelkarte.UpperControlLimit!.Value, regelkarte.LowerControlLimit!.Value, 1200, 230)).FitArea();
                     });
@@ -675,7 +675,7 @@ public static class SeriesReportDocument
                 {
                     row.RelativeItem(2).Column(c =>
                     {
-                        c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.IMr ? "Streuung (Moving Range)" : "Streuung (Spannweite R)")
+                        c.Item().Text(regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Streuung (Moving Range)" : "Streuung (Spannweite R)")
                             .FontSize(11).Bold();
                         c.Item().PaddingTop(4).Height(150).Svg(CapabilityCharts.BuildControlChartSvg(
                             streuungDaten, regelkarte.StreuungCenterLine!.Value, regelkarte.StreuungUpperControlLimit!.Value, regelkarte.StreuungLowerControlLimit!.Value, 1200, 230)).FitArea();
@@ -715,7 +715,7 @@ public static class SeriesReportDocument
     private static string StabilitaetText(SeriesKavitaetErgebnis ergebnis)
     {
         SeriesControlChartResult regelkarte = ergebnis.Regelkarte;
-        if (regelkarte.Status == SeriesControlChartStatus.Insufficient)
+        if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
         {
             return $"n/v (Einlaufphase, {regelkarte.VorhandeneRundenAnzahl}/{regelkarte.BenoetigteBaselineAnzahl} Runden)";
         }
@@ -739,7 +739,7 @@ public static class SeriesReportDocument
     /// </summary>
     private static double[] BuildHauptkartenDaten(SeriesChartTyp chartTyp, IReadOnlyList<SeriesMeasurementPoint> messwerte)
     {
-        return chartTyp == SeriesChartTyp.IMr
+        return chartTyp == SeriesChartTyp.EinzelwertImr
             ? messwerte.Select(m => m.Wert).ToArray()
             : SeriesRoundGrouper.GruppiereRunden(messwerte).Select(r => r.Werte.Average()).ToArray();
     }
@@ -753,7 +753,7 @@ public static class SeriesReportDocument
     /// </summary>
     private static double[] BuildStreuungskartenDaten(SeriesChartTyp chartTyp, IReadOnlyList<SeriesMeasurementPoint> messwerte)
     {
-        if (chartTyp == SeriesChartTyp.IMr)
+        if (chartTyp == SeriesChartTyp.EinzelwertImr)
         {
             double[] werte = messwerte.Select(m => m.Wert).ToArray();
             // With n values this produces n-1 moving ranges, e.g. 4 values give 3 ranges.

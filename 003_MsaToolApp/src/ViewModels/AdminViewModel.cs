@@ -171,7 +171,7 @@ public sealed class AdminViewModel : ObservableObject
             ? "In dieser Sitzung aktiv: GEMEINSAMER Datenordner\n" + dataRoot.ProductRoot
             : "In dieser Sitzung aktiv: LOKALER Datenspeicher\n" + dataRoot.ProductRoot;
         var datenspeicher = _datenspeicherService.Load();
-        DatenspeicherGemeinsam = datenspeicher.Mode == DataStorageMode.Shared;
+        DatenspeicherGemeinsam = datenspeicher.Mode == DataStorageMode.Gemeinsam;
         GemeinsamerDatenordner = datenspeicher.SharedFolder;
         GemeinsamenDatenordnerWaehlenCommand = new RelayCommand(GemeinsamenDatenordnerWaehlen);
         VerbindungTestenCommand = new RelayCommand(VerbindungTesten);
@@ -457,7 +457,7 @@ public sealed class AdminViewModel : ObservableObject
         var alt = _datenspeicherService.Load();
         var neu = new DataStorageSettings
         {
-            Mode = DatenspeicherGemeinsam ? DataStorageMode.Shared : DataStorageMode.Local,
+            Mode = DatenspeicherGemeinsam ? DataStorageMode.Gemeinsam : DataStorageMode.Lokal,
             SharedFolder = GemeinsamerDatenordner
         };
         try
@@ -566,7 +566,7 @@ public sealed class AdminViewModel : ObservableObject
                 case CounterRaiseOutcome.Unchanged:
                     LokalerZaehlerStatusText = $"Keine Änderung: Der Zähler steht bereits auf {ergebnis.Current}.";
                     break;
-                case CounterRaiseOutcome.CurrentIsHigher:
+                case CounterRaiseOutcome.TooLow:
                     LokalerZaehlerStatusText = $"NICHT geändert: Der aktuelle Stand ist inzwischen {ergebnis.Current} und damit höher als der eingegebene Wert {neuerWert}.";
                     break;
                 default:

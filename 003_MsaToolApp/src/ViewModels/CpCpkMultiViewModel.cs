@@ -137,14 +137,14 @@ public sealed class CpCpkMultiViewModel : ObservableObject
         {
             // The file is copied into the library first, so the record saved below can reference
             // its stored path.
-            ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.MehrfachWerkzeug, Teilenummer, dialog.FileName);
+            ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.Mehrfachwerkzeug, Teilenummer, dialog.FileName);
             ZeichnungOriginalname = Path.GetFileName(dialog.FileName);
             if (SaveToSetupLibrary())
             {
                 // Superseded drawings are removed only after the record pointing at the new file
                 // was saved. If the save failed, the library record still references an older
                 // drawing, so that file must stay.
-                _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.MehrfachWerkzeug, Teilenummer, ZeichnungDateipfad);
+                _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.Mehrfachwerkzeug, Teilenummer, ZeichnungDateipfad);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or DataStorageException)
@@ -201,7 +201,7 @@ public sealed class CpCpkMultiViewModel : ObservableObject
         {
             var bezeichnung = Path.GetFileNameWithoutExtension(dialog.FileName);
             var dateipfad = _setupRepository.SaveDocument(
-                CpCpkWerkzeugModus.MehrfachWerkzeug, Teilenummer, bezeichnung, dialog.FileName);
+                CpCpkWerkzeugModus.Mehrfachwerkzeug, Teilenummer, bezeichnung, dialog.FileName);
             Dokumente.Add(new CpCpkDokumentEintrag(
                 bezeichnung, dateipfad, DokumentOeffnen, DokumentEntfernen,
                 Path.GetFileName(dialog.FileName)));
@@ -495,7 +495,7 @@ public sealed class CpCpkMultiViewModel : ObservableObject
         var record = new CpCpkSetupRecord
         {
             Teilenummer = Teilenummer,
-            Werkzeugmodus = CpCpkWerkzeugModus.MehrfachWerkzeug,
+            Werkzeugmodus = CpCpkWerkzeugModus.Mehrfachwerkzeug,
             Bauteil = Bauteil,
             Merkmal = Merkmal,
             Zeichnungsrevision = Zeichnungsrevision,

@@ -240,8 +240,8 @@ namespace MsaTool.App.ViewModels
         /// </summary>
         public string HeaderTitle => (CapabilityMethod)SelectedMethodIndex switch
         {
-            CapabilityMethod.CmCmk => "Maschinenfähigkeit (Cm/Cmk)",
-            CapabilityMethod.PpPpk => "Prozessleistung (Pp/Ppk)",
+            CapabilityMethod.MachineCapability => "Maschinenfähigkeit (Cm/Cmk)",
+            CapabilityMethod.ProcessPerformance => "Prozessleistung (Pp/Ppk)",
             _ => "Prozessfähigkeit (Cp/Cpk)"
         };
 
@@ -813,7 +813,7 @@ namespace MsaTool.App.ViewModels
             var record = new CpCpkSetupRecord
             {
                 Teilenummer = Teilenummer,
-                Werkzeugmodus = CpCpkWerkzeugModus.Cpk,
+                Werkzeugmodus = CpCpkWerkzeugModus.Einzelmerkmal,
                 Bauteil = Bauteil,
                 Merkmal = Merkmal,
                 Zeichnungsrevision = Zeichnungsrevision,
@@ -972,7 +972,7 @@ namespace MsaTool.App.ViewModels
             {
                 // The path is set before the original name. Both setters refresh
                 // ZeichnungDateiname, so the display ends on the final pair.
-                ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.Cpk, Teilenummer, dialog.FileName);
+                ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.Einzelmerkmal, Teilenummer, dialog.FileName);
                 ZeichnungOriginalname = Path.GetFileName(dialog.FileName);
                 // Superseded drawings are removed only after the new record has been written. If
                 // saving fails, the stored record still points to the old drawing, so that file
@@ -980,7 +980,7 @@ namespace MsaTool.App.ViewModels
                 if (SaveToSetupLibrary())
                 {
                     // alte Zeichnung derselben Teilenummer aufraeumen, erst nachdem der neue Datensatz geschrieben ist
-                    _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.Cpk, Teilenummer, ZeichnungDateipfad);
+                    _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.Einzelmerkmal, Teilenummer, ZeichnungDateipfad);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is DataStorageException)
@@ -1040,7 +1040,7 @@ namespace MsaTool.App.ViewModels
                 string bezeichnung = Path.GetFileNameWithoutExtension(dialog.FileName);
                 // The repository returns the stored path. The chosen file's name is kept only for
                 // display.
-                string datei = _setupRepository.SaveDocument(CpCpkWerkzeugModus.Cpk, Teilenummer, bezeichnung, dialog.FileName);
+                string datei = _setupRepository.SaveDocument(CpCpkWerkzeugModus.Einzelmerkmal, Teilenummer, bezeichnung, dialog.FileName);
                 Dokumente.Add(new CpCpkDokumentEintrag(bezeichnung, datei, DokumentOeffnen, DokumentEntfernen, Path.GetFileName(dialog.FileName)));
                 // The document file has already been stored at this point, even if the following
                 // record save fails and reports its own message.
@@ -1112,7 +1112,7 @@ namespace MsaTool.App.ViewModels
             {
                 int reportNr = ReportNumberProvider.GetNext();
                 CompanyBranding branding = CompanyBrandingProvider.GetCurrent(ProductFolderName);
-                Document document = CpCpkReportDocument.Build(this, _lastResult, reportNr, branding);
+                QuestPDF.Infrastructure.IDocument document = CpCpkReportDocument.Build(this, _lastResult, reportNr, branding);
                 document.GeneratePdf(dialog.FileName);
 
                 // Opening is handled on its own, so a failure here still reports the PDF as saved.

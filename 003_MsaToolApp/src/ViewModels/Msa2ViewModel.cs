@@ -127,12 +127,12 @@ public sealed class Msa2ViewModel : ObservableObject
     }
 
     /// <summary>
-    /// True only if a result exists, it is rated ConditionallyAcceptable, the release flag is set
+    /// True only if a result exists, it is rated ConditionallyCapable, the release flag is set
     /// and a non-blank justification is entered.
     /// </summary>
     public bool IsConditionalRelease =>
         _lastResult != null &&
-        _lastResult.RatingCategory == GageRRRatingCategory.ConditionallyAcceptable &&
+        _lastResult.RatingCategory == GageRRRatingCategory.ConditionallyCapable &&
         IsConditionallyReleased &&
         !string.IsNullOrWhiteSpace(AbweichungMassnahme);
 
@@ -487,11 +487,11 @@ public sealed class Msa2ViewModel : ObservableObject
     {
         // Before the first calculation there is no rating to show.
         if (_lastResult is null) return;
-        IsFaehig = _lastResult.RatingCategory == GageRRRatingCategory.Acceptable;
+        IsFaehig = _lastResult.RatingCategory == GageRRRatingCategory.Capable;
         StatusText = IsConditionalRelease
             ? $"BEDINGT FREIGEGEBEN - {Common.Msa2Labels.RatingText(_lastResult.RatingCategory)} {Common.Msa2Labels.RatingBasisText(_lastResult.RatingBasis)}, siehe Begründung"
             : Common.Msa2Labels.RatingText(_lastResult.RatingCategory) + " " + Common.Msa2Labels.RatingBasisText(_lastResult.RatingBasis);
-        // Any rating other than Acceptable shows the justification field.
+        // Any rating other than Capable shows the justification field.
         ShowDeviationField = !IsFaehig;
         // IsConditionalRelease is computed, so its change must be raised here by hand.
         OnPropertyChanged(nameof(IsConditionalRelease));

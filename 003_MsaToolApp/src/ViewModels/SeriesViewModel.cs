@@ -1057,7 +1057,7 @@ namespace MsaTool.App.ViewModels
 
             // Gemeinsame Eingriffsgrenzen anzeigen, je Nest den eigenen Mittelwert zum Vergleich.
             RegelkarteText = BuildGepoolteRegelkarteText(regelkarte);
-            if (regelkarte.Status == SeriesControlChartStatus.WaitingForBaseline)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 ZeigeEinlaufphaseHinweis = true;
                 EinlaufphaseHinweisText = $"Einlaufphase: {regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst, "
@@ -1075,7 +1075,7 @@ namespace MsaTool.App.ViewModels
         // Text der gepoolten Eingriffsgrenzen (alle Nester zusammen) mit den Nest-Mittelwerten zum Vergleich.
         private static string BuildGepoolteRegelkarteText(SeriesControlChartResult regelkarte)
         {
-            if (regelkarte.Status == SeriesControlChartStatus.WaitingForBaseline)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 return "Einlaufphase - gemeinsame Eingriffsgrenzen (gepoolt über alle Nester) noch nicht verfügbar.\n"
                        + $"({regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst)";
@@ -1127,7 +1127,7 @@ namespace MsaTool.App.ViewModels
             var regelkarte = SeriesControlChartCalculator.Calculate(BuildSetup(), messwerte);
             _lastRegelkarte = regelkarte;
 
-            if (regelkarte.Status == SeriesControlChartStatus.WaitingForBaseline)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 RegelkarteText = "Einlaufphase - Eingriffsgrenzen noch nicht verfügbar.\n"
                     + $"({regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst)";
@@ -1140,7 +1140,7 @@ namespace MsaTool.App.ViewModels
             ZeigeEinlaufphaseHinweis = false;
             EinlaufphaseHinweisText = "";
 
-            var kartenTyp = regelkarte.ChartTyp == SeriesChartTyp.IndividualMovingRange
+            var kartenTyp = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr
                 ? "I-MR-Regelkarte (Einzelwert je Messzeitpunkt)"
                 : "X-quer/R-Regelkarte (Messgruppe)";
 

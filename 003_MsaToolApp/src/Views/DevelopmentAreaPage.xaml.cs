@@ -34,7 +34,7 @@ public partial class DevelopmentAreaPage : Page
             new CpCpkSetupChooserPage(
                 _hostFrame,
                 _setupRepository,
-                CpCpkWerkzeugModus.XbarR));
+                CpCpkWerkzeugModus.Einzelmerkmal));
     }
 
     private void CpCpkMultiButton_Click(object sender, RoutedEventArgs e)
@@ -43,7 +43,7 @@ public partial class DevelopmentAreaPage : Page
             new CpCpkSetupChooserPage(
                 _hostFrame,
                 _setupRepository,
-                CpCpkWerkzeugModus.Multikavitaeten));
+                CpCpkWerkzeugModus.Mehrfachwerkzeug));
     }
 
     private void AttributeCapabilityButton_Click(object sender, RoutedEventArgs e)
