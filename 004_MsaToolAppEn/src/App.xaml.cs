@@ -88,11 +88,11 @@ namespace MsaTool.App.En
             base.OnStartup(e);
 
             // S28: a UAC-elevated relaunch shows only the administrator PIN reset.
-            if (Administration.AdminElevatedPinReset.IsRequested(e.Args))
+            if (AdminElevatedPinReset.IsRequested(e.Args))
             {
                 // The SID may be null when the arguments carry none. The window accepts that.
                 new AdminElevatedPinResetWindow(
-                    Administration.AdminElevatedPinReset.TryParseUserSid(e.Args)).Show();
+                    AdminElevatedPinReset.TryParseUserSid(e.Args)).Show();
                 // Returning here means the elevated process never shows MainWindow or the license
                 // gate.
                 return;

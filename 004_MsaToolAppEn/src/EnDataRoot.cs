@@ -24,7 +24,7 @@ namespace MsaTool.App.En
                 () =>
                 {
                     var settings = store.Load();
-                    return settings.Mode == DataStorageMode.GemeinsamerDatenordner
+                    return settings.Mode == DataStorageMode.Gemeinsam
                         ? DataRoot.Shared(settings.SharedFolder, SharedProductFolder)
                         : DataRoot.Local(LocalProductFolder);
                 });

@@ -80,8 +80,8 @@ public static class SeriesAuswertungChartBuilder
         // them.
         var yMin = Math.Min(lsl, datenMin);
         var yMax = Math.Max(usl, datenMax);
-        // An Ok result is assumed to carry both control limits. If either is null, .Value throws.
-        if (regelkarte is { Status: SeriesControlChartStatus.Ok } regelkarteOk)
+        // An Eingefroren result is assumed to carry both control limits. If either is null, .Value throws.
+        if (regelkarte is { Status: SeriesControlChartStatus.Eingefroren } regelkarteOk)
         {
             // Die Eingriffsgrenzen sollen ebenfalls im sichtbaren Bereich liegen.
             yMin = Math.Min(yMin, regelkarteOk.LowerControlLimit!.Value);
@@ -139,7 +139,7 @@ public static class SeriesAuswertungChartBuilder
             ZeichneReferenzlinie(dc, nominal, "Nominal", Colors.DimGray, plotLeft, plotRight, YZu);
             ZeichneReferenzlinie(dc, lsl, "LSL", Colors.Firebrick, plotLeft, plotRight, YZu);
 
-            if (regelkarte is { Status: SeriesControlChartStatus.Ok } rkEingriff)
+            if (regelkarte is { Status: SeriesControlChartStatus.Eingefroren } rkEingriff)
             {
                 // Eingriffsgrenzen der Regelkarte.
                 ZeichneEingriffsgrenzenlinie(dc, rkEingriff.UpperControlLimit!.Value, "UCL", plotLeft, plotRight, YZu);

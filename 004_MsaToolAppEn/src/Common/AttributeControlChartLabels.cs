@@ -11,11 +11,11 @@ public static class AttributeControlChartLabels
     /// </summary>
     public static string StatusText(AttributeControlChartStatusCategory category) => category switch
     {
-        AttributeControlChartStatusCategory.SpecialCausesDetected =>
+        AttributeControlChartStatusCategory.Unstable =>
             "UNSTABLE (special causes detected)",
-        AttributeControlChartStatusCategory.StabilityNotAssessable_AllZeroDefects =>
+        AttributeControlChartStatusCategory.DegenerateAllGood =>
             "Stability cannot be assessed separately - 0 defects were observed in all subgroups.",
-        AttributeControlChartStatusCategory.StabilityNotAssessable_AllDefectiveParts =>
+        AttributeControlChartStatusCategory.DegenerateAllDefective =>
             "Stability cannot be assessed separately - only defective parts were observed in all subgroups.",
         AttributeControlChartStatusCategory.Stable =>
             "STABLE (no special causes detected)",
@@ -30,10 +30,10 @@ public static class AttributeControlChartLabels
     {
         return v.Kind switch
         {
-            AttributeControlChartViolationKind.BeyondLimit =>
+            AttributeControlChartViolationKind.PointOutOfLimits =>
                 $"Subgroup \"{v.SubgroupLabel}\" (No. {v.SubgroupNumber}): value {v.Value:0.0000} is outside the control limits.",
-            AttributeControlChartViolationKind.Run =>
-                $"Run of {v.RunLength} consecutive subgroups on the {(v.Side == ControlChartSide.AboveCenter ? "upper" : "lower")} side of the center line (through No. {v.SubgroupNumber}).",
+            AttributeControlChartViolationKind.RunOnOneSide =>
+                $"Run of {v.RunLength} consecutive subgroups on the {(v.Side == ControlChartSide.Upper ? "upper" : "lower")} side of the center line (through No. {v.SubgroupNumber}).",
             _ => string.Empty
         };
     }

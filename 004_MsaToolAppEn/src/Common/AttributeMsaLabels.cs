@@ -18,20 +18,20 @@ public static class AttributeMsaLabels
     public static string RepeatabilityText(RepeatabilityCategory category) => category switch
     {
         RepeatabilityCategory.Stable => "Stable",
-        RepeatabilityCategory.LimitedStability => "Limited Stability",
+        RepeatabilityCategory.LimitedStable => "Limited Stability",
         RepeatabilityCategory.Unstable => "Unstable",
         _ => "-"
     };
 
     /// <summary>
-    /// KappaNotDeterminable is shown as its own text rather than as a quality level, since the data
+    /// NotDeterminable is shown as its own text rather than as a quality level, since the data
     /// had no variation.
     /// </summary>
     public static string KappaText(KappaCategory category) => category switch
     {
-        KappaCategory.KappaNotDeterminable => "not determinable (no variation in the data)",
+        KappaCategory.NotDeterminable => "not determinable (no variation in the data)",
         KappaCategory.VeryGood => "Very Good Agreement (Kappa)",
-        KappaCategory.Conditional => "Conditionally Acceptable (Kappa)",
+        KappaCategory.ConditionallyAcceptable => "Conditionally Acceptable (Kappa)",
         KappaCategory.NotAcceptable => "Not Acceptable (Kappa)",
         _ => "-"
     };
@@ -40,7 +40,7 @@ public static class AttributeMsaLabels
     {
         SuitabilityCategory.Suitable => "Measurement System Suitable",
         SuitabilityCategory.NotSuitable => "Measurement System Not Suitable",
-        SuitabilityCategory.SuitableWithRestrictions => "Measurement System Suitable with Limitations",
+        SuitabilityCategory.LimitedSuitable => "Measurement System Suitable with Limitations",
         _ => "-"
     };
 

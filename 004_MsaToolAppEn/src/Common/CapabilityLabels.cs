@@ -11,10 +11,10 @@ public static class CapabilityLabels
     /// </summary>
     public static string StatusText(CapabilityStatusCategory category) => category switch
     {
-        CapabilityStatusCategory.Zero => "NOT ASSESSABLE",
-        CapabilityStatusCategory.NotPlausible => "RESULT NOT PLAUSIBLE (ZERO VARIANCE) - CHECK MEASUREMENT DATA",
+        CapabilityStatusCategory.NotAssessable => "NOT ASSESSABLE",
+        CapabilityStatusCategory.ImplausibleZeroVariance => "RESULT NOT PLAUSIBLE (ZERO VARIANCE) - CHECK MEASUREMENT DATA",
         CapabilityStatusCategory.Unstable => "UNSTABLE - CAPABILITY ASSESSMENT NOT RELIABLE",
-        CapabilityStatusCategory.Limited => "LIMITED ASSESSABILITY",
+        CapabilityStatusCategory.LimitedAssessability => "LIMITED ASSESSABILITY",
         CapabilityStatusCategory.Capable => "CAPABLE",
         CapabilityStatusCategory.NotCapable => "NOT CAPABLE",
         _ => "-"
@@ -22,9 +22,9 @@ public static class CapabilityLabels
 
     public static string MethodLabel(CapabilityMethod method) => method switch
     {
-        CapabilityMethod.Cm => "Machine Capability (Cm/Cmk)",
-        CapabilityMethod.Pp => "Process Performance (Pp/Ppk)",
-        CapabilityMethod.Cp => "Process Capability (Cp/Cpk)",
+        CapabilityMethod.MachineCapability => "Machine Capability (Cm/Cmk)",
+        CapabilityMethod.ProcessPerformance => "Process Performance (Pp/Ppk)",
+        CapabilityMethod.ProcessCapability => "Process Capability (Cp/Cpk)",
         _ => "-"
     };
 
@@ -33,9 +33,9 @@ public static class CapabilityLabels
     /// </summary>
     public static string NormalityStatusText(NormalityStatus status) => status switch
     {
-        NormalityStatus.NotDeterminable => "NOT DETERMINABLE",
-        NormalityStatus.NotRejected => "NOT REJECTED",
-        NormalityStatus.Rejected => "REJECTED",
+        NormalityStatus.NotComputable => "NOT DETERMINABLE",
+        NormalityStatus.Confirmed => "NOT REJECTED",
+        NormalityStatus.NotConfirmed => "REJECTED",
         _ => "-"
     };
 
@@ -67,8 +67,8 @@ public static class CapabilityLabels
     /// </summary>
     public static string FormatViolation(ControlChartViolation v) => v.Kind switch
     {
-        ControlChartViolationKind.BeyondLimit => $"Measurement No. {v.MeasurementNumber} ({v.Value:0.0000}) is outside the control limits.",
-        ControlChartViolationKind.Run => $"Run of {v.RunLength} consecutive values on the {(v.Side == ControlChartSide.AboveCenter ? "upper" : "lower")} side of the mean (through No. {v.MeasurementNumber}).",
+        ControlChartViolationKind.PointOutOfLimits => $"Measurement No. {v.MeasurementNumber} ({v.Value:0.0000}) is outside the control limits.",
+        ControlChartViolationKind.RunOnOneSide => $"Run of {v.RunLength} consecutive values on the {(v.Side == ControlChartSide.Upper ? "upper" : "lower")} side of the mean (through No. {v.MeasurementNumber}).",
         _ => ""
     };
 }

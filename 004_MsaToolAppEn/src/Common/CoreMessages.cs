@@ -110,7 +110,7 @@ namespace MsaTool.App.En.Common
             var scope = f.Gemeinsam ? "shared" : "local";
             // Every problem other than missing read access is reported as an empty or damaged
             // format file.
-            if (f.Problem != DataFormatProblem.KeinLesezugriff)
+            if (f.Problem != DataFormatProblem.ReadAccessDenied)
             {
                 return $"The {scope} data cannot be checked. The format file is empty or damaged. Please contact your IT department or the administrator; the file is not repaired or replaced automatically.\n\n" +
                        $"Detail: {f.Pfad}. Nothing was saved, created or changed.";

@@ -81,16 +81,16 @@ public sealed class LicenseGateService : INotifyPropertyChanged
                 case ClockCheckOutcome.Ok:
                     break;
 
-                case ClockCheckOutcome.ClockRollbackDetected:
+                case ClockCheckOutcome.RollbackDetected:
                     LicenseLog.ClockRollbackDetected();
                     // The with-expression keeps payload and remaining days and only replaces the
                     // status, so IsUsable becomes false.
                     result = evaluated with { Status = LicenseStatus.ClockTampered };
                     break;
 
-                case ClockCheckOutcome.GuardRecoveryRequired:
+                case ClockCheckOutcome.RecoveryRequired:
                     LicenseLog.ClockGuardRecoveryRequired();
-                    result = evaluated with { Status = LicenseStatus.ClockGuardRecoveryRequired };
+                    result = evaluated with { Status = LicenseStatus.ClockRecoveryRequired };
                     break;
             }
         }

@@ -20,7 +20,7 @@ public static class LicenseStatusPresenter
         LicenseStatus.UnsupportedEdition => LicenseStrings.Status_UnsupportedEdition,
         LicenseStatus.WrongMachine => LicenseStrings.Status_WrongMachine,
         LicenseStatus.ClockTampered => LicenseStrings.Status_ClockTampered,
-        LicenseStatus.ClockGuardRecoveryRequired => LicenseStrings.Status_ClockRecoveryRequired,
+        LicenseStatus.ClockRecoveryRequired => LicenseStrings.Status_ClockRecoveryRequired,
         LicenseStatus.Expired => LicenseStrings.Status_Expired,
         LicenseStatus.ValidExpiringSoon => LicenseStrings.Status_ValidExpiringSoon,
         LicenseStatus.Valid => LicenseStrings.Status_Valid,

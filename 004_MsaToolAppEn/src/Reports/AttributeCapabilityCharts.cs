@@ -51,9 +51,9 @@ public static class AttributeCapabilityCharts
         // SVG y grows downward, so yMin maps to the bottom of the plot area.
         double uy(double y) => marginTop + plotHeight - (y - yMin) / (yMax - yMin) * plotHeight;
 
-        // With Konstanzverfahren, ticks are shown as percent, e.g. 0.035 gives "3.5%".
+        // With Binomial, ticks are shown as percent, e.g. 0.035 gives "3.5%".
         string FormatYTick(double v)
-            => chart.Method == AttributeCapabilityMethod.Konstanzverfahren
+            => chart.Method == AttributeCapabilityMethod.Binomial
                 ? (v * 100).ToString("0.0") + "%"
                 : v.ToString("0.000");
 

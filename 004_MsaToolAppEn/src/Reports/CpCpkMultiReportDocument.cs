@@ -127,7 +127,7 @@ public static class CpCpkMultiReportDocument
                         // Subgroup size only applies to the Sbar subgroup method. A size of 1 is
                         // reported as individual parts with a moving range; other methods show
                         // "-".
-                        var usesSubgroups = firstCapability != null && firstCapability.Method == CapabilityMethod.SubgroupSbar;
+                        var usesSubgroups = firstCapability != null && firstCapability.Method == CapabilityMethod.ProcessCapability;
                         var groupSizeText = usesSubgroups
                             ? (vm.SampleGroupSize == 1 ? "Individual Parts (Moving Range)" : $"{vm.SampleGroupSize} (Sbar/c4)")
                             : "-";

@@ -169,10 +169,10 @@ public static class CpCpkReportDocument
                         Cell("");
 
                         string methodLabel = CapabilityLabels.MethodLabel(result.Method);
-                        // Sample group size only means something for the XBarRBar method. A group
+                        // Sample group size only means something for the ProcessCapability method. A group
                         // size of 1 is labelled as individual parts using moving ranges; larger
                         // groups as Sbar/c4.
-                        string sampleGroupSize = result.Method == CapabilityMethod.XBarRBar
+                        string sampleGroupSize = result.Method == CapabilityMethod.ProcessCapability
                             ? vm.SampleGroupSize == 1 ? "Individual Parts (Moving Range)" : $"{vm.SampleGroupSize} (Sbar/c4)"
                             : "-";
                         Cell("Method");

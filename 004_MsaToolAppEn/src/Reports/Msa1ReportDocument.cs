@@ -1,7 +1,6 @@
 using MsaTool.Core.GaugeCapability;
 using MsaTool.App.En.ViewModels;
 using MsaTool.App.En.Administration;
-using MsaTool.App.En.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -186,9 +186,9 @@ public static class Msa2ReportDocument
                     // the page break.
                     var assessmentColor = vm.IsConditionalRelease
                         ? Colors.Orange.Lighten4
-                        : result.RatingCategory == GageRRRatingCategory.Acceptable
+                        : result.RatingCategory == GageRRRatingCategory.Capable
                             ? Colors.Green.Lighten4
-                            : result.RatingCategory == GageRRRatingCategory.Conditional
+                            : result.RatingCategory == GageRRRatingCategory.ConditionallyCapable
                                 ? Colors.Orange.Lighten4
                                 : Colors.Red.Lighten4;
                     col.Item().PaddingTop(14).Background(assessmentColor)
@@ -342,7 +342,7 @@ public static class Msa2ReportDocument
 
                     // Any category other than Acceptable, including Conditional, adds the
                     // deviation box.
-                    var notAcceptable = result.RatingCategory != GageRRRatingCategory.Acceptable;
+                    var notAcceptable = result.RatingCategory != GageRRRatingCategory.Capable;
 
                     // Deviation / corrective action when the study is not acceptable
                     if (notAcceptable)

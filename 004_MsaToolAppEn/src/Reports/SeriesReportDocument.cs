@@ -181,8 +181,8 @@ public static class SeriesReportDocument
                     col.Item().PaddingTop(16f).Background(befundFarbe).Padding(12f).Text("ASSESSMENT: " + befundText).FontSize(14).Bold();
 
                     col.Item().PaddingTop(28f).Text("Control Chart (statistical control limits from the process data)").FontSize(14).Bold();
-                    // Any chart type other than Einzelwert is labelled as a subgroup chart.
-                    string chartTypText = regelkarte.ChartTyp == SeriesChartTyp.Einzelwert
+                    // Any chart type other than EinzelwertImr is labelled as a subgroup chart.
+                    string chartTypText = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr
                         ? "I-MR Control Chart (one value per measurement)"
                         : "X-bar/R Control Chart (subgroup)";
                     col.Item().PaddingTop(2f).Text(chartTypText).FontSize(9).Italic().FontColor(Colors.Grey.Darken2);
@@ -200,7 +200,7 @@ public static class SeriesReportDocument
                         // beside them come from the control chart result.
                         double[] hauptDaten = BuildHauptkartenDaten(regelkarte.ChartTyp, messwerte);
                         double[] streuungDaten = BuildStreuungskartenDaten(regelkarte.ChartTyp, messwerte);
-                        string hauptschluessel = regelkarte.ChartTyp == SeriesChartTyp.Einzelwert ? "Individual Values" : "Subgroup Means";
+                        string hauptschluessel = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Individual Values" : "Subgroup Means";
                         // EnsureSpace moves the whole row to the next page when less than 190 pt
                         // remain, keeping the caption and the 150 pt chart together.
                         col.Item().PaddingTop(10f).EnsureSpace(190f).Row(row =>
@@ -226,7 +226,7 @@ public static class SeriesReportDocument
                             });
                         });
 
-                        string streuungSchluessel = regelkarte.ChartTyp == SeriesChartTyp.Einzelwert ? "Variation (Moving Range)" : "Variation (Range R)";
+                        string streuungSchluessel = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Variation (Moving Range)" : "Variation (Range R)";
                         col.Item().PaddingTop(20f).EnsureSpace(190f).Row(row =>
                         {
                             row.RelativeItem(2).Column(c =>
@@ -604,7 +604,7 @@ public static class SeriesReportDocument
 
             double[] hauptDaten = BuildHauptkartenDaten(regelkarte.ChartTyp, ergebnis.Messwerte);
             double[] streuungDaten = BuildStreuungskartenDaten(regelkarte.ChartTyp, ergebnis.Messwerte);
-            string hauptschluessel = regelkarte.ChartTyp == SeriesChartTyp.Einzelwert ? "Individual Values" : "Subgroup Means";
+            string hauptschluessel = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Individual Values" : "Subgroup Means";
             col.Item().PaddingTop(10f).EnsureSpace(190f).Row(row =>
             {
                 row.RelativeItem(2).Column(c =>
@@ -624,7 +624,7 @@ public static class SeriesReportDocument
                 });
             });
 
-            string streuungSchluessel = regelkarte.ChartTyp == SeriesChartTyp.Einzelwert ? "Variation (Moving Range)" : "Variation (Range R)";
+            string streuungSchluessel = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr ? "Variation (Moving Range)" : "Variation (Range R)";
             col.Item().PaddingTop(20f).EnsureSpace(190f).Row(row =>
             {
                 row.RelativeItem(2).Column(c =>
@@ -689,7 +689,7 @@ public static class SeriesReportDocument
     /// round.
     /// </summary>
     private static double[] BuildHauptkartenDaten(SeriesChartTyp chartTyp, IReadOnlyList<SeriesMeasurementPoint> messwerte)
-        => chartTyp == SeriesChartTyp.Einzelwert
+        => chartTyp == SeriesChartTyp.EinzelwertImr
             ? messwerte.Select(m => m.Wert).ToArray()
             : SeriesRoundGrouper.GruppiereRunden(messwerte).Select(r => r.Werte.Average()).ToArray();
 
@@ -701,7 +701,7 @@ public static class SeriesReportDocument
     /// </summary>
     private static double[] BuildStreuungskartenDaten(SeriesChartTyp chartTyp, IReadOnlyList<SeriesMeasurementPoint> messwerte)
     {
-        if (chartTyp == SeriesChartTyp.Einzelwert)
+        if (chartTyp == SeriesChartTyp.EinzelwertImr)
         {
             var werte = messwerte.Select(m => m.Wert).ToArray();
             var mr = new double[Math.Max(0, werte.Length - 1)];

@@ -67,7 +67,7 @@ public sealed class AdminViewModel : ObservableObject
         // These fields show the stored setting. After a save without a restart, they can differ
         // from the active root shown in AktiverDatenspeicherText.
         var datenspeicher = _datenspeicherService.Load();
-        DatenspeicherGemeinsam = datenspeicher.Mode == DataStorageMode.Shared;
+        DatenspeicherGemeinsam = datenspeicher.Mode == DataStorageMode.Gemeinsam;
         GemeinsamerDatenordner = datenspeicher.SharedFolder;
         GemeinsamenDatenordnerWaehlenCommand = new RelayCommand(GemeinsamenDatenordnerWaehlen);
         VerbindungTestenCommand = new RelayCommand(VerbindungTesten);
@@ -595,7 +595,7 @@ public sealed class AdminViewModel : ObservableObject
         var vorher = _datenspeicherService.Load();
         var neu = new DataStorageSettings
         {
-            Mode = DatenspeicherGemeinsam ? DataStorageMode.Shared : DataStorageMode.Local,
+            Mode = DatenspeicherGemeinsam ? DataStorageMode.Gemeinsam : DataStorageMode.Lokal,
             SharedFolder = GemeinsamerDatenordner
         };
         try
@@ -710,7 +710,7 @@ public sealed class AdminViewModel : ObservableObject
         {
             // The counter can change between the pre-read and this call, so the outcome can differ
             // from the checks above. For example, with a pre-read of 125, an entry of 130 and the
-            // counter raised to 140 in the meantime, the result is WouldLower and nothing is
+            // counter raised to 140 in the meantime, the result is TooLow and nothing is
             // written.
             var ergebnis = ReportNumberProvider.Local.RaiseTo(neuerWert);
             switch (ergebnis.Outcome)
@@ -725,7 +725,7 @@ public sealed class AdminViewModel : ObservableObject
                 case CounterRaiseOutcome.Unchanged:
                     LokalerZaehlerStatusText = $"No change: the counter is already at {ergebnis.Current}.";
                     break;
-                case CounterRaiseOutcome.WouldLower:
+                case CounterRaiseOutcome.TooLow:
                     LokalerZaehlerStatusText = $"NOT changed: the current status is now {ergebnis.Current} and therefore higher than the entered value {neuerWert}.";
                     break;
                 default:
@@ -887,7 +887,7 @@ public sealed class AdminViewModel : ObservableObject
             var modus = setup.Werkzeugmodus;
             var teilenummer = setup.Teilenummer;
             // Every mode other than SingleCharacteristic is labelled as multi-cavity tooling.
-            var quelle = modus == CpCpkWerkzeugModus.SingleCharacteristic
+            var quelle = modus == CpCpkWerkzeugModus.Einzelmerkmal
                 ? "Cp/Cpk - Single Characteristic"
                 : "Cp/Cpk - Multi-Cavity Tooling";
             zusammengefasst.Add(new AdminSetupEintrag

@@ -642,7 +642,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
         try
         {
             int documentNumber = Reports.ReportNumberProvider.GetNext();
-            var branding = Administration.CompanyBrandingProvider.GetCurrent(ProductFolderName);
+            var branding = CompanyBrandingProvider.GetCurrent(ProductFolderName);
             // Passes the view model itself, so header fields are taken as they are now, while
             // figures come from the last calculation.
             var document = Reports.AttributeCapabilityReportDocument.Build(this, _lastResult, documentNumber, branding);

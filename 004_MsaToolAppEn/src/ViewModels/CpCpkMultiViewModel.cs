@@ -295,16 +295,16 @@ namespace MsaTool.App.En.ViewModels
         /// </summary>
         public string HeaderTitle => (CapabilityMethod)SelectedMethodIndex switch
         {
-            CapabilityMethod.CmCapability => "Machine Capability (Cm/Cmk) - Multi-Cavity Tooling",
-            CapabilityMethod.PpPerformance => "Process Performance (Pp/Ppk) - Multi-Cavity Tooling",
+            CapabilityMethod.MachineCapability => "Machine Capability (Cm/Cmk) - Multi-Cavity Tooling",
+            CapabilityMethod.ProcessPerformance => "Process Performance (Pp/Ppk) - Multi-Cavity Tooling",
             _ => "Process Capability (Cp/Cpk) - Multi-Cavity Tooling"
         };
 
         /// <summary>Anzeigename für den kurzzeitigen Index ("Cp" bzw. "Cm")</summary>
-        public string ShortTermIndexLabel => SelectedMethodIndex == (int)CapabilityMethod.CmCapability ? "Cm" : "Cp";
+        public string ShortTermIndexLabel => SelectedMethodIndex == (int)CapabilityMethod.MachineCapability ? "Cm" : "Cp";
 
         /// <summary>Anzeigename für den Gesamt-Index ("Cpk" bzw. "Cmk")</summary>
-        public string ShortTermIndexKLabel => SelectedMethodIndex == (int)CapabilityMethod.CmCapability ? "Cmk" : "Cpk";
+        public string ShortTermIndexKLabel => SelectedMethodIndex == (int)CapabilityMethod.MachineCapability ? "Cmk" : "Cpk";
 
         /// <summary>
         /// Gruppengröße: 0 = Einzelteile, ≥2 = Stichprobenwerte-Modus
@@ -523,7 +523,7 @@ namespace MsaTool.App.En.ViewModels
                 var bezeichnung = Path.GetFileNameWithoutExtension(dialog.FileName);
                 // The document is stored under the part number before it is listed. If the later
                 // library save fails, the entry and the stored file remain.
-                var gespeicherterPfad = _setupRepository.SaveDocument(CpCpkWerkzeugModus.Multi, Teilenummer, bezeichnung, dialog.FileName);
+                var gespeicherterPfad = _setupRepository.SaveDocument(CpCpkWerkzeugModus.Mehrfachwerkzeug, Teilenummer, bezeichnung, dialog.FileName);
                 Dokumente.Add(new CpCpkDokumentEintrag(bezeichnung, gespeicherterPfad,
                     DokumentOeffnen, DokumentEntfernen, Path.GetFileName(dialog.FileName)));
                 SaveToSetupLibrary();
@@ -622,14 +622,14 @@ namespace MsaTool.App.En.ViewModels
             {
                 // The file is copied into the library first. Its stored path, not the file the
                 // user picked, is what the record and the viewer use.
-                ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.Multi, Teilenummer, dialog.FileName);
+                ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.Mehrfachwerkzeug, Teilenummer, dialog.FileName);
                 ZeichnungOriginalname = Path.GetFileName(dialog.FileName);
                 // Older drawing files are removed only after the record that points to the new
                 // drawing has been saved. If the save fails, the library record still refers to a
                 // drawing file that has not been deleted.
                 if (SaveToSetupLibrary())
                 {
-                    _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.Multi, Teilenummer, ZeichnungDateipfad);
+                    _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.Mehrfachwerkzeug, Teilenummer, ZeichnungDateipfad);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or DataStorageException)
@@ -680,7 +680,7 @@ namespace MsaTool.App.En.ViewModels
 
             // An import in which every column is empty counts as failed, and the previous data is
             // kept.
-            if (result.Cavities.Count == 0 || result.Cavities.All(c => c.Werte.Count == 0))
+            if (result.Cavities.Count == 0 || result.Cavities.All(c => c.Values.Count == 0))
             {
                 MessageBox.Show("No valid measurement values could be recognized.", "Import Failed",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -689,7 +689,7 @@ namespace MsaTool.App.En.ViewModels
 
             // A successful import replaces all cavity data. Earlier results stay until the next
             // calculation.
-            _cavityData = result.Cavities.Select(c => (c.Name, c.Werte)).ToList();
+            _cavityData = result.Cavities.Select(c => (c.Name, c.Values)).ToList();
 
             var namenString = string.Join(", ", _cavityData.Select(c => $"{c.Name} ({c.Werte.Count})"));
             var summary = $"{_cavityData.Count} cavities recognized: {namenString}";
@@ -942,7 +942,7 @@ namespace MsaTool.App.En.ViewModels
             var record = new CpCpkSetupRecord
             {
                 Teilenummer = Teilenummer,
-                Werkzeugmodus = CpCpkWerkzeugModus.Multi,
+                Werkzeugmodus = CpCpkWerkzeugModus.Mehrfachwerkzeug,
                 Bauteil = Bauteil,
                 Merkmal = Merkmal,
                 Zeichnungsrevision = Zeichnungsrevision,
@@ -1132,7 +1132,7 @@ namespace MsaTool.App.En.ViewModels
             Usl = 46.600;
             Lsl = 46.200;
             Nominal = 46.400;
-            SelectedMethodIndex = (int)CapabilityMethod.CpCapability;
+            SelectedMethodIndex = (int)CapabilityMethod.ProcessCapability;
             // A group size of 1 falls under IsEinzelteileMode, which treats anything up to 1 as
             // individual parts.
             SampleGroupSize = 1;

@@ -22,11 +22,11 @@ public sealed class CpCpkSetupChooserViewModel : ObservableObject
         set => SetField(ref _teilenummer, value);
     }
 
-    public string HeaderTitle => _modus == CpCpkWerkzeugModus.Mehrfach
+    public string HeaderTitle => _modus == CpCpkWerkzeugModus.Mehrfachwerkzeug
         ? "Capability &amp; Performance – Single Characteristic"
         : "Process Capability (Cp/Cpk) - Multi-Cavity Tooling";
 
-    public string ModulFilterQuelle => _modus == CpCpkWerkzeugModus.Mehrfach
+    public string ModulFilterQuelle => _modus == CpCpkWerkzeugModus.Mehrfachwerkzeug
         ? "Cp/Cpk - Single Characteristic"
         : "Cp/Cpk - Multi-Cavity Tooling";
 
@@ -74,7 +74,7 @@ public sealed class CpCpkSetupChooserViewModel : ObservableObject
             return;
         }
 
-        if (_modus == CpCpkWerkzeugModus.Mehrfach)
+        if (_modus == CpCpkWerkzeugModus.Mehrfachwerkzeug)
         {
             var vm = new CpCpkViewModel(_repository);
             // Requiring a non-null record as well as a true result means a found entry without

@@ -644,7 +644,7 @@ public sealed class CpCpkViewModel : ObservableObject
         var record = new CpCpkSetupRecord
         {
             Teilenummer = Teilenummer!,
-            Werkzeugmodus = CpCpkWerkzeugModus.CpCpk,
+            Werkzeugmodus = CpCpkWerkzeugModus.Einzelmerkmal,
             Bauteil = Bauteil,
             Merkmal = Merkmal,
             Zeichnungsrevision = Zeichnungsrevision,
@@ -813,14 +813,14 @@ public sealed class CpCpkViewModel : ObservableObject
             // The file is copied into the library before the record is saved. The view model's
             // path and original name therefore point to the new copy even if the following save
             // fails.
-            ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.CpCpk, Teilenummer!, dialog.FileName);
+            ZeichnungDateipfad = _setupRepository.SaveDrawing(CpCpkWerkzeugModus.Einzelmerkmal, Teilenummer!, dialog.FileName);
             ZeichnungOriginalname = Path.GetFileName(dialog.FileName);
             // Superseded drawings are removed only after the record that points to the new file
             // has been saved. If saving fails, the previously stored record still refers to an
             // older drawing, and that file is kept.
             if (SaveToSetupLibrary())
             {
-                _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.CpCpk, Teilenummer!, ZeichnungDateipfad);
+                _setupRepository.RemoveSupersededDrawings(CpCpkWerkzeugModus.Einzelmerkmal, Teilenummer!, ZeichnungDateipfad);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or DataStorageException)
@@ -879,7 +879,7 @@ public sealed class CpCpkViewModel : ObservableObject
             var bezeichnung = Path.GetFileNameWithoutExtension(dialog.FileName);
             // The document's label is its file name without the extension. The full original name
             // is kept separately for display.
-            var dateipfad = _setupRepository.SaveDocument(CpCpkWerkzeugModus.CpCpk, Teilenummer!, bezeichnung, dialog.FileName);
+            var dateipfad = _setupRepository.SaveDocument(CpCpkWerkzeugModus.Einzelmerkmal, Teilenummer!, bezeichnung, dialog.FileName);
             Dokumente.Add(new CpCpkDokumentEintrag(bezeichnung, dateipfad, DokumentOeffnen, DokumentEntfernen,
                 Path.GetFileName(dialog.FileName)));
             // The result is ignored because SaveToSetupLibrary already reports its own failures.

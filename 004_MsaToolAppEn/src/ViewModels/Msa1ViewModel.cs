@@ -424,7 +424,7 @@ namespace MsaTool.App.En.ViewModels
                 FileName = $"{DateTime.Now:yyyy-MM-dd}_Gage_Study_MSA1_{Teilenummer}_Report.pdf",
                 Filter = "PDF files (*.pdf)|*.pdf",
                 Title = "Save Report as PDF",
-                InitialDirectory = Administration.MsaArchivOrdnerHelper.AktuellerOrdnerOderLeer(ProductFolderName)
+                InitialDirectory = MsaArchivOrdnerHelper.AktuellerOrdnerOderLeer(ProductFolderName)
             };
 
             if (dialog.ShowDialog() != true)

@@ -213,7 +213,7 @@ public sealed class Msa2ViewModel : ObservableObject
         private set => SetField(ref _showDeviationField, value);
     }
 
-    /// <summary>Whether a conditionally acceptable study (NotAcceptableC) was
+    /// <summary>Whether a conditionally acceptable study (ConditionallyCapable) was
     /// explicitly released by the quality responsible, with
     /// AbweichungMassnahme justifying it.</summary>
     private bool _isConditionallyReleased;
@@ -233,7 +233,7 @@ public sealed class Msa2ViewModel : ObservableObject
     /// released (IsConditionallyReleased) and a justification is given in
     /// AbweichungMassnahme.</summary>
     public bool IsConditionalRelease =>
-        _lastResult?.RatingCategory == GageRRRatingCategory.NotAcceptableC
+        _lastResult?.RatingCategory == GageRRRatingCategory.ConditionallyCapable
         && IsConditionallyReleased
         && !string.IsNullOrWhiteSpace(AbweichungMassnahme);
 
@@ -602,8 +602,8 @@ public sealed class Msa2ViewModel : ObservableObject
             return;
         }
 
-        IsFaehig = _lastResult.RatingCategory == GageRRRatingCategory.Acceptable;
-        // The release text requires a NotAcceptableC rating, the release flag and a non-blank
+        IsFaehig = _lastResult.RatingCategory == GageRRRatingCategory.Capable;
+        // The release text requires a ConditionallyCapable rating, the release flag and a non-blank
         // justification. Both setters call this method, so the text follows edits to the flag and
         // the justification.
         StatusText = IsConditionalRelease
@@ -611,7 +611,7 @@ public sealed class Msa2ViewModel : ObservableObject
             : Msa2Labels.RatingText(_lastResult.RatingCategory) + " " + Msa2Labels.RatingBasisText(_lastResult.RatingBasis);
         // Shown for every rating other than Acceptable, not only for the conditionally acceptable
         // one.
-        ShowDeviationField = _lastResult.RatingCategory != GageRRRatingCategory.Acceptable;
+        ShowDeviationField = _lastResult.RatingCategory != GageRRRatingCategory.Capable;
         // IsConditionalRelease is computed, so it raises no change notification of its own.
         OnPropertyChanged(nameof(IsConditionalRelease));
     }

@@ -1182,7 +1182,7 @@ public sealed partial class SeriesViewModel : ObservableObject
         AuswertungText = $"Requirement: {RequiredIndex:0.00}\n\n{string.Join("\n\n", textZeilen)}";
 
         RegelkarteText = BuildGepoolteRegelkarteText(regelkarte);
-        if (regelkarte.Status == SeriesControlChartStatus.LaeuftEin)
+        if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
         {
             ZeigeEinlaufphaseHinweis = true;
             EinlaufphaseHinweisText = $"Run-in phase: {regelkarte.VorhandeneRundenAnzahl} of {regelkarte.BenoetigteBaselineAnzahl} rounds recorded, " +
@@ -1206,7 +1206,7 @@ public sealed partial class SeriesViewModel : ObservableObject
 
     private static string BuildGepoolteRegelkarteText(SeriesControlChartResult regelkarte)
     {
-        if (regelkarte.Status == SeriesControlChartStatus.LaeuftEin)
+        if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
         {
             return $"Run-in phase - common control limits (pooled across all cavities) not yet available.\n" +
                    $"({regelkarte.VorhandeneRundenAnzahl} of {regelkarte.BenoetigteBaselineAnzahl} rounds recorded)";
@@ -1259,7 +1259,7 @@ public sealed partial class SeriesViewModel : ObservableObject
         var regelkarte = SeriesControlChartCalculator.Calculate(BuildSetup(), messwerte);
         _lastRegelkarte = regelkarte;
 
-        if (regelkarte.Status == SeriesControlChartStatus.LaeuftEin)
+        if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
         {
             // Not an error message - the limits are built automatically after enough rounds.
             RegelkarteText = $"Run-in phase - control limits not yet available.\n" + $"({regelkarte.VorhandeneRundenAnzahl} of {regelkarte.BenoetigteBaselineAnzahl} rounds recorded)";
@@ -1272,7 +1272,7 @@ public sealed partial class SeriesViewModel : ObservableObject
         ZeigeEinlaufphaseHinweis = false;
         EinlaufphaseHinweisText = "";
 
-        var diagrammTypText = regelkarte.ChartTyp == SeriesChartTyp.IMR
+        var diagrammTypText = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr
             ? "I-MR Control Chart (one value per measurement)"
             : "X-bar/R Control Chart (subgroup)";
         RegelkarteText =

@@ -221,13 +221,13 @@ public sealed class SetupUebersichtViewModel : ObservableObject
         {
             // A fresh view model is created for every open, so no state carries over from an
             // earlier session of the module.
-            var vm = new CpCpkViewModel(_setupRepository, protokollActions: null);
+            var vm = new CpCpkViewModel(_setupRepository);
             vm.LoadFromSetup(record);
             _hostFrame.Navigate(new CpCpkModulePage(_hostFrame, vm));
         }
         else
         {
-            var vm = new CpCpkMultiViewModel(_setupRepository, protokollActions: null);
+            var vm = new CpCpkMultiViewModel(_setupRepository);
             vm.LoadFromSetup(record);
             _hostFrame.Navigate(new CpCpkMultiModulePage(_hostFrame, vm));
         }
@@ -251,7 +251,7 @@ public sealed class SetupUebersichtViewModel : ObservableObject
         }
         if (!gefunden || setup is null) return;
 
-        var vm = new SeriesViewModel(_seriesRepository, protokollActions: null);
+        var vm = new SeriesViewModel(_seriesRepository);
         // The row count from the same load call is handed on together with the setup.
         vm.LoadFromSetup(setup, datenzeilenAnzahl);
         _hostFrame.Navigate(new SeriesModulePage(_hostFrame, vm));

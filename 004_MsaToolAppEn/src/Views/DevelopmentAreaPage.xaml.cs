@@ -23,12 +23,12 @@ public partial class DevelopmentAreaPage : Page
     {
         // Both Cp/Cpk buttons open the same chooser page, and only the CpCpkWerkzeugModus value
         // separates the single and the multiple mode.
-        _hostFrame.Navigate(new CpCpkSetupChooserPage(_hostFrame, _setupRepository, CpCpkWerkzeugModus.Einzel));
+        _hostFrame.Navigate(new CpCpkSetupChooserPage(_hostFrame, _setupRepository, CpCpkWerkzeugModus.Einzelmerkmal));
     }
 
     private void CpCpkMultiButton_Click(object sender, RoutedEventArgs e)
     {
-        _hostFrame.Navigate(new CpCpkSetupChooserPage(_hostFrame, _setupRepository, CpCpkWerkzeugModus.Mehrfach));
+        _hostFrame.Navigate(new CpCpkSetupChooserPage(_hostFrame, _setupRepository, CpCpkWerkzeugModus.Mehrfachwerkzeug));
     }
 
     private void AttributeCapabilityButton_Click(object sender, RoutedEventArgs e)
