@@ -451,7 +451,7 @@ namespace QuestPDF.Elements
                         var word = words[wi];
                         var space = wi > 0 && line.Runs.Count > 0;
                         var wordWidth = font.MeasureText(word);
-                        if (line.Runs.Count > 0 && line.Width + (space ? spaceWidth : 0) + wordWidth > maxWidth + Ctx.Eps)
+                        if (line.Runs.Count > 0 && word.Length > 0 && line.Width + (space ? spaceWidth : 0) + wordWidth > maxWidth + Ctx.Eps)
                         {
                             NewLine(font);
                             space = false;
@@ -473,6 +473,13 @@ namespace QuestPDF.Elements
                         Add(word, font, color, wordWidth);
                     }
                 }
+            }
+
+            // Trailing spaces take no width (they would shift right-aligned text).
+            foreach (var l in lines)
+            {
+                var last = l.Runs.LastOrDefault(r => r.Text.Trim().Length > 0);
+                l.Width = last is null ? 0 : last.X + last.Font.MeasureText(last.Text);
             }
 
             _cache = (maxWidth, c.PageNumber, c.TotalPages, c.DefaultStyle, lines);
