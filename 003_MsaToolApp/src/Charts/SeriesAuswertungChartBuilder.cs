@@ -90,7 +90,7 @@ public static class SeriesAuswertungChartBuilder
         var yMax = Math.Max(usl, maxWert);
         if (regelkarte is not null && regelkarte.Status == SeriesControlChartStatus.Eingefroren)
         {
-            // Relies on both limits being set whenever Status is Ausgewertet; a null limit here
+            // Relies on both limits being set whenever Status is Eingefroren; a null limit here
             // throws InvalidOperationException.
             yMin = Math.Min(yMin, regelkarte.LowerControlLimit!.Value);
             yMax = Math.Max(yMax, regelkarte.UpperControlLimit!.Value);

@@ -39,7 +39,7 @@ public static class PdfSeitenRenderer
         var seiten = new List<BitmapSource>(anzahl);
         for (var i = 0; i < anzahl; i++)
         {
-            using SKBitmap bitmap = Conversion.ToImage(pdf, page: i, options: new RenderOptions { Dpi = AnzeigeDpi });
+            using SKBitmap bitmap = Conversion.ToImage(pdf, page: i, options: new RenderOptions(Dpi: AnzeigeDpi));
             seiten.Add(ZuBitmapSource(bitmap));
         }
         return seiten;

@@ -14,8 +14,8 @@ public sealed class LicenseGateService : INotifyPropertyChanged
     private readonly LicenseStore _store;
     private readonly ClockGuard _clockGuard;
     /// <summary>
-    /// Starts as NotFound, so the first Refresh from the constructor logs a status change unless
-    /// the store also yields NotFound.
+    /// Starts as NoLicense, so the first Refresh from the constructor logs a status change unless
+    /// the store also yields NoLicense.
     /// </summary>
     private LicenseCheckResult _current = new LicenseCheckResult { Status = LicenseStatus.NoLicense };
 
@@ -147,7 +147,7 @@ public sealed class LicenseGateService : INotifyPropertyChanged
             && ClockGuardLogic.ShouldReinitializeBaseline(previousLicenseId, candidateResult.Payload.LicenseId))
         {
             // Set before Refresh, so the clock check in Refresh finds this baseline instead of
-            // reporting NoBaselineOrCorrupted.
+            // reporting RecoveryRequired.
             _clockGuard.InitializeBaseline(DateTimeOffset.UtcNow);
             LicenseLog.ClockGuardBaselineInitialized();
         }

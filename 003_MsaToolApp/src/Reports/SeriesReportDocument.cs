@@ -208,7 +208,7 @@ public static class SeriesReportDocument
                     col.Item().PaddingTop(16).Background(verdictColor).Padding(12).Text("BEWERTUNG: " + verdict).FontSize(14).Bold();
 
                     col.Item().PaddingTop(28).Text("Regelkarte (statistische Eingriffsgrenzen aus den Prozessdaten)").FontSize(14).Bold();
-                    // Any chart type other than IMr is labelled as X-bar/R. The headings and the
+                    // Any chart type other than EinzelwertImr is labelled as X-bar/R. The headings and the
                     // data builders below use the same two-way split.
                     string chartDescription = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr
                         ? "I-MR-Regelkarte (Einzelwert je Messzeitpunkt)"
@@ -218,7 +218,7 @@ public static class SeriesReportDocument
                     // In the run-in phase no limits exist, so no chart is drawn. The else branch
                     // dereferences the nullable limits with .Value, which throws
                     // InvalidOperationException if any limit is still null while the status is not
-                    // Insufficient.
+                    // Einlaufphase.
                     if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
                     {
                         col.Item().PaddingTop(10).Background(Colors.Grey.Lighten3).Border(0.75f).BorderColor(Colors.Grey.Darken1).Padding(10)

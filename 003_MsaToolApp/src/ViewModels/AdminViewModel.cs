@@ -551,7 +551,7 @@ public sealed class AdminViewModel : ObservableObject
         try
         {
             // RaiseTo decides again against the stored value. The counter can move between
-            // PeekLast and this call, which is reported as CurrentIsHigher. Only the Raised
+            // PeekLast and this call, which is reported as TooLow. Only the Raised
             // outcome is written to the audit log.
             var ergebnis = ReportNumberProvider.Local.RaiseTo(neuerWert);
             switch (ergebnis.Outcome)

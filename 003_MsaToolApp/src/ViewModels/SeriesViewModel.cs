@@ -1092,7 +1092,7 @@ namespace MsaTool.App.ViewModels
             var nestZeilen = regelkarte.NestMittelwerte.Select(n =>
             {
                 // Both limits are expected to be set whenever the status is not
-                // WaitingForBaseline. The comparison includes the limits themselves.
+                // Einlaufphase. The comparison includes the limits themselves.
                 var flag = n.Mittelwert >= regelkarte.LowerControlLimit!.Value && n.Mittelwert <= regelkarte.UpperControlLimit!.Value
                     ? "innerhalb der gemeinsamen Grenzen"
                     : "AUSSERHALB der gemeinsamen Grenzen";
