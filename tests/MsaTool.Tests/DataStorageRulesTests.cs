@@ -93,4 +93,62 @@ public sealed class DataStorageRulesTests
         File.WriteAllText(Path.Combine(neu, "daten.txt"), "x");
         Assert.Equal(neu, DataPaths.ValidateTestRoot(tmp.Sub("neu")));
     }
+
+    private static CpCpkSetupRecord Setup(string bauteil) => new()
+    {
+        Teilenummer = "4711",
+        Werkzeugmodus = CpCpkWerkzeugModus.Einzelmerkmal,
+        Bauteil = bauteil,
+        ErstelltAm = DateTime.Today,
+        GespeichertAm = DateTime.Today,
+    };
+
+    [Fact]
+    public void Waehrend_der_Wartung_wird_nichts_gespeichert()
+    {
+        using var tmp = new TempDir();
+        var root = DataRoot.LocalAt(tmp.Sub("QM-Toolbox"));
+        var repo = CpCpkSetupRepository.ForRoot(root);
+
+        using (MaintenanceLock.AcquireExclusive(root.SystemDirectory))
+        {
+            Assert.Throws<DataMaintenanceException>(() => repo.Save(Setup("A")));
+        }
+
+        Assert.False(repo.Exists(CpCpkWerkzeugModus.Einzelmerkmal, "4711"));
+        Assert.Equal(1, repo.Save(Setup("A")));
+    }
+
+    [Fact]
+    public void Wiederherstellung_setzt_die_Revisionen_fort()
+    {
+        using var tmp = new TempDir();
+        var root = DataRoot.LocalAt(tmp.Sub("QM-Toolbox"));
+        var repo = CpCpkSetupRepository.ForRoot(root);
+        repo.Save(Setup("Stand 1"));
+        var sicherung = tmp.Sub("sicherung");
+        CopyTree(root.SetupLibraryDirectory, sicherung);
+        repo.Save(Setup("Stand 2"));
+        repo.Save(Setup("Stand 3"));
+        repo.TryLoad(CpCpkWerkzeugModus.Einzelmerkmal, "4711", out var offen);
+        Assert.Equal(3, offen!.Revision);
+
+        // As the backup service restores: under the maintenance lock, revisions carried on.
+        MaintenanceOperation.Run(root.SystemDirectory,
+            new Dictionary<string, string> { [MaintenanceOperation.SetupLibraryName] = root.SetupLibraryDirectory },
+            continueRevisions: true,
+            () => MaintenanceOperation.ReplaceDirectory(root.SetupLibraryDirectory, sicherung));
+
+        repo.TryLoad(CpCpkWerkzeugModus.Einzelmerkmal, "4711", out var zurueck);
+        Assert.Equal(("Stand 1", 4L), (zurueck!.Bauteil, zurueck.Revision));
+        // A mask still holding revision 3 must not overwrite the restored state.
+        Assert.Throws<DataConflictException>(() => repo.Save(offen with { Bauteil = "alt" }));
+    }
+
+    private static void CopyTree(string source, string target)
+    {
+        Directory.CreateDirectory(target);
+        foreach (var f in Directory.GetFiles(source)) File.Copy(f, Path.Combine(target, Path.GetFileName(f)));
+        foreach (var d in Directory.GetDirectories(source)) CopyTree(d, Path.Combine(target, Path.GetFileName(d)));
+    }
 }

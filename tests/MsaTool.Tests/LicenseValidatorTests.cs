@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using MsaTool.Core.Licensing;
@@ -28,6 +29,16 @@ public sealed class LicenseValidatorTests
         MachineIdVersion = 1,
     };
 
+    private static Dictionary<string, TrustedKeyEntry> Vertraut(ECDsa schluessel) => new()
+    {
+        [KeyId] = new()
+        {
+            KeyId = KeyId,
+            PublicKeySubjectPublicKeyInfo = schluessel.ExportSubjectPublicKeyInfo(),
+            ExpectedAlgorithm = LicenseConstants.ExpectedAlgorithm,
+        },
+    };
+
     private static string? Maschine(int version) => version == 1 ? "MID-1" : null;
 
     [Theory]
@@ -50,15 +61,7 @@ public sealed class LicenseValidatorTests
     {
         using var schluessel = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var fremd = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var vertraut = new Dictionary<string, TrustedKeyEntry>
-        {
-            [KeyId] = new()
-            {
-                KeyId = KeyId,
-                PublicKeySubjectPublicKeyInfo = schluessel.ExportSubjectPublicKeyInfo(),
-                ExpectedAlgorithm = LicenseConstants.ExpectedAlgorithm,
-            },
-        };
+        var vertraut = Vertraut(schluessel);
 
         var payload = Basis;
         var heute = Heute;
@@ -103,5 +106,29 @@ public sealed class LicenseValidatorTests
         {
             Assert.Equal(payload, ergebnis.Payload);
         }
+    }
+
+    [Theory]
+    [InlineData("fi-FI")] // time separator '.'
+    [InlineData("th-TH")] // Buddhist calendar year
+    public void Lizenz_die_unter_anderer_Kultur_ausgestellt_wurde_bleibt_gueltig(string kultur)
+    {
+        using var schluessel = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var vertraut = Vertraut(schluessel);
+        var vorher = CultureInfo.CurrentCulture;
+        byte[] envelope;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo(kultur);
+            envelope = LicenseEnvelopeWriter.CreateSignedEnvelope(Basis, schluessel, KeyId);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = vorher;
+        }
+
+        var ergebnis = LicenseValidator.Evaluate(envelope, vertraut, Heute, Maschine, LicenseConstants.ProductName);
+        Assert.Equal(LicenseStatus.Valid, ergebnis.Status);
+        Assert.Equal(Basis, ergebnis.Payload);
     }
 }

@@ -31,7 +31,15 @@ public sealed class MigrationAndCounterTests
         lokaleSerien.SaveSetup(Serie("S-2"));
         SeriesRepository.ForRoot(shared).SaveSetup(Serie("S-2") with { Bauteil = "schon gemeinsam" });
 
-        var bericht = LocalToSharedMigrator.Run(local, shared, tmp.Sub("sicherung"), localReportCounter: 42);
+        // Driven as the admin page does: settings saved first, then the one-off migration.
+        var dienst = new DataStorageAdminService("QM-Toolbox", DataStorageSettingsStore.ForFile(tmp.Sub("datenspeicher.json")), local);
+        Assert.Throws<DataStorageException>(() => dienst.MigrateLocalToShared(tmp.Sub("sicherung"), 42));
+        // The product folder itself is refused as the shared folder (it would nest QM-Toolbox twice).
+        Assert.Throws<DataStorageException>(() => dienst.Save(new DataStorageSettings { Mode = DataStorageMode.Gemeinsam, SharedFolder = shared.ProductRoot }));
+        dienst.Save(new DataStorageSettings { Mode = DataStorageMode.Gemeinsam, SharedFolder = " " + tmp.Sub("freigabe") + " " });
+        Assert.Equal(shared.ProductRoot, dienst.SavedRoot().ProductRoot);
+
+        var bericht = dienst.MigrateLocalToShared(tmp.Sub("sicherung"), 42);
 
         Assert.True(bericht.Erfolgreich, bericht.ToText());
         Assert.Equal(["Serie S-1", "Setup Einzelmerkmal/4711"], bericht.Uebernommen.Order());

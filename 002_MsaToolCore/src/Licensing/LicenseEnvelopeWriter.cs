@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -25,9 +26,9 @@ public static class LicenseEnvelopeWriter
             writer.WriteString("product", payload.Product);
             writer.WriteString("edition", payload.Edition);
             // Fractions of a second are dropped, so 10:15:30.9 is written as 10:15:30.
-            writer.WriteString("issuedUtc", payload.IssuedUtc.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
-            writer.WriteString("validFromDate", payload.ValidFromDate.ToString("yyyy-MM-dd"));
-            writer.WriteString("validThroughDate", payload.ValidThroughDate.ToString("yyyy-MM-dd"));
+            writer.WriteString("issuedUtc", payload.IssuedUtc.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
+            writer.WriteString("validFromDate", payload.ValidFromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            writer.WriteString("validThroughDate", payload.ValidThroughDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             // Any type other than Monthly is written as ANNUAL.
             writer.WriteString("licenseType", payload.LicenseType == LicenseType.Monthly ? "MONTHLY" : "ANNUAL");
             writer.WriteString("installationId", payload.InstallationId);
