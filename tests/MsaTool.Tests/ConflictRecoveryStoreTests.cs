@@ -1,5 +1,6 @@
 using MsaTool.App.ViewModels;
 using MsaTool.Core.DataStorage;
+using MsaTool.Core.SeriesCapability;
 
 namespace MsaTool.Tests;
 
@@ -19,7 +20,8 @@ public sealed class ConflictRecoveryStoreTests
             Schluessel = "S/1",
             Grund = "Konflikt",
             ErwarteteRevision = 4,
-            Werkzeugmodus = "Mehrfachwerkzeug",
+            SampleGroupSize = 2,
+            Werkzeugmodus = SeriesWerkzeugModus.Mehrfachwerkzeug.ToString(),
             Kavitaetenanzahl = 2,
             Kavitaeten = [[1.5, null], [2.5, 3.5]],
         };
@@ -32,6 +34,14 @@ public sealed class ConflictRecoveryStoreTests
         var geladen = ConflictRecoveryStore.Load(pfad);
         Assert.Equal((eintrag.Art, eintrag.Schluessel, eintrag.ErwarteteRevision), (geladen.Art, geladen.Schluessel, geladen.ErwarteteRevision));
         Assert.Equal(eintrag.Kavitaeten, geladen.Kavitaeten);
+        // The series page takes a backup only when it fits the loaded mask.
+        var maske = new SeriesSetup
+        {
+            Teilenummer = " S/1 ", SampleGroupSize = 2, Kavitaetenanzahl = 2,
+            Werkzeugmodus = SeriesWerkzeugModus.Mehrfachwerkzeug, ErstelltAm = DateTime.Today,
+        };
+        Assert.Null(SeriesInputGuard.PruefeKompatibilitaet(geladen, maske));
+        Assert.NotNull(SeriesInputGuard.PruefeKompatibilitaet(geladen, maske with { SampleGroupSize = 3 }));
     }
 
     [Fact]
@@ -55,16 +65,16 @@ public sealed class ConflictRecoveryStoreTests
     {
         IReadOnlyList<(string Name, IReadOnlyList<double> Werte)> kavitaeten =
         [
-            ("Kavitaet 1", [10.01, -0.5, 1e-7]),
+            ("Kav 1", [10.01, -0.5, 1e-7]),
             ("K2", [9.98, 1e20, 12345.678]),
         ];
 
         var text = ConflictRecoveryStore.MesswerteTextMehrfach(kavitaeten);
 
-        Assert.DoesNotContain("E", text.Replace("Kavitaet", ""));
+        Assert.DoesNotContain("E", text); // no exponent: the import parser takes none
         var import = CavityDataParser.Parse(text);
         Assert.Empty(import.Warnings);
-        Assert.Equal(["Kavitaet 1", "K2"], import.Cavities.Select(c => c.Name));
+        Assert.Equal(["Kav 1", "K2"], import.Cavities.Select(c => c.Name));
         Assert.Equal(kavitaeten[0].Werte, import.Cavities[0].Values);
         Assert.Equal(kavitaeten[1].Werte, import.Cavities[1].Values);
     }
