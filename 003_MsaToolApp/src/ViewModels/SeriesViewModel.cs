@@ -1057,7 +1057,7 @@ namespace MsaTool.App.ViewModels
 
             // Gemeinsame Eingriffsgrenzen anzeigen, je Nest den eigenen Mittelwert zum Vergleich.
             RegelkarteText = BuildGepoolteRegelkarteText(regelkarte);
-            if (regelkarte.Status == SeriesControlChartStatus.WaitingForBaseline)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 ZeigeEinlaufphaseHinweis = true;
                 EinlaufphaseHinweisText = $"Einlaufphase: {regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst, "
@@ -1075,7 +1075,7 @@ namespace MsaTool.App.ViewModels
         // Text der gepoolten Eingriffsgrenzen (alle Nester zusammen) mit den Nest-Mittelwerten zum Vergleich.
         private static string BuildGepoolteRegelkarteText(SeriesControlChartResult regelkarte)
         {
-            if (regelkarte.Status == SeriesControlChartStatus.WaitingForBaseline)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 return "Einlaufphase - gemeinsame Eingriffsgrenzen (gepoolt über alle Nester) noch nicht verfügbar.\n"
                        + $"({regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst)";
@@ -1092,7 +1092,7 @@ namespace MsaTool.App.ViewModels
             var nestZeilen = regelkarte.NestMittelwerte.Select(n =>
             {
                 // Both limits are expected to be set whenever the status is not
-                // WaitingForBaseline. The comparison includes the limits themselves.
+                // Einlaufphase. The comparison includes the limits themselves.
                 var flag = n.Mittelwert >= regelkarte.LowerControlLimit!.Value && n.Mittelwert <= regelkarte.UpperControlLimit!.Value
                     ? "innerhalb der gemeinsamen Grenzen"
                     : "AUSSERHALB der gemeinsamen Grenzen";
@@ -1127,7 +1127,7 @@ namespace MsaTool.App.ViewModels
             var regelkarte = SeriesControlChartCalculator.Calculate(BuildSetup(), messwerte);
             _lastRegelkarte = regelkarte;
 
-            if (regelkarte.Status == SeriesControlChartStatus.WaitingForBaseline)
+            if (regelkarte.Status == SeriesControlChartStatus.Einlaufphase)
             {
                 RegelkarteText = "Einlaufphase - Eingriffsgrenzen noch nicht verfügbar.\n"
                     + $"({regelkarte.VorhandeneRundenAnzahl} von {regelkarte.BenoetigteBaselineAnzahl} Runden erfasst)";
@@ -1140,7 +1140,7 @@ namespace MsaTool.App.ViewModels
             ZeigeEinlaufphaseHinweis = false;
             EinlaufphaseHinweisText = "";
 
-            var kartenTyp = regelkarte.ChartTyp == SeriesChartTyp.IndividualMovingRange
+            var kartenTyp = regelkarte.ChartTyp == SeriesChartTyp.EinzelwertImr
                 ? "I-MR-Regelkarte (Einzelwert je Messzeitpunkt)"
                 : "X-quer/R-Regelkarte (Messgruppe)";
 
