@@ -9,7 +9,7 @@ public static class NormalDistribution
 
     /// <summary>
     /// P(Z &gt; z) for a standard normal Z. The tail is computed directly rather than as 1 − Φ(z), so
-    /// it keeps its relative precision far out, never goes negative and underflows to 0 beyond
+    /// it stays accurate (about 1e-14 absolute, 1e-8 relative at z = 8), never goes negative and underflows to 0 beyond
     /// |z| = 37 (e.g. z = 3.99 gives about 3.3e-5). NaN stays NaN.
     /// </summary>
     public static double UpperTailProbability(double z)
@@ -50,7 +50,7 @@ public static class NormalDistribution
         }
 
         // Rational approximation by P. J. Acklam (relative error below 1.15e-9), followed by one
-        // Halley step against the accurate Cdf, which brings it to full double precision.
+        // Halley step against the accurate Cdf, which brings it to about 1e-9 relative.
         const double pLow = 0.02425;
         double x;
         if (p < pLow)
