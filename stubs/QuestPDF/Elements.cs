@@ -420,11 +420,14 @@ namespace QuestPDF.Elements
                 Grow(font);
             }
 
-            void Add(string text, SKFont font, Color color, float width)
+            void Add(string text, SKFont font, Color color)
             {
-                line.Runs.Add(new Run(line.Width, text, font, color));
-                line.Width += width;
-                Grow(font);
+                foreach (var (piece, pieceFont) in Pieces(c, text, font))
+                {
+                    line.Runs.Add(new Run(line.Width, piece, pieceFont, color));
+                    line.Width += pieceFont.MeasureText(piece);
+                    Grow(pieceFont);
+                }
             }
 
             foreach (var span in Spans)
@@ -450,14 +453,14 @@ namespace QuestPDF.Elements
                     {
                         var word = words[wi];
                         var space = wi > 0 && line.Runs.Count > 0;
-                        var wordWidth = font.MeasureText(word);
+                        var wordWidth = Width(c, word, font);
                         if (line.Runs.Count > 0 && word.Length > 0 && line.Width + (space ? spaceWidth : 0) + wordWidth > maxWidth + Ctx.Eps)
                         {
                             NewLine(font);
                             space = false;
                         }
                         if (space)
-                            Add(" ", font, color, spaceWidth);
+                            Add(" ", font, color);
                         // A word wider than a whole line is broken between characters.
                         while (wordWidth > maxWidth - line.Width + Ctx.Eps && word.Length > 1)
                         {
@@ -465,12 +468,12 @@ namespace QuestPDF.Elements
                             if (n == 0 && line.Runs.Count > 0) { NewLine(font); continue; }
                             n = Math.Max(1, n);
                             var part = word[..n];
-                            Add(part, font, color, font.MeasureText(part));
+                            Add(part, font, color);
                             NewLine(font);
                             word = word[n..];
-                            wordWidth = font.MeasureText(word);
+                            wordWidth = Width(c, word, font);
                         }
-                        Add(word, font, color, wordWidth);
+                        Add(word, font, color);
                     }
                 }
             }
@@ -485,6 +488,27 @@ namespace QuestPDF.Elements
             _cache = (maxWidth, c.PageNumber, c.TotalPages, c.DefaultStyle, lines);
             return lines;
         }
+
+        /// <summary>Splits text into pieces of one font each: characters the font lacks get a fallback font.</summary>
+        private static IEnumerable<(string Text, SKFont Font)> Pieces(Ctx c, string text, SKFont font)
+        {
+            var start = 0;
+            SKFont? current = null;
+            for (var i = 0; i < text.Length; i += char.IsSurrogatePair(text, i) ? 2 : 1)
+            {
+                var f = c.Fonts.For(font, char.IsSurrogatePair(text, i) ? char.ConvertToUtf32(text, i) : text[i]);
+                if (current is not null && f != current)
+                {
+                    yield return (text[start..i], current);
+                    start = i;
+                }
+                current = f;
+            }
+            if (current is not null)
+                yield return (text[start..], current);
+        }
+
+        private static float Width(Ctx c, string text, SKFont font) => Pieces(c, text, font).Sum(p => p.Font.MeasureText(p.Text));
 
         private (int Count, float Height) Fitting(List<Line> lines, float h)
         {
@@ -568,10 +592,18 @@ namespace QuestPDF.Elements
                 if (_svg is null)
                 {
                     _svg = new SKSvg();
+                    _svg.Settings.TypefaceProviders?.Insert(0, new Typefaces());
                     _svg.FromSvg(svgText);
                 }
                 return _svg.Picture;
             }
+        }
+
+        /// <summary>The charts name no font family: their text gets the report font, as in QuestPDF.</summary>
+        private sealed class Typefaces : Svg.Skia.TypefaceProviders.ITypefaceProvider
+        {
+            public SKTypeface? FromFamilyName(string fontFamily, SKFontStyleWeight weight, SKFontStyleWidth width, SKFontStyleSlant slant) =>
+                FontSet.Face(weight >= SKFontStyleWeight.SemiBold, slant != SKFontStyleSlant.Upright);
         }
 
         protected override SKSize Size => Picture?.CullRect.Size ?? SKSize.Empty;

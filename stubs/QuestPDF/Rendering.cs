@@ -6,14 +6,15 @@ using SkiaSharp;
 
 namespace QuestPDF.Elements
 {
-    /// <summary>Fonts by size and style: the first family that exists (Arial, Liberation Sans,
-    /// DejaVu Sans), with synthetic bold/italic when the face found lacks the style.</summary>
+    /// <summary>Fonts by size and style: the first family that exists (Lato, QuestPDF's default, then
+    /// Arial, Liberation Sans, DejaVu Sans), with synthetic bold/italic when the face lacks the style.</summary>
     internal sealed class FontSet : IDisposable
     {
-        private static readonly string[] Families = ["Arial", "Liberation Sans", "DejaVu Sans"];
+        private static readonly string[] Families = ["Lato", "Arial", "Liberation Sans", "DejaVu Sans"];
         private readonly Dictionary<(float, bool, bool), SKFont> _fonts = new();
+        private readonly Dictionary<(string, float, bool, float, int, SKFontStyleSlant), SKFont> _fallbacks = new();
 
-        private static SKTypeface Face(bool bold, bool italic)
+        public static SKTypeface Face(bool bold, bool italic)
         {
             var style = new SKFontStyle(bold ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal,
                 SKFontStyleWidth.Normal, italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
@@ -43,9 +44,27 @@ namespace QuestPDF.Elements
             return font;
         }
 
+        /// <summary>The font, or for a character it lacks a font of the same size and style that has it
+        /// (QuestPDF falls back to another installed font the same way).</summary>
+        public SKFont For(SKFont font, int codepoint)
+        {
+            if (font.Typeface.ContainsGlyph(codepoint))
+                return font;
+            var face = SKFontManager.Default.MatchCharacter(null, font.Typeface.FontStyle, null, codepoint);
+            if (face is null)
+                return font;
+            var key = (face.FamilyName, font.Size, font.Embolden, font.SkewX, face.FontWeight, face.FontSlant);
+            if (!_fallbacks.TryGetValue(key, out var fallback))
+                _fallbacks[key] = fallback = new SKFont(face, font.Size)
+                {
+                    Subpixel = true, LinearMetrics = true, Edging = SKFontEdging.Antialias, Embolden = font.Embolden, SkewX = font.SkewX,
+                };
+            return fallback;
+        }
+
         public void Dispose()
         {
-            foreach (var font in _fonts.Values)
+            foreach (var font in _fonts.Values.Concat(_fallbacks.Values))
                 font.Dispose();
         }
     }
