@@ -61,6 +61,8 @@ public partial class MainWindow : Window
         // Harte Sperre über der Navigationsoberfläche: die Module sind unbenutzbar, bis aktiviert wird.
         var overlayNoetig = !App.License.IsUsable;
         LicenseOverlay.Visibility = overlayNoetig ? Visibility.Visible : Visibility.Collapsed;
+        // Das Overlay deckt nur die Maus ab; gesperrt wird der Frame, damit auch die Tastatur ihn nicht erreicht.
+        MainFrame.IsEnabled = !overlayNoetig;
         if (overlayNoetig)
         {
             // Overlay content is only refreshed while the overlay is shown.
