@@ -53,6 +53,8 @@ namespace MsaTool.App.En
         {
             var gesperrt = !App.License.IsUsable;
             LicenseOverlay.Visibility = gesperrt ? Visibility.Visible : Visibility.Collapsed;
+            // The overlay covers the pages; disabling the frame also keeps the keyboard out of them.
+            MainFrame.IsEnabled = !gesperrt;
             if (gesperrt)
             {
                 // The overlay text is only updated while the overlay is shown.

@@ -25,7 +25,7 @@ namespace MsaTool.App.En
             {
                 MessageBox.Show(
                     "The test mode is configured incorrectly. The program will exit without reading or writing any data.\n\n" +
-                    fehler.Message,
+                    MsaTool.App.En.Common.CoreMessages.TranslateText(fehler.Message),
                     "QM-Toolbox TEST MODE - aborted",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);

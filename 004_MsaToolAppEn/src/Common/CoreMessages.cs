@@ -232,6 +232,9 @@ namespace MsaTool.App.En.Common
             m = Regex.Match(text, @"^Der lokale Berichtsnummern-Zähler hat den höchsten unterstützten Wert \((\d+)\) erreicht\.", Opt);
             if (m.Success) return "The local report number counter has reached the highest supported value (" + m.Groups[1].Value + "). No report number was assigned, no PDF was created and the counter was not reset. Please inform the administrator.";
 
+            m = Regex.Match(text, @"^Der zentrale Berichtsnummern-Zaehler hat den hoechsten unterstuetzten Wert \((\d+)\) erreicht\.", Opt);
+            if (m.Success) return "The central report number counter has reached the highest supported value (" + m.Groups[1].Value + "). No number was assigned. Please inform the administrator.";
+
             m = Regex.Match(text, @"^Der Datenbestand hat Formatversion (\d+), diese Programmversion unterstuetzt nur bis (\d+)\.", Opt);
             if (m.Success) return $"The data has format version {m.Groups[1].Value}; this program version only supports up to {m.Groups[2].Value}. Please update all workstations to the same program version.";
 
@@ -244,6 +247,9 @@ namespace MsaTool.App.En.Common
             // Prefix match; the English text names the structural reasons itself.
             if (text.StartsWith("Die Struktur des Setups hat sich geaendert", StringComparison.Ordinal))
                 return "The structure of the setup has changed (values per round, tool mode or number of cavities). The measurement values are NOT taken over automatically, because they do not reliably match the current setup.";
+
+            m = Regex.Match(text, @"^Ungültige Werteanzahl je Messrunde \((-?\d+)\)\. Zulässig sind 1 oder 2 bis (\d+)\.$", Opt);
+            if (m.Success) return $"Invalid number of values per round ({m.Groups[1].Value}). Allowed are 1 or 2 to {m.Groups[2].Value}.";
 
             switch (text)
             {
@@ -308,6 +314,13 @@ namespace MsaTool.App.En.Common
             m = Regex.Match(text, @"^Es fehlt mindestens eine Wiederholung fuer Teil (.*), Pruefer (.*)\.$", Opt);
             if (m.Success) return $"At least one repetition is missing for part {m.Groups[1].Value}, appraiser {m.Groups[2].Value}.";
 
+            m = Regex.Match(text, @"^(Teil-Nr\.|Pruefer-Nr\.|Wiederholung) (-?\d+) liegt ausserhalb von 1\.\.(\d+)\.$", Opt);
+            if (m.Success) { var w = m.Groups[1].Value == "Teil-Nr." ? "Part no." : m.Groups[1].Value == "Pruefer-Nr." ? "Appraiser no." : "Repetition"; return $"{w} {m.Groups[2].Value} is outside 1..{m.Groups[3].Value}."; }
+
+            if (text == "OSG muss groesser sein als USG.") return "The USL must be greater than the LSL.";
+            if (text == "Die Messwerte haben keine Streuung (alle gleich), Cg/Cgk sind nicht berechenbar.")
+                return "The measurement values have no spread (all equal); Cg/Cgk cannot be calculated.";
+
             m = Regex.Match(text, @"^Keine X-quer/R-Konstanten fuer Stichprobenumfang (\d+) hinterlegt \(unterstuetzt: (\d+)-(\d+)\)\.$", Opt);
             if (m.Success) return $"No X-bar/R constants are available for sample size {m.Groups[1].Value} (supported: {m.Groups[2].Value}-{m.Groups[3].Value}).";
 
@@ -327,6 +340,18 @@ namespace MsaTool.App.En.Common
             if (m.Success) return "The checksum of '" + m.Groups[1].Value + "' does not match the manifest.";
 
             // Gauge R&R: known catalog terms
+            // Test mode (DataPaths.ValidateTestRoot); the variable name and the paths are copied.
+            m = Regex.Match(text, @"^(\w+) ist gesetzt, aber leer\. ", Opt);
+            if (m.Success) return m.Groups[1].Value + " is set but empty. Test mode is NOT activated and the software does not start (no fallback to productive paths).";
+            m = Regex.Match(text, @"^(\w+) muss ein absoluter Pfad sein \(war: '(.*)'\)\.$", Opt);
+            if (m.Success) return $"{m.Groups[1].Value} must be an absolute path (was: '{m.Groups[2].Value}').";
+            m = Regex.Match(text, @"^(\w+) darf nicht in einem FINAL-Verzeichnis liegen \('(.*)'\)\.$", Opt);
+            if (m.Success) return $"{m.Groups[1].Value} must not lie in a FINAL folder ('{m.Groups[2].Value}').";
+            m = Regex.Match(text, @"^(\w+) zeigt auf einen produktiven Datenbereich oder dessen Vorfahren \('(.*)'\)\.", Opt);
+            if (m.Success) return $"{m.Groups[1].Value} points to a productive data area or one of its parents ('{m.Groups[2].Value}'). Please specify a separate, new test folder.";
+            m = Regex.Match(text, @"^(\w+): Der Ordner '(.*)' ist nicht leer und wurde nicht von der Testfassung angelegt \(Markierungsdatei (.*) fehlt\)\.", Opt);
+            if (m.Success) return $"{m.Groups[1].Value}: the folder '{m.Groups[2].Value}' is not empty and was not created by the test version (marker file {m.Groups[3].Value} is missing). Nothing is used.";
+
             switch (text)
             {
                 case "Teil": return "Part";

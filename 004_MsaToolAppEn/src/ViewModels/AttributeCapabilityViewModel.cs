@@ -670,7 +670,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Error generating the PDF:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show("Error generating the PDF:\n" + CoreMessages.Describe(ex), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }

@@ -550,7 +550,7 @@ public sealed class AttributeMsaViewModel : ObservableObject
         catch (Exception ex)
         {
             System.Windows.MessageBox.Show(
-                $"Error generating the PDF:\n{ex.Message}",
+                $"Error generating the PDF:\n{CoreMessages.Describe(ex)}",
                 "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -729,7 +729,7 @@ public sealed class AttributeMsaViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show($"Error generating the PDF:\n{ex.Message}",
+            System.Windows.MessageBox.Show($"Error generating the PDF:\n{CoreMessages.Describe(ex)}",
                 "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }

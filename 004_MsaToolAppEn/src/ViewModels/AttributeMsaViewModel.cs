@@ -37,7 +37,8 @@ public sealed class AttributeMsaReferenceRow : ObservableObject
     public string ReferenzText
     {
         get => _referenzText;
-        set => SetField(ref _referenzText, value);
+        // Value is parsed from this text, so the parsed display is refreshed with it.
+        set { if (SetField(ref _referenzText, value)) OnPropertyChanged(nameof(Value)); }
     }
 
     /// <summary>
@@ -67,7 +68,8 @@ public sealed class AttributeMsaMeasurementRow : ObservableObject
     public string WertText
     {
         get => _wertText;
-        set => SetField(ref _wertText, value);
+        // Value is parsed from this text, so the parsed display is refreshed with it.
+        set { if (SetField(ref _wertText, value)) OnPropertyChanged(nameof(Value)); }
     }
 
     public bool? Value => AttributeValueParser.TryParse(WertText);

@@ -1227,7 +1227,7 @@ namespace MsaTool.App.En.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Error generating the PDF:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Error generating the PDF:\n" + CoreMessages.Describe(ex), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -22,11 +22,11 @@ public sealed class CpCpkSetupChooserViewModel : ObservableObject
         set => SetField(ref _teilenummer, value);
     }
 
-    public string HeaderTitle => _modus == CpCpkWerkzeugModus.Mehrfachwerkzeug
-        ? "Capability &amp; Performance – Single Characteristic"
+    public string HeaderTitle => _modus == CpCpkWerkzeugModus.Einzelmerkmal
+        ? "Capability & Performance – Single Characteristic"
         : "Process Capability (Cp/Cpk) - Multi-Cavity Tooling";
 
-    public string ModulFilterQuelle => _modus == CpCpkWerkzeugModus.Mehrfachwerkzeug
+    public string ModulFilterQuelle => _modus == CpCpkWerkzeugModus.Einzelmerkmal
         ? "Cp/Cpk - Single Characteristic"
         : "Cp/Cpk - Multi-Cavity Tooling";
 
@@ -74,7 +74,7 @@ public sealed class CpCpkSetupChooserViewModel : ObservableObject
             return;
         }
 
-        if (_modus == CpCpkWerkzeugModus.Mehrfachwerkzeug)
+        if (_modus == CpCpkWerkzeugModus.Einzelmerkmal)
         {
             var vm = new CpCpkViewModel(_repository);
             // Requiring a non-null record as well as a true result means a found entry without
@@ -89,7 +89,7 @@ public sealed class CpCpkSetupChooserViewModel : ObservableObject
             return;
         }
 
-        // Reached for every mode other than Mehrfach.
+        // Reached for every mode other than Einzelmerkmal.
         var vmMulti = new CpCpkMultiViewModel(_repository);
         if (exists && record is not null)
             vmMulti.LoadFromSetup(record);

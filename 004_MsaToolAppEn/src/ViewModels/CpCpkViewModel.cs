@@ -48,6 +48,9 @@ public sealed class CpCpkViewModel : ObservableObject
         SetMsaDoneCommand = new RelayCommand(() => MsaDoneAtEntry = true, null);
         SetMsaNotDoneCommand = new RelayCommand(() => MsaDoneAtEntry = false, null);
         DokumentHinzufuegenCommand = new RelayCommand(DokumentHinzufuegen, null);
+        // AddRow, RemoveLastRow and the example data change the row count as well, so the count-based
+        // commands are re-queried on every change of the table.
+        Measurements.CollectionChanged += (_, _) => { RemoveLastRowCommand.RaiseCanExecuteChanged(); CalculateCommand.RaiseCanExecuteChanged(); };
         // The override affects only the default-requirement lookup. Branding and the local backup
         // always use ProductFolderName.
         RequiredIndex = DefaultRequirementProvider.GetCurrentDefault(adminProductFolderNameOverride ?? ProductFolderName);
@@ -968,7 +971,7 @@ public sealed class CpCpkViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Error generating the PDF:\n" + ex.Message, "Error",
+            MessageBox.Show("Error generating the PDF:\n" + CoreMessages.Describe(ex), "Error",
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }

@@ -158,6 +158,9 @@ namespace MsaTool.App.En.ViewModels
             LoadExampleDataCommand = new RelayCommand(LoadExampleData);
             SavePdfCommand = new RelayCommand(SavePdf, () => _lastResult != null);
             ImportMeasurementsCommand = new RelayCommand(ImportMeasurements);
+            // AddRow, RemoveLastRow and the example data change the row count as well, so the count-based
+            // commands are re-queried on every change of the table.
+            Measurements.CollectionChanged += (_, _) => { RemoveLastRowCommand.RaiseCanExecuteChanged(); CalculateCommand.RaiseCanExecuteChanged(); };
 
             // The screen starts with five empty rows, numbered 1 to 5.
             for (var i = 1; i <= 5; i++)
@@ -452,7 +455,7 @@ namespace MsaTool.App.En.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Error generating the PDF:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Error generating the PDF:\n" + CoreMessages.Describe(ex), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
