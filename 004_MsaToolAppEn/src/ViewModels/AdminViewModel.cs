@@ -692,14 +692,14 @@ public sealed class AdminViewModel : ObservableObject
             return;
         }
 
-        var antwort = System.Windows.MessageBox.Show(
+        var antwort = EnglishYesNoDialog.Show(
             $"The local report number counter (Windows user “{AktuellerWindowsBenutzer}”) will be raised from {vorher} to {neuerWert}.\n\n" +
             $"• The next report receives number {neuerWert + 1}.\n" +
             "• The counter cannot be reduced afterwards.\n" +
             "• Reports that were already created are not changed.\n\n" +
             "Continue?",
             "Raise report number",
-            System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
+            System.Windows.MessageBoxImage.Question);
         if (antwort != System.Windows.MessageBoxResult.Yes)
         {
             LokalerZaehlerStatusText = "Cancelled: the counter was not changed.";
@@ -791,7 +791,7 @@ public sealed class AdminViewModel : ObservableObject
             }
         }
 
-        var antwort = System.Windows.MessageBox.Show(
+        var antwort = EnglishYesNoDialog.Show(
             "The local data of this PC (setup and series library incl. drawings and documents) will be COPIED to the shared data folder.\n\n" +
             "• A backup of the local data is created first.\n" +
             "• Part numbers that already exist there are NOT overwritten (they are listed in the report).\n" +
@@ -799,7 +799,7 @@ public sealed class AdminViewModel : ObservableObject
             $"• The central report number counter is set to at least {counterMindestwert}.\n\n" +
             "Continue?",
             "Take over local data",
-            System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
+            System.Windows.MessageBoxImage.Question);
         if (antwort != System.Windows.MessageBoxResult.Yes)
         {
             return;

@@ -406,12 +406,11 @@ public sealed partial class SeriesViewModel : ObservableObject
                     ? "Your unsaved changes to the setup fields will be REPLACED by the saved data (then only contained in the backup). "
                     : "";
 
-                var antwort = MessageBox.Show(
+                var antwort = EnglishYesNoDialog.Show(
                     "You have unsaved entries.\n\n" +
                     $"They were backed up beforehand:\n{sicherung}\n\n{setupHinweis}{messwertHinweis}\n\n" +
                     "Refresh to the saved data now?\nNo = change nothing, your entries remain in the form.",
                     "Unsaved Entries",
-                    MessageBoxButton.YesNo,
                     MessageBoxImage.Warning,
                     MessageBoxResult.No);
                 if (antwort != MessageBoxResult.Yes)
@@ -569,7 +568,7 @@ public sealed partial class SeriesViewModel : ObservableObject
 
             // Confirmation is asked only when the round already holds entries.
             if (SeriesInputGuard.HatEingaben(AlleEingaben())
-                && MessageBox.Show("The measurement round already contains entries. They will be replaced by the backed-up values.\nContinue?", "Replace Entries", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+                && EnglishYesNoDialog.Show("The measurement round already contains entries. They will be replaced by the backed-up values.\nContinue?", "Replace Entries", MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 return;
             }
