@@ -415,6 +415,9 @@ namespace MsaTool.App.ViewModels
             LoadExampleDataCommand = new RelayCommand(LoadExampleData);
             SavePdfCommand = new RelayCommand(SavePdf, () => _lastResult != null);
             ImportMeasurementsCommand = new RelayCommand(ImportMeasurements);
+            // Zeile hinzufuegen/entfernen und Beispieldaten aendern die Zeilenzahl ebenfalls: die davon
+            // abhaengigen Befehle werden bei jeder Aenderung der Tabelle neu abgefragt.
+            Measurements.CollectionChanged += (_, _) => { RemoveLastRowCommand.RaiseCanExecuteChanged(); CalculateCommand.RaiseCanExecuteChanged(); };
             ZeichnungAuswaehlenCommand = new RelayCommand(ZeichnungAuswaehlen);
             SetupSpeichernCommand = new RelayCommand(SetupSpeichern);
             OeffneZeichnungCommand = new RelayCommand(OeffneZeichnung, () => HatZeichnung);

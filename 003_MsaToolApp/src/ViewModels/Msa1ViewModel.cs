@@ -263,6 +263,9 @@ public sealed class Msa1ViewModel : ObservableObject
         // Saving is enabled only after a calculation has produced a result.
         SavePdfCommand = new RelayCommand(SavePdf, () => _lastResult is not null);
         ImportMeasurementsCommand = new RelayCommand(ImportMeasurements);
+        // Zeile hinzufuegen/entfernen und Beispieldaten aendern die Zeilenzahl ebenfalls: die davon
+        // abhaengigen Befehle werden bei jeder Aenderung der Tabelle neu abgefragt.
+        Measurements.CollectionChanged += (_, _) => { RemoveLastRowCommand.RaiseCanExecuteChanged(); CalculateCommand.RaiseCanExecuteChanged(); };
 
         for (var i = 1; i <= 5; i++)
         {

@@ -37,8 +37,7 @@ public sealed class AttributeMsaReferenceRow : ObservableObject
     public string ReferenzText
     {
         get => _referenzText;
-        // Value is parsed from this text, so the parsed display is refreshed with it.
-        set { if (SetField(ref _referenzText, value)) OnPropertyChanged(nameof(Value)); }
+        set => SetField(ref _referenzText, value);
     }
 
     /// <summary>
@@ -68,8 +67,7 @@ public sealed class AttributeMsaMeasurementRow : ObservableObject
     public string WertText
     {
         get => _wertText;
-        // Value is parsed from this text, so the parsed display is refreshed with it.
-        set { if (SetField(ref _wertText, value)) OnPropertyChanged(nameof(Value)); }
+        set => SetField(ref _wertText, value);
     }
 
     public bool? Value => AttributeValueParser.TryParse(WertText);
