@@ -108,6 +108,6 @@ public sealed class MigrationAndCounterTests
         zaehler.EnsureAtLeast(20);
         Assert.Equal(50, zaehler.PeekLast());
         Assert.Equal(51, zaehler.Next());
-        Assert.Throws<ArgumentOutOfRangeException>(() => zaehler.EnsureAtLeast(-1));
+        Assert.Throws<DataStorageException>(() => zaehler.EnsureAtLeast(-1));
     }
 }

@@ -73,7 +73,7 @@ public sealed class CentralReportCounter
     public void EnsureAtLeast(long lastNumber)
     {
         if (lastNumber < 0 || lastNumber > LocalReportCounter.MaxLastNumber)
-            throw new ArgumentOutOfRangeException(nameof(lastNumber),
+            throw new DataStorageException(
                 $"Dieser Wert wird nicht unterstützt. Zulässig sind Werte von 0 bis {LocalReportCounter.MaxLastNumber}.");
 
         _root.EnsureAvailable();

@@ -265,6 +265,7 @@ namespace MsaTool.App.En.Common
                 case "Ausgewaehlte Dokumentdatei nicht gefunden.": return "The selected document file was not found.";
                 case "Einzelmerkmal-Setup darf keine Kavitaeten-Messwerte enthalten.": return "A single-characteristic setup must not contain cavity measurement values.";
                 case "Mehrfachwerkzeug-Setup darf keine Einzelmerkmal-Messwerte enthalten.": return "A multi-cavity setup must not contain single-characteristic measurement values.";
+                case "Die Messwerte haben keine Streuung (alle gleich), Cg/Cgk sind nicht berechenbar.": return "The measurement values have no spread (all equal); Cg/Cgk cannot be calculated.";
             }
 
             m = Regex.Match(text, @"^Nur PDF/JPG/PNG erlaubt, nicht '(.*)'\.$", Opt);
