@@ -37,6 +37,11 @@ public partial class App : Application
     {
         QuestPDF.Settings.License = LicenseType.Community;
 
+        // Eingaben und Anzeigen der Bindungen in der Kultur des Benutzers (z. B. "0,001"), wie die
+        // Texte der ViewModels; WPF nimmt sonst en-US.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
+            new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag)));
+
         // Bei Absturz nicht ungefragt beenden.
         DispatcherUnhandledException += (s, e) =>
         {
