@@ -544,6 +544,9 @@ namespace MsaTool.App.ViewModels
         }
 
         public bool IstMehrfachwerkzeug => Werkzeugmodus == SeriesWerkzeugModus.Mehrfachwerkzeug;
+
+        /// <summary>Set by the page while a field holds invalid text.</summary>
+        public bool HasValidationErrors { get; set; }
         public bool IstEinzelmerkmal => !IstMehrfachwerkzeug;
         public bool MehrfachwerkzeugAktiviert
         {
@@ -807,10 +810,11 @@ namespace MsaTool.App.ViewModels
             }
 
             // In multi-cavity mode a cavity reports incomplete values itself. An invalid text
-            // entry leaves a value null, so it also counts as incomplete here.
-            var vollstaendig = IstMehrfachwerkzeug
+            // entry keeps the last valid value in the binding, so the page's validation errors
+            // also count as incomplete here.
+            var vollstaendig = !HasValidationErrors && (IstMehrfachwerkzeug
                 ? NeueRundeKavitaeten.All(k => !k.HatUnvollstaendigeWerte)
-                : NeueRunde.All(m => m.Value is not null);
+                : NeueRunde.All(m => m.Value is not null));
             if (!vollstaendig)
             {
                 MessageBox.Show("Bitte alle Felder ausfüllen, bevor die Runde gespeichert wird.\n\n"

@@ -7,6 +7,7 @@ namespace MsaTool.App.Views;
 public partial class SeriesModulePage : Page
 {
     private readonly Frame _hostFrame;
+    private int _validationErrorCount;
 
     public SeriesModulePage(Frame hostFrame, SeriesViewModel viewModel)
     {
@@ -19,6 +20,13 @@ public partial class SeriesModulePage : Page
         Loaded += (_, _) => viewModel.StartePruefungAufAenderungen();
         // Beobachtung endet, sobald die Ansicht diesen Bildschirm verlaesst.
         Unloaded += (_, _) => viewModel.StoppePruefungAufAenderungen();
+        // Counts the invalid fields of the page: a field with invalid text keeps the last valid
+        // value in its binding, so the round must not be saved while the count is above zero.
+        AddHandler(Validation.ErrorEvent, new EventHandler<ValidationErrorEventArgs>((_, e) =>
+        {
+            _validationErrorCount += e.Action == ValidationErrorEventAction.Added ? 1 : -1;
+            viewModel.HasValidationErrors = _validationErrorCount > 0;
+        }));
     }
 
     private void BackButton_Click(object sender, RoutedEventArgs e)

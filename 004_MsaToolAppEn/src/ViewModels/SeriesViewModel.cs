@@ -619,6 +619,9 @@ public sealed partial class SeriesViewModel : ObservableObject
 
     public bool IstMehrfachwerkzeug => Werkzeugmodus == SeriesWerkzeugModus.Mehrfachwerkzeug;
 
+    /// <summary>Set by the page while a field holds invalid text.</summary>
+    public bool HasValidationErrors { get; set; }
+
     public bool IstEinzelmerkmal => !IstMehrfachwerkzeug;
 
     // Two-way binding for a toggle button in the UI (true = multi-cavity tool, false = single feature).
@@ -926,9 +929,11 @@ public sealed partial class SeriesViewModel : ObservableObject
             return;
         }
 
-        var rundeUnvollstaendig = IstMehrfachwerkzeug
+        // An invalid text entry keeps the last valid value in the binding, so the page's
+        // validation errors also count as incomplete.
+        var rundeUnvollstaendig = HasValidationErrors || (IstMehrfachwerkzeug
             ? NeueRundeKavitaeten.Any(k => k.HatUnvollstaendigeWerte)
-            : NeueRunde.Any(m => m.Value is null);
+            : NeueRunde.Any(m => m.Value is null));
         if (rundeUnvollstaendig)
         {
             MessageBox.Show(
