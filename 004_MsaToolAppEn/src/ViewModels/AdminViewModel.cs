@@ -812,12 +812,13 @@ public sealed class AdminViewModel : ObservableObject
             var bericht = _datenspeicherService.MigrateLocalToShared(SicherungsZielpfad, counterMindestwert);
             Protokolliere("Data Storage", "Local data taken over", null,
                 $"{bericht.Uebernommen.Count} taken over, {bericht.Kollisionen.Count} collisions, {bericht.Fehler.Count} errors");
-            DatenspeicherStatusText = bericht.ToText();
+            var berichtText = CoreMessages.DescribeMigration(bericht);
+            DatenspeicherStatusText = berichtText;
             // After the takeover, the library list is reloaded from this session's repositories.
             LadeBibliothekseintraege();
             // The summary is always shown after a completed call. An unsuccessful report only
             // switches the icon to a warning.
-            System.Windows.MessageBox.Show(CoreMessages.DescribeMigration(bericht), "Takeover completed",
+            System.Windows.MessageBox.Show(berichtText, "Takeover completed",
                 System.Windows.MessageBoxButton.OK,
                 bericht.Erfolgreich ? System.Windows.MessageBoxImage.Information : System.Windows.MessageBoxImage.Warning);
         }
