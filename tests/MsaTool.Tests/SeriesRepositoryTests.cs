@@ -48,8 +48,29 @@ public sealed class SeriesRepositoryTests
         Assert.Empty(repo.LoadMeasurements("S-1"));
         var archiv = Assert.Single(Directory.GetFiles(tmp.Sub("QM-Toolbox", "SerienBibliothek", "S-1"), "messwerte_*.csv"));
         Assert.Contains("1,25", File.ReadAllText(archiv));
+        // The corrections go with the readings they belong to, under the same time stamp.
+        Assert.Empty(repo.LoadKorrekturen("S-1"));
+        Assert.True(File.Exists(archiv.Replace("messwerte_", "korrekturen_")));
         Assert.True(repo.TryLoadSetup("S-1", out _));
         Assert.Equal(rev + 1, repo.AppendMeasurements("S-1", t2.AddHours(1), [3.0]));
         Assert.Single(repo.LoadMeasurements("S-1"));
+    }
+
+    [Fact]
+    public void Geloeschte_Serie_kann_neu_angelegt_werden_alter_Stand_bleibt_Konflikt()
+    {
+        using var tmp = new TempDir();
+        var repo = SeriesRepository.ForDirectory(tmp.Path);
+        var setup = new SeriesSetup { Teilenummer = "4711", ErstelltAm = new DateTime(2026, 4, 1) };
+        repo.SaveSetup(setup, 0);
+        Assert.True(repo.TryLoadSetup("4711", out _, out var alteRevision));
+        repo.Delete("4711");
+
+        // The chooser opens the deleted number as a new series: nothing loaded, revision 0 expected.
+        Assert.False(repo.TryLoadSetup("4711", out _));
+        var rev = repo.SaveSetup(setup, 0);
+        Assert.True(repo.Exists("4711"));
+        Assert.Throws<DataConflictException>(() => repo.SaveSetup(setup, alteRevision));
+        Assert.Equal(rev, repo.GetRevision("4711"));
     }
 }

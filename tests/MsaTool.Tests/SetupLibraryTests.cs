@@ -72,6 +72,23 @@ public sealed class SetupLibraryTests
     }
 
     [Fact]
+    public void Geloeschte_Teilenummer_kann_neu_angelegt_werden_alter_Stand_bleibt_Konflikt()
+    {
+        using var tmp = new TempDir();
+        var repo = CpCpkSetupRepository.ForDirectory(tmp.Path);
+        repo.Save(Record("4711", CpCpkWerkzeugModus.Einzelmerkmal));
+        repo.TryLoad(CpCpkWerkzeugModus.Einzelmerkmal, "4711", out var alt);
+        repo.Delete(CpCpkWerkzeugModus.Einzelmerkmal, "4711");
+
+        // The chooser opens the deleted number as a new study: nothing loaded, revision 0 expected.
+        Assert.False(repo.TryLoad(CpCpkWerkzeugModus.Einzelmerkmal, "4711", out _));
+        repo.Save(Record("4711", CpCpkWerkzeugModus.Einzelmerkmal) with { Bauteil = "neu" }, 0);
+        Assert.Throws<DataConflictException>(() => repo.Save(alt! with { Bauteil = "alt" }));
+        repo.TryLoad(CpCpkWerkzeugModus.Einzelmerkmal, "4711", out var jetzt);
+        Assert.Equal("neu", jetzt!.Bauteil);
+    }
+
+    [Fact]
     public void Gescheitertes_Schreiben_setzt_die_Revision_zurueck()
     {
         using var tmp = new TempDir();

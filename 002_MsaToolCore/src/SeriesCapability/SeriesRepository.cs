@@ -205,6 +205,10 @@ public sealed class SeriesRepository
         var path = SetupPathFor(setup.Teilenummer);
         // Serialization happens before the write scope, so JSON errors never open a write.
         var json = JsonSerializer.Serialize(setup, SerializerOptions);
+        // A new series (expected 0) under a deleted part number is checked against the revision
+        // the deletion left, so it saves; a save expecting the deleted series' revision conflicts.
+        if (expectedRevision == 0 && !File.Exists(path))
+            expectedRevision = _guard.GetRevision(KeyOf(setup.Teilenummer), false);
         return WithWrite(setup.Teilenummer, expectedRevision, () =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -418,8 +422,12 @@ public sealed class SeriesRepository
                 var dir2 = Path.GetDirectoryName(path)!; archived = Path.Combine(dir2, $"messwerte_{DateTime.Now:yyyyMMdd-HHmmss}_{n++}.csv");
             }
             // Afterwards messwerte.csv is gone, so the next append creates it again with a header.
-            // korrekturen.csv is not archived.
+            // korrekturen.csv goes with it under the same time stamp: its row indexes belong to
+            // the archived readings.
             File.Move(path, archived);
+            var korrekturen = KorrekturenPathFor(teilenummer);
+            if (File.Exists(korrekturen))
+                File.Move(korrekturen, Path.Combine(dir, "korrekturen" + Path.GetFileName(archived)["messwerte".Length..]));
         });
     }
 

@@ -244,6 +244,10 @@ public sealed class CpCpkSetupRepository
         // and 0 or below means no expectation. Example: a record loaded at revision 3 and saved
         // without an argument is checked against 3.
         var expected = expectedRevision ?? (record.Revision > 0 ? record.Revision : (long?)null);
+        // A new record (expected 0) under a deleted part number is checked against the revision
+        // the deletion left, so it saves; a save expecting the deleted record's revision conflicts.
+        if (expected == 0 && !File.Exists(path))
+            expected = _guard.GetRevision(KeyOf(record.Werkzeugmodus, record.Teilenummer), false);
         return WithWrite(record.Werkzeugmodus, record.Teilenummer, expected, () =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
