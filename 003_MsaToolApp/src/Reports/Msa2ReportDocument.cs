@@ -197,8 +197,7 @@ namespace MsaTool.App.Reports
                                 measurements, vm.PartCount, vm.OperatorCount, vm.RepetitionCount, 1200, 260)).FitArea();
                         });
 
-                        // The ANOVA table is kept in one piece on one page, the same as the
-                        // readings table.
+                        // The ANOVA table is kept in one piece on one page.
                         col.Item().PaddingTop(12).ShowEntire().Column(c =>
                         {
                             c.Item().Text("ANOVA-Tabelle (Detail)").Bold().FontSize(12);
@@ -229,11 +228,10 @@ namespace MsaTool.App.Reports
                             });
                         });
 
-                        // `ShowEntire` moves the whole readings table to the next page instead of
-                        // splitting it. In QuestPDF, content that cannot fit on one page this way
-                        // fails layout, so the number of readings is limited by what fits one
-                        // landscape page.
-                        col.Item().PaddingTop(20).ShowEntire().Column(c =>
+                        // The readings table splits between rows onto the next pages. `EnsureSpace`
+                        // starts it on a new page when less than 150 pt remain, so the heading stays
+                        // with its first rows.
+                        col.Item().PaddingTop(20).EnsureSpace(150).Column(c =>
                         {
                             c.Item().Text("Messwerte").Bold().FontSize(12);
                             c.Item().PaddingTop(4).Table(table =>

@@ -260,9 +260,10 @@ public static class Msa2ReportDocument
                         });
                     });
 
-                    // Like the ANOVA block, this table is kept whole. It must fit on a single page
-                    // for the row count in use.
-                    col.Item().PaddingTop(20).ShowEntire().Column(body =>
+                    // Unlike the ANOVA block, this table splits between rows onto the next pages.
+                    // EnsureSpace(150) starts it on a new page when less than 150 points remain, so
+                    // the heading stays with its first rows.
+                    col.Item().PaddingTop(20).EnsureSpace(150).Column(body =>
                     {
                         body.Item().Text("Measurement Values").Bold().FontSize(12);
                         body.Item().PaddingTop(4).Table(table =>
