@@ -12,7 +12,7 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community }
 
     public enum Unit { Point, Centimetre }
 
@@ -35,8 +35,6 @@ namespace QuestPDF.Infrastructure
             var v = Convert.ToUInt32(h, 16);
             return new Color(h.Length <= 6 ? 0xFF000000u | v : v);
         }
-
-        public override string ToString() => $"#{Argb:X8}";
     }
 
     /// <summary>Text style: size, colour, bold, italic. Immutable.</summary>

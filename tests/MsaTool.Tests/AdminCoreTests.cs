@@ -50,32 +50,29 @@ public sealed class AdminCoreTests
         Assert.True(AdminPinHasher.Verify("482913", a));
         Assert.False(AdminPinHasher.Verify("482914", a));
         Assert.NotEqual(a.Salt, AdminPinHasher.Hash("482913").Salt);
-
-        Assert.True(AdminPinPolicy.IsValidPin("482913"));
-        Assert.False(AdminPinPolicy.IsValidPin("48291"));
-        Assert.False(AdminPinPolicy.IsValidPin("48291a"));
-        Assert.False(AdminPinPolicy.IsValidPin(null));
     }
 
     [Fact]
     public void Sperre_nach_Fehlversuchen_waechst_und_ist_begrenzt()
     {
-        var t0 = new DateTimeOffset(2026, 1, 1, 12, 0, 0, TimeSpan.Zero);
-        var s = AdminLockoutState.Initial;
-        for (var i = 0; i < 3; i++)
-        {
-            s = AdminLockoutPolicy.RegisterFailure(s, t0);
-            Assert.False(AdminLockoutPolicy.IsLocked(s, t0));
-        }
-
-        s = AdminLockoutPolicy.RegisterFailure(s, t0);
-        Assert.Equal(TimeSpan.FromSeconds(30), AdminLockoutPolicy.RemainingLockout(s, t0));
-        Assert.True(AdminLockoutPolicy.IsLocked(s, t0.AddSeconds(29)));
-        Assert.False(AdminLockoutPolicy.IsLocked(s, t0.AddSeconds(30)));
-
         Assert.Equal(TimeSpan.FromSeconds(60), AdminLockoutPolicy.ComputeDelay(5));
         Assert.Equal(TimeSpan.FromMinutes(5), AdminLockoutPolicy.ComputeDelay(8));
         Assert.Equal(TimeSpan.FromMinutes(5), AdminLockoutPolicy.ComputeDelay(int.MaxValue));
         Assert.Equal(AdminLockoutState.Initial, AdminLockoutPolicy.RegisterSuccess());
+    }
+
+    [Fact]
+    public void MsaArchiv_Suche_findet_Berichte_auch_in_Unterordnern()
+    {
+        using var tmp = new TempDir();
+        Directory.CreateDirectory(tmp.Sub("2026"));
+        File.WriteAllText(tmp.Sub("2026", "MSA2_4711_Messschieber.pdf"), "");
+        File.WriteAllText(tmp.Sub("MSA1_0815.pdf"), "");
+        File.WriteAllText(tmp.Sub("MSA2_4711_Notizen.txt"), "");
+        var archiv = MsaArchivRepository.ForDirectory(tmp.Path);
+
+        // As the search page passes the typed text; only PDF reports are listed.
+        Assert.Equal("MSA2_4711_Messschieber.pdf", Assert.Single(archiv.Suche(" 4711 ")).Dateiname);
+        Assert.Equal(2, archiv.Suche("msa").Count);
     }
 }

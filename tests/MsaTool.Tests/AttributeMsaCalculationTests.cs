@@ -1,3 +1,4 @@
+using MsaTool.App.ViewModels;
 using MsaTool.Core.AttributeMsa;
 
 namespace MsaTool.Tests;
@@ -92,5 +93,16 @@ public class AttributeMsaCalculationTests
 
         Assert.Throws<ArgumentException>(() => AttributeMsaCalculator.Calculate(doppelt));
         Assert.Throws<ArgumentException>(() => AttributeMsaCalculator.Calculate(referenzFehlt));
+    }
+
+    [Fact]
+    public void BlindTestPlan_EachSessionHoldsEveryPartOnceUnderDistinctCodes()
+    {
+        var plan = BlindTestPlan.Generate(10, 3, 2, new Random(7));
+
+        Assert.Equal(10, plan.BlindCodes.Values.Distinct().Count());
+        Assert.Equal(6, plan.Sequences.Count);
+        Assert.All(plan.Sequences.Values, reihe => Assert.Equal(Enumerable.Range(1, 10), reihe.Order()));
+        Assert.Throws<ArgumentException>(() => BlindTestPlan.Generate(1, 3, 2));
     }
 }

@@ -1,3 +1,4 @@
+using MsaTool.App.ViewModels;
 using MsaTool.Core.ProcessCapability;
 using MsaTool.Core.Statistics;
 
@@ -145,5 +146,23 @@ public class CapabilityCalculationTests
         var result = Rechne([10.0, 10.1, 10.05, 9.95, 10.12, 10.0], CapabilityMethod.ProcessPerformance);
 
         Assert.Equal(1_000_000 / 6.0, result.PpmObserved, 1e-6);
+    }
+
+    [Fact]
+    public void MultiCavity_PastedTable_EachCavityCalculated_WeakestFound()
+    {
+        // Pasted from a spreadsheet, one column a cavity: cavity 2 spreads three times as wide.
+        var text = "Nest 1\tNest 2\n" + string.Join("\n",
+            Werte.Select(w => FormattableString.Invariant($"{w:0.00}\t{10 + 3 * (w - 10):0.00}").Replace('.', ',')));
+
+        var kavitaeten = CavityDataParser.Parse(text).Cavities;
+        // One calculation a cavity, as the multi-cavity page does; the lowest index is the weakest.
+        var ergebnisse = kavitaeten.Select(k => (k.Name, Ergebnis: Rechne(k.Values, CapabilityMethod.ProcessCapability))).ToList();
+        var schwaechste = ergebnisse.OrderBy(r => r.Ergebnis.RelevantIndex).First();
+
+        Assert.Equal(Werte, kavitaeten[0].Values);
+        Assert.Equal("Nest 2", schwaechste.Name);
+        Assert.True(ergebnisse[0].Ergebnis.IsCapable);
+        Assert.False(schwaechste.Ergebnis.IsCapable);
     }
 }

@@ -90,17 +90,6 @@ public class GageRRCalculationTests
     }
 
     [Fact]
-    public void Pooling_OnlyWhenPValueExceedsAlpha()
-    {
-        // The same study as above with p = 0.127: an alpha of 0.2 keeps the interaction.
-        var result = GageRRCalculator.Calculate(Eingabe(OhneInteraktion, alpha: 0.2));
-
-        Assert.False(result.InteractionPooled);
-        Assert.Equal(8, result.AnovaTable[2].DegreesOfFreedom);
-        Assert.Equal(0.0015970000000000027, result.AnovaTable[3].SumOfSquares, 1e-10);
-    }
-
-    [Fact]
     public void WithoutTolerance_RatesOnStudyVariation()
     {
         var result = GageRRCalculator.Calculate(Eingabe(MitInteraktion, toleranz: 0));

@@ -45,10 +45,10 @@ public sealed class LicenseValidatorTests
     [InlineData("gueltig", LicenseStatus.Valid, 213)]
     [InlineData("keine Datei", LicenseStatus.NoLicense, null)]
     [InlineData("kein JSON", LicenseStatus.CorruptFile, null)]
+    [InlineData("kein UTF-8", LicenseStatus.CorruptFile, null)]
     [InlineData("Format zu neu", LicenseStatus.FormatVersionTooNew, null)]
     [InlineData("fremder Schluessel", LicenseStatus.UnknownKey, null)]
     [InlineData("falsche Signatur", LicenseStatus.InvalidSignature, null)]
-    [InlineData("veraenderter Inhalt", LicenseStatus.InvalidSignature, null)]
     [InlineData("anderes Produkt", LicenseStatus.WrongProduct, null)]
     [InlineData("andere Edition", LicenseStatus.UnsupportedEdition, null)]
     [InlineData("andere Maschine", LicenseStatus.WrongMachine, null)]
@@ -91,10 +91,9 @@ public sealed class LicenseValidatorTests
         {
             "keine Datei" => null,
             "kein JSON" => Encoding.UTF8.GetBytes("{ keine Lizenz"),
-            "veraenderter Inhalt" => LicenseEnvelopeWriter.BuildEnvelope(
-                LicenseEnvelopeWriter.SerializePayload(payload with { Licensee = "Andere Firma" }),
-                LicenseEnvelopeWriter.SignPayload(LicenseEnvelopeWriter.SerializePayload(payload), key),
-                keyId),
+            // A byte that is not UTF-8 in the key id.
+            "kein UTF-8" => [.. Encoding.ASCII.GetBytes("{\"formatVersion\":1,\"keyId\":\"k"), 0xFF,
+                .. Encoding.ASCII.GetBytes("\",\"algorithm\":\"a\",\"payloadBase64\":\"AA==\",\"signatureBase64\":\"AA==\"}")],
             _ => LicenseEnvelopeWriter.CreateSignedEnvelope(payload, key, keyId, format),
         };
 

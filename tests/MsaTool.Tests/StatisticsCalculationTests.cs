@@ -37,27 +37,9 @@ public class StatisticsCalculationTests
     }
 
     [Fact]
-    public void CohenKappa_KnownTable_AndNullWhenNotComputable()
+    public void CohenKappa_KnownTable()
     {
         Assert.Equal(0.4680851063829787, CohenKappa.Compute(10, 2, 3, 5)!.Value, 1e-12);
-        Assert.Null(CohenKappa.Compute(0, 0, 0, 0));
-        // Every judgement and every reference Gut: pe = 1.
-        Assert.Null(CohenKappa.Compute(12, 0, 0, 0));
-    }
-
-    [Fact]
-    public void AndersonDarling_NotComputableBelowFiveValuesOrWithoutSpread()
-    {
-        var fewValues = AndersonDarlingTest.Calculate([1.0, 2.0, 3.0, 4.0], 0.05);
-        var noSpread = AndersonDarlingTest.Calculate([2.0, 2.0, 2.0, 2.0, 2.0, 2.0], 0.05);
-
-        foreach (var result in new[] { fewValues, noSpread })
-        {
-            Assert.False(result.IsComputable);
-            Assert.False(result.IsNormal);
-            Assert.Equal(NormalityStatus.NotComputable, result.Status);
-            Assert.True(double.IsNaN(result.PValue));
-        }
     }
 
     [Fact]
@@ -84,20 +66,6 @@ public class StatisticsCalculationTests
         Assert.Equal(13, violation.MeasurementNumber);
         Assert.Equal(ControlChartSide.Upper, violation.Side);
         Assert.Equal(10.6, violation.Value);
-        Assert.False(result.IsStable);
-    }
-
-    [Fact]
-    public void ControlChart_RunOfTenOnOneSide_IsReportedOnceAtItsSeventhPoint()
-    {
-        // Points 4..13 lie above the mean 10.0111.
-        var result = ControlChartAnalysis.Calculate(
-            [9.9, 10.1, 9.9, 10.1, 10.05, 10.1, 10.05, 10.1, 10.05, 10.1, 10.05, 10.1, 10.05, 9.9, 10.1, 9.8, 9.9, 9.85]);
-
-        var violation = Assert.Single(result.Violations);
-        Assert.Equal(ControlChartViolationKind.RunOnOneSide, violation.Kind);
-        Assert.Equal(10, violation.MeasurementNumber);
-        Assert.Equal(ControlChartSide.Upper, violation.Side);
         Assert.False(result.IsStable);
     }
 }

@@ -319,8 +319,6 @@ namespace MsaTool.App.En.Common
             if (m.Success) { var w = m.Groups[1].Value == "Teil-Nr." ? "Part no." : m.Groups[1].Value == "Pruefer-Nr." ? "Appraiser no." : "Repetition"; return $"{w} {m.Groups[2].Value} is outside 1..{m.Groups[3].Value}."; }
 
             if (text == "OSG muss groesser sein als USG.") return "The USL must be greater than the LSL.";
-            if (text == "Die Messwerte haben keine Streuung (alle gleich), Cg/Cgk sind nicht berechenbar.")
-                return "The measurement values have no spread (all equal); Cg/Cgk cannot be calculated.";
 
             m = Regex.Match(text, @"^Keine X-quer/R-Konstanten fuer Stichprobenumfang (\d+) hinterlegt \(unterstuetzt: (\d+)-(\d+)\)\.$", Opt);
             if (m.Success) return $"No X-bar/R constants are available for sample size {m.Groups[1].Value} (supported: {m.Groups[2].Value}-{m.Groups[3].Value}).";
