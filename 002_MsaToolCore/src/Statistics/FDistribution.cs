@@ -76,37 +76,9 @@ public static class FDistribution
         for (int m = 1; m <= maxIterations; m++)
         {
             int m2 = 2 * m;
-            double aa = m * (b - m) * x / ((qam + m2) * (a + m2));
-            d = 1.0 + aa * d;
-            if (Math.Abs(d) < tiny)
-            {
-                d = tiny;
-            }
-
-            c = 1.0 + aa / c;
-            if (Math.Abs(c) < tiny)
-            {
-                c = tiny;
-            }
-
-            d = 1.0 / d;
-            h *= d * c;
-
-            aa = -(a + m) * (qab + m) * x / ((a + m2) * (qap + m2));
-            d = 1.0 + aa * d;
-            if (Math.Abs(d) < tiny)
-            {
-                d = tiny;
-            }
-
-            c = 1.0 + aa / c;
-            if (Math.Abs(c) < tiny)
-            {
-                c = tiny;
-            }
-
-            d = 1.0 / d;
-            double delta = d * c;
+            // Each iteration takes the even and then the odd term of the fraction.
+            h *= Step(m * (b - m) * x / ((qam + m2) * (a + m2)));
+            double delta = Step(-(a + m) * (qab + m) * x / ((a + m2) * (qap + m2)));
             h *= delta;
             if (Math.Abs(delta - 1.0) < epsilon)
             {
@@ -115,6 +87,25 @@ public static class FDistribution
         }
 
         return h;
+
+        // One step of the modified Lentz method: updates d and c and returns their product.
+        double Step(double aa)
+        {
+            d = 1.0 + aa * d;
+            if (Math.Abs(d) < tiny)
+            {
+                d = tiny;
+            }
+
+            c = 1.0 + aa / c;
+            if (Math.Abs(c) < tiny)
+            {
+                c = tiny;
+            }
+
+            d = 1.0 / d;
+            return d * c;
+        }
     }
 
     /// <summary>
