@@ -544,10 +544,10 @@ namespace MsaTool.App.ViewModels
         }
 
         public bool IstMehrfachwerkzeug => Werkzeugmodus == SeriesWerkzeugModus.Mehrfachwerkzeug;
+        public bool IstEinzelmerkmal => !IstMehrfachwerkzeug;
 
         /// <summary>Set by the page while a field holds invalid text.</summary>
         public bool HasValidationErrors { get; set; }
-        public bool IstEinzelmerkmal => !IstMehrfachwerkzeug;
         public bool MehrfachwerkzeugAktiviert
         {
             get => IstMehrfachwerkzeug;

@@ -619,10 +619,10 @@ public sealed partial class SeriesViewModel : ObservableObject
 
     public bool IstMehrfachwerkzeug => Werkzeugmodus == SeriesWerkzeugModus.Mehrfachwerkzeug;
 
+    public bool IstEinzelmerkmal => !IstMehrfachwerkzeug;
+
     /// <summary>Set by the page while a field holds invalid text.</summary>
     public bool HasValidationErrors { get; set; }
-
-    public bool IstEinzelmerkmal => !IstMehrfachwerkzeug;
 
     // Two-way binding for a toggle button in the UI (true = multi-cavity tool, false = single feature).
     public bool MehrfachwerkzeugAktiviert
