@@ -75,4 +75,15 @@ public sealed class AdminCoreTests
         Assert.Equal("MSA2_4711_Messschieber.pdf", Assert.Single(archiv.Suche(" 4711 ")).Dateiname);
         Assert.Equal(2, archiv.Suche("msa").Count);
     }
+
+    [Fact]
+    public void MsaArchiv_Loeschen_klappt_auch_mit_Trennzeichen_am_Ende_des_Archivordners()
+    {
+        using var tmp = new TempDir();
+        File.WriteAllText(tmp.Sub("MSA1_0815.pdf"), "");
+        var archiv = MsaArchivRepository.ForDirectory(tmp.Path + Path.DirectorySeparatorChar);
+
+        Assert.True(archiv.Loeschen(tmp.Sub("MSA1_0815.pdf")));
+        Assert.False(File.Exists(tmp.Sub("MSA1_0815.pdf")));
+    }
 }

@@ -71,7 +71,7 @@ public sealed class MsaArchivRepository
         {
             // GetFullPath resolves relative and ".." segments first, so the prefix test sees the
             // real location.
-            var wurzel = Path.GetFullPath(_wurzelordner);
+            var wurzel = Path.GetFullPath(_wurzelordner).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var ziel = Path.GetFullPath(dateipfad);
 
             // The added separator keeps a sibling such as "C:\ArchivAlt" from passing as inside
