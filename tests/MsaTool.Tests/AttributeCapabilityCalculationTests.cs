@@ -67,6 +67,12 @@ public class AttributeCapabilityCalculationTests
         Assert.False(result.IsSmallSampleWarning);
         // ceil(ln 0.05 / ln(1 − norm.sf(3.99))) = ceil(90677.57).
         Assert.Equal(90678, result.RequiredSampleSizeForZeroDefectClaim);
+        // A required index of 2.0 needs about 3e9 parts, more than an int holds: no number is named.
+        var streng = AttributeCapabilityCalculator.Calculate(new AttributeCapabilityInput
+        {
+            Method = AttributeCapabilityMethod.Binomial, Subgroups = Gruppen((60, 0), (40, 0)), RequiredIndex = 2.0,
+        });
+        Assert.Null(streng.RequiredSampleSizeForZeroDefectClaim);
     }
 
     [Fact]

@@ -47,7 +47,7 @@ public sealed record AttributeCapabilityResult
     /// <summary>
     /// Fuer den Claim "Anteil ≤ RequiredIndex*3Sigma" auf Basis von 0 Fehlern bei n=TotalInspected:
     /// minimaler Stichprobenumfang N mit P(keine defekten Teile) = (1-p)^N ≤ alpha, p = normcdf(-RequiredIndex*3).
-    /// Null, wenn nicht gerade "0 Fehler" als Ergebnis vorliegt oder p nicht groesser 0 ist.
+    /// Null, wenn nicht gerade "0 Fehler" als Ergebnis vorliegt, p nicht groesser 0 ist oder N den int-Bereich uebersteigt.
     /// </summary>
     public int? RequiredSampleSizeForZeroDefectClaim
     {
@@ -67,7 +67,14 @@ public sealed record AttributeCapabilityResult
 
             // Example: RequiredIndex 1.33 gives z = 3.99 and p ≈ 3.3e-5, so N ≈ 2.996 / 3.3e-5,
             // about 91,000 parts.
-            return (int)Math.Ceiling(Math.Log(0.05) / Math.Log(1 - p));
+            double logOneMinusP = 1 - p == 1 ? -p : Math.Log(1 - p);
+            double requiredSampleSize = Math.Ceiling(Math.Log(0.05) / logOneMinusP);
+            if (requiredSampleSize > int.MaxValue)
+            {
+                return null;
+            }
+
+            return (int)requiredSampleSize;
         }
     }
 
