@@ -73,4 +73,16 @@ public sealed class SeriesRepositoryTests
         Assert.Throws<DataConflictException>(() => repo.SaveSetup(setup, alteRevision));
         Assert.Equal(rev, repo.GetRevision("4711"));
     }
+
+    [Fact]
+    public void Loeschen_ohne_Teilenummer_laesst_die_Serien_stehen()
+    {
+        using var tmp = new TempDir();
+        var repo = SeriesRepository.ForDirectory(tmp.Sub("Serien"));
+        repo.SaveSetup(new SeriesSetup { Teilenummer = "4711", ErstelltAm = new DateTime(2026, 4, 1) }, 0);
+
+        repo.Delete(" ");
+
+        Assert.True(repo.Exists("4711"));
+    }
 }

@@ -89,6 +89,22 @@ public sealed class SetupLibraryTests
     }
 
     [Fact]
+    public void Loeschen_ohne_eigene_Teilenummer_laesst_andere_Setups_stehen()
+    {
+        using var tmp = new TempDir();
+        var repo = CpCpkSetupRepository.ForDirectory(tmp.Path);
+        repo.Save(Record("4711", CpCpkWerkzeugModus.Einzelmerkmal));
+        var quelle = tmp.Sub("Pruefplan.pdf");
+        File.WriteAllText(quelle, "");
+        var dokument = repo.SaveDocument(CpCpkWerkzeugModus.Einzelmerkmal, "4711", "Pruefplan", quelle);
+
+        repo.Delete(CpCpkWerkzeugModus.Einzelmerkmal, "..");
+
+        Assert.True(repo.Exists(CpCpkWerkzeugModus.Einzelmerkmal, "4711"));
+        Assert.True(File.Exists(dokument));
+    }
+
+    [Fact]
     public void Gescheitertes_Schreiben_setzt_die_Revision_zurueck()
     {
         using var tmp = new TempDir();

@@ -498,6 +498,9 @@ public sealed class SeriesRepository
 
     public void Delete(string teilenummer)
     {
+        // A part number that is empty or only dots names no part folder of its own.
+        if (SanitizeFileName(teilenummer.Trim()).Trim('.').Length == 0)
+            return;
         var directory = DirectoryFor(teilenummer);
         // A missing folder is not an error, but the root is still checked so a lost share is not
         // silently ignored.

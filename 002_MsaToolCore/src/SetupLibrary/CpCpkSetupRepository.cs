@@ -383,6 +383,9 @@ public sealed class CpCpkSetupRepository
 
     public void DeleteAllDocuments(CpCpkWerkzeugModus modus, string teilenummer)
     {
+        // A part number that is empty or only dots names no part folder of its own.
+        if (SanitizeFileName(teilenummer.Trim()).Trim('.').Length == 0)
+            return;
         var directory = DocumentsDirectoryFor(modus, teilenummer);
         if (Directory.Exists(directory))
             Directory.Delete(directory, true);
