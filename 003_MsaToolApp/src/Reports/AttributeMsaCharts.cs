@@ -118,7 +118,7 @@ public static class AttributeMsaCharts
             Bar(entry.RepeatabilityPercent, +barWidth * 0.6, "#ED7D31");
 
             // The fallback also applies when the delegate returns null.
-            var name = appraiserName?.Invoke(entry.OperatorNumber) ?? $"Prüfer {entry.OperatorNumber}";
+            var name = System.Security.SecurityElement.Escape(appraiserName?.Invoke(entry.OperatorNumber) ?? $"Prüfer {entry.OperatorNumber}");
             sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{groupCenter:F2}\" y=\"{height - 40.0 + 14.0:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{name}</text>");
         }
 
