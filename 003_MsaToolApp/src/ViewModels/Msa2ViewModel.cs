@@ -197,6 +197,13 @@ public sealed class Msa2ViewModel : ObservableObject
         }
 
         Measurements.Clear();
+        _lastResult = null;
+        ResultText = "Noch keine Berechnung durchgeführt.";
+        StatusText = "";
+        IsFaehig = false;
+        ShowDeviationField = false;
+        OnPropertyChanged(nameof(IsConditionalRelease));
+        SavePdfCommand.RaiseCanExecuteChanged();
         // Running number across all rows. With 10 parts, 2 operators and 2 repetitions there are
         // 40 rows, and part 2, operator 1, repetition 1 gets number 5.
         var laufendeTeilenummer = 1;

@@ -297,6 +297,14 @@ public sealed class Msa2ViewModel : ObservableObject
             }
         }
 
+        _lastResult = null;
+        ResultText = "No calculation has been performed yet.";
+        StatusText = "";
+        IsFaehig = false;
+        ShowDeviationField = false;
+        OnPropertyChanged(nameof(IsConditionalRelease));
+        SavePdfCommand.RaiseCanExecuteChanged();
+
         // Rows are laid out part, then appraiser, then repetition, with Ids from 1. ImportValues
         // maps pasted values to rows by position, so this order is the import order. With 10 x 2 x
         // 2 there are 40 rows, and row 3 is part 1, appraiser 2, repetition 1.
