@@ -1366,8 +1366,8 @@ namespace MsaTool.App.ViewModels
         private void SavePdf()
         {
             // A single-feature report needs both the evaluation and the control chart.
-            var hatEinfach = _lastEvaluation is { IsAvailable: true } && _lastRegelkarte is not null;
-            var hatMehrfach = _lastKavitaetErgebnisse?.Any(e => e.Evaluation.IsAvailable) ?? false;
+            var hatEinfach = !IstMehrfachwerkzeug && _lastEvaluation is { IsAvailable: true } && _lastRegelkarte is not null;
+            var hatMehrfach = IstMehrfachwerkzeug && (_lastKavitaetErgebnisse?.Any(e => e.Evaluation.IsAvailable) ?? false);
             if (!hatEinfach && !hatMehrfach)
             {
                 MessageBox.Show("Es liegen noch keine ausreichenden Messwerte für einen Report vor (mind. 2 Messwerte nötig).",
