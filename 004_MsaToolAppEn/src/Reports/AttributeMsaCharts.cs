@@ -128,7 +128,7 @@ public static class AttributeMsaCharts
 
             // The fallback label is used when no delegate is given or it returns null.
             var label = appraiserName?.Invoke(app.OperatorNumber) ?? $"Appraiser {app.OperatorNumber}";
-            sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{groupCenter:F2}\" y=\"{(height - bottomMargin) + 14:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{label}</text>");
+            sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{groupCenter:F2}\" y=\"{(height - bottomMargin) + 14:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{System.Security.SecurityElement.Escape(label)}</text>");
         }
 
         sb.Append(CultureInfo.InvariantCulture, $"<rect x=\"{width - rightMargin - legendWidth:F2}\" y=\"4\" width=\"10\" height=\"10\" fill=\"{barColorAgreement}\"/>");
