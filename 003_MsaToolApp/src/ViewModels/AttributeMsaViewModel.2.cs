@@ -264,6 +264,13 @@ public sealed class AttributeMsaViewModel : ObservableObject
             if (r != MessageBoxResult.Yes) return;
         }
 
+        _lastResult = null;
+        ResultText = "Noch keine Berechnung durchgeführt.";
+        StatusText = "";
+        IsCritical = false;
+        ShowDeviationField = false;
+        SavePdfCommand.RaiseCanExecuteChanged();
+
         References.Clear();
         for (int t = 1; t <= PartCount; t++)
             References.Add(new AttributeMsaReferenceRow(t, ""));

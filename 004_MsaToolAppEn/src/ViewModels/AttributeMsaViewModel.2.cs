@@ -249,6 +249,13 @@ public sealed class AttributeMsaViewModel : ObservableObject
                 return;
         }
 
+        _lastResult = null;
+        ResultText = "No calculation has been performed yet.";
+        StatusText = "";
+        IsCritical = false;
+        ShowDeviationField = false;
+        SavePdfCommand.RaiseCanExecuteChanged();
+
         References.Clear();
         for (int p = 1; p <= PartCount; p++) References.Add(new AttributeMsaReferenceRow(p));
 
@@ -490,8 +497,8 @@ public sealed class AttributeMsaViewModel : ObservableObject
             ResultText = string.Join("\n", lines);
             StatusText = AttributeMsaLabels.OverallStatusText(result);
             IsCritical = result.IsCritical;
-            // The deviation field follows the last successful result. It is hidden again only by a
-            // later non-critical calculation.
+            // The deviation field follows the last successful result. It is hidden again by a later
+            // non-critical calculation or a new measurement plan.
             ShowDeviationField = result.IsCritical;
             // This is set only after a successful calculation. If the calculation throws, the
             // earlier result, texts and PDF availability stay as they were.
