@@ -1505,8 +1505,8 @@ public sealed partial class SeriesViewModel : ObservableObject
     {
         // Single-feature mode also needs a control chart result, because the report layout uses
         // it.
-        var singleVerfuegbar = _lastEvaluation is not null && _lastEvaluation.IsAvailable && _lastRegelkarte is not null;
-        var mehrfachVerfuegbar = _lastKavitaetErgebnisse is { } e && e.Any(k => k.Evaluation.IsAvailable);
+        var singleVerfuegbar = !IstMehrfachwerkzeug && _lastEvaluation is not null && _lastEvaluation.IsAvailable && _lastRegelkarte is not null;
+        var mehrfachVerfuegbar = IstMehrfachwerkzeug && _lastKavitaetErgebnisse is { } e && e.Any(k => k.Evaluation.IsAvailable);
         if (!singleVerfuegbar && !mehrfachVerfuegbar)
         {
             MessageBox.Show("There are not yet enough measurement values for a report (at least 2 required).", "No Result Available", MessageBoxButton.OK, MessageBoxImage.Warning);
