@@ -1,51 +1,44 @@
+using System.Collections.Generic;
+
 namespace MsaTool.Core.AttributeMsa;
 
-/// <summary>
-/// Per-operator result; both rates are fractions in 0..1 over that operator's parts, not
-/// percentages.
-/// </summary>
-public sealed record AttributeMsaAppraiserResult
+public sealed record AttributeMsaResult
 {
+    public required double OverallAgreementPercent { get; init; }
+    public required double OverallRepeatabilityPercent { get; init; }
+    public required IReadOnlyList<AttributeMsaAppraiserResult> AppraiserResults { get; init; }
+    public required IReadOnlyList<AttributeMsaPartRow> PartRows { get; init; }
+
+    public required double? OverallKappaVsReference { get; init; }
+
     /// <summary>
-    /// Same 1-based number as the OperatorNumber of the input measurements.
+    /// Agreement and repeatability are fractions, not percent: 1.0 means 100 %, so VeryGood
+    /// agreement requires every judgement to match.
     /// </summary>
-    public required int OperatorNumber { get; init; }
+    public AgreementCategory AgreementCategory =>
+        OverallAgreementPercent >= 1.0 ? AgreementCategory.VeryGood :
+        OverallAgreementPercent >= 0.90 ? AgreementCategory.Good : AgreementCategory.NeedsImprovement;
 
-    /// <summary>Wiederholungsgenauigkeit (Selbst-Uebereinstimmung) ueber Teile — Minitab-"Within Appraiser"</summary>
-    public required double RepeatabilityPercent { get; init; }
+    public RepeatabilityCategory RepeatabilityCategory =>
+        OverallRepeatabilityPercent >= 0.90 ? RepeatabilityCategory.Stable :
+        OverallRepeatabilityPercent >= 0.80 ? RepeatabilityCategory.LimitedStable : RepeatabilityCategory.Unstable;
 
-    /// <summary>Uebereinstimmung mit dem bekannten Standard ueber Teile — Minitab-"Each Appraiser vs Standard"</summary>
-    public required double AgreementPercent { get; init; }
+    public KappaCategory KappaCategory =>
+        OverallKappaVsReference is null ? KappaCategory.NotDeterminable :
+        OverallKappaVsReference >= 0.90 ? KappaCategory.VeryGood :
+        OverallKappaVsReference >= 0.70 ? KappaCategory.ConditionallyAcceptable : KappaCategory.NotAcceptable;
 
-    /// <summary>Cohens Kappa gegen den Referenzwert — null, falls nicht berechenbar</summary>
-    public required double? KappaVsReference { get; init; }
-}
+    public bool IsFullyGood =>
+        OverallAgreementPercent >= 1.0 && OverallRepeatabilityPercent >= 0.90 && KappaCategory == KappaCategory.VeryGood;
 
-/// <summary>
-/// Eine Zeile in der Vergleichsbeurteilungs-Tabelle: ein Teil, ein Pruefer, alle seine
-/// Wiederholungen. <see cref="IsSelfConsistent"/> und <see cref="MatchesReference"/>
-/// bewerten die Zeile — nur beides zusammen bewertet einen Pruefer als bestanden.
-/// </summary>
-public sealed record AttributeMsaPartRow
-{
+    public bool IsCritical =>
+        OverallAgreementPercent < 0.90 || OverallRepeatabilityPercent < 0.80 || KappaCategory == KappaCategory.NotAcceptable;
+
     /// <summary>
-    /// Part and operator numbers are 1-based, as assigned by the calculator.
+    /// IsFullyGood is tested first. A null kappa is NotDeterminable, which is neither VeryGood nor
+    /// NotAcceptable, so such a result can never be Suitable, only LimitedSuitable or NotSuitable.
     /// </summary>
-    public required int PartNumber { get; init; }
-    /// <summary>
-    /// true means Gut, false means Schlecht.
-    /// </summary>
-    public required bool Reference { get; init; }
-    public required int OperatorNumber { get; init; }
-    /// <summary>
-    /// An empty list counts as self-consistent but never matches the reference; the calculator
-    /// always supplies RepetitionCount trials, at least 2.
-    /// </summary>
-    public required IReadOnlyList<bool> Trials { get; init; }
-
-    /// <summary>true wenn alle Wiederholungen derselbe Wert sind (konsistent, unabhaengig vom Referenzwert)</summary>
-    public bool IsSelfConsistent => Trials.Distinct().Count() <= 1;
-
-    /// <summary>true wenn konsistent UND gleich dem Referenzwert (passt zur Referenz)</summary>
-    public bool MatchesReference => IsSelfConsistent && Trials.Count > 0 && Trials[0] == Reference;
+    public SuitabilityCategory Suitability =>
+        IsFullyGood ? SuitabilityCategory.Suitable :
+        IsCritical ? SuitabilityCategory.NotSuitable : SuitabilityCategory.LimitedSuitable;
 }
