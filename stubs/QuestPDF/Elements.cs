@@ -464,7 +464,7 @@ namespace QuestPDF.Elements
                         // A word wider than a whole line is broken between characters.
                         while (wordWidth > maxWidth - line.Width + Ctx.Eps && word.Length > 1)
                         {
-                            var n = (int)font.BreakText(word, Math.Max(0, maxWidth - line.Width));
+                            var n = font.BreakText(word, Math.Max(0, maxWidth - line.Width));
                             if (n == 0 && line.Runs.Count > 0) { NewLine(font); continue; }
                             n = Math.Max(1, n);
                             var part = word[..n];
