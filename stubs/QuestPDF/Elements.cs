@@ -2,6 +2,7 @@
 // Each element measures itself in a given space (Wrap: nothing fits, Partial: a part fits and the
 // rest goes to the next page, Full: everything fits) and draws the part that fits, remembering where
 // it stopped. Not the QuestPDF library.
+using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
 using Svg.Skia;
@@ -101,7 +102,7 @@ namespace QuestPDF.Elements
     /// <summary>Border lines centred on the edges of the box; black unless BorderColor is set.</summary>
     internal sealed class BorderElement(float left, float top, float right, float bottom) : Wrapper
     {
-        public Color Color { get; set; } = new(0xFF000000);
+        public Color Color { get; set; } = Colors.Black;
 
         public override void Draw(Ctx c, float x, float y, float w, float h)
         {
@@ -191,7 +192,7 @@ namespace QuestPDF.Elements
         {
             if (c.Canvas is null)
                 return;
-            using var paint = Paint(new Color(0xFF000000));
+            using var paint = Paint(Colors.Black);
             c.Canvas.DrawRect(SKRect.Create(x, y, w, thickness), paint);
         }
     }
@@ -434,7 +435,7 @@ namespace QuestPDF.Elements
             {
                 var style = span.Style.Over(c.DefaultStyle);
                 var font = c.Fonts.Get(style.Size ?? 12, style.IsBold ?? false, style.IsItalic ?? false);
-                var color = style.Fill ?? new Color(0xFF000000);
+                var color = style.Fill ?? Colors.Black;
                 var text = span.Kind switch
                 {
                     SpanKind.PageNumber => c.PageNumber.ToString(),
