@@ -4,16 +4,16 @@ using System.Text.RegularExpressions;
 namespace MsaTool.App.Shared.Validation;
 
 /// <summary>
-/// Strikte Wert-Parsung für Ein-reelles-Dezimal-Integer-Felder (z. B. Zielpositions-Nanometer).
-/// Erlaubt optionales führendes +/- gefolgt von nur Ziffern, kein Tausender-Trenner, kein Nachkompastellenanteil, kein Exponent.
-/// Framework-unabhängige MVVM-Hilfe (kein WPF/WinForms, Stufe 8 Erweiterungsvertrag): kann von WPF und WinForms ViewModels/Handlern aufgerufen werden,
-/// bevor eine mutauflösende Schaltfläche ausgelöst wird.
+/// Strikte Wert-Parsung für ganzzahlige Eingabefelder.
+/// Erlaubt optionales führendes +/- gefolgt von nur Ziffern, kein Tausender-Trenner, kein Nachkommastellenanteil, kein Exponent.
+/// Framework-unabhängige MVVM-Hilfe (kein WPF/WinForms): kann von WPF und WinForms ViewModels/Handlern aufgerufen werden,
+/// bevor eine datenändernde Schaltfläche ausgelöst wird.
 /// </summary>
 public static class IntegerValueParser
 {
     private static readonly Regex Pattern = new(@"^[+-]?\d+$", RegexOptions.Compiled);
 
-    /// <summary>Parst den optionalen führenden Vorzeichen, ganzzahlt-basierte Textdaten in ein Ganzzahlwert in <paramref name="value"/>; null/leer/defekt liefert <c>false</c>.</summary>
+    /// <summary>Parst Text aus optionalem führendem Vorzeichen und Ziffern in einen Ganzzahlwert in <paramref name="value"/>; null/leer/defekt liefert <c>false</c>.</summary>
     public static bool TryParse(string? input, out int value)
     {
         value = 0;

@@ -4,10 +4,10 @@ using System.Text.RegularExpressions;
 namespace MsaTool.App.Shared.Validation;
 
 /// <summary>
-/// Strikte Wert-Parsung für Ein-reelles-Dezimal-Felder (MMC-Messwert).
-/// Erlaubt optionales führendes +/- gefolgt von einem Dezimalpunkt oder Komma, kein Tausender-Trenner, kein Exponent.
-/// Framework-unabhängige MVVM-Hilfe (kein WPF/WinForms, Stufe 8 Erweiterungsvertrag): kann von WPF und WinForms ViewModels/Handlern aufgerufen werden,
-/// bevor eine mutauflösende Schaltfläche ausgelöst wird.
+/// Strikte Wert-Parsung für dezimale Messwert-Felder.
+/// Erlaubt optionales führendes +/- gefolgt von Ziffern, optional mit einem Dezimalpunkt oder Komma und weiteren Ziffern, kein Tausender-Trenner, kein Exponent.
+/// Framework-unabhängige MVVM-Hilfe (kein WPF/WinForms): kann von WPF und WinForms ViewModels/Handlern aufgerufen werden,
+/// bevor eine datenändernde Schaltfläche ausgelöst wird.
 /// </summary>
 public static class MeasurementValueParser
 {
@@ -17,7 +17,7 @@ public static class MeasurementValueParser
     /// </summary>
     private static readonly Regex Pattern = new(@"^[+-]?\d+([.,]\d+)?$", RegexOptions.Compiled);
 
-    /// <summary>Parst den optionalen führenden Vorzeichen, ganzzahlt-basierte Dezimaltextdaten in ein il-invariantes Ganzmaßwert in <paramref name="value"/>; null/leer/defekt liefert <c>false</c>.</summary>
+    /// <summary>Parst Text aus optionalem führendem Vorzeichen, Ziffern und optionalem Dezimalteil kulturunabhängig in einen Messwert in <paramref name="value"/>; null/leer/defekt liefert <c>false</c>.</summary>
     public static bool TryParse(string? input, out double value)
     {
         value = 0;
