@@ -8,7 +8,6 @@ using MsaTool.App.Common;
 using MsaTool.Core.AttributeCapability;
 using MsaTool.App.Reports;
 using QuestPDF.Fluent;
-using PdfSaveDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace MsaTool.App.ViewModels;
 
@@ -567,7 +566,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
         }
 
         // The default name starts with the local date as eight digits, year first.
-        var dialog = new PdfSaveDialog
+        var dialog = new Microsoft.Win32.SaveFileDialog
         {
             FileName = $"{DateTime.Now:yyyyMMdd}_AttributiveFaehigkeit_Report.pdf",
             Filter = "PDF-Dateien (*.pdf)|*.pdf",
