@@ -573,8 +573,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
             Title = "Report als PDF speichern"
         };
 
-        var result = dialog.ShowDialog();
-        if (result != true)
+        if (dialog.ShowDialog() != true)
             return;
 
         try
