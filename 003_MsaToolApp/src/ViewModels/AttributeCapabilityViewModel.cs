@@ -473,7 +473,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
 
             // A chart needs at least two subgroups. With one, the chart is reset to null so a
             // stale chart from an earlier run cannot affect the verdict.
-            if (Subgroups.Count >= 2)
+            if (Subgroups.Count >= AttributeControlChartAnalysis.MinimumSubgroupCount)
             {
                 var chart = AttributeControlChartAnalysis.Calculate(input.Subgroups, method);
                 _lastControlChart = chart;
