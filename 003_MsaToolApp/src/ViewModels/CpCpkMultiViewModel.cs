@@ -7,6 +7,7 @@ using MsaTool.App.Reports;
 using MsaTool.Core.DataStorage;
 using MsaTool.Core.ProcessCapability;
 using MsaTool.Core.SetupLibrary;
+using MsaTool.Core.Statistics;
 using QuestPDF.Fluent;
 
 namespace MsaTool.App.ViewModels;
@@ -331,7 +332,7 @@ public sealed class CpCpkMultiViewModel : ObservableObject
         {
             // Cavities with fewer than five values are collected and skipped rather than treated
             // as an error. The remaining cavities are still calculated.
-            if (values.Count < 5)
+            if (values.Count < AndersonDarlingTest.MinimumSampleSize)
             {
                 zuWenigeWerte.Add(name);
                 continue;
