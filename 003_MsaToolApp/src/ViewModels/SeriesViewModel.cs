@@ -967,7 +967,7 @@ namespace MsaTool.App.ViewModels
 
             AuswertungChartImage = SeriesAuswertungChartBuilder.Build(messwerte, Lsl.Value, Nominal.Value, Usl.Value, IstMehrfachwerkzeug, Kavitaetenanzahl, _lastRegelkarte);
 
-            var result = SeriesEvaluationCalculator.Calculate(BuildSetup(), messwerte, 40);
+            var result = SeriesEvaluationCalculator.Calculate(BuildSetup(), messwerte, SeriesEvaluationCalculator.StandardFensterGroesse);
             _lastEvaluation = result;
             SavePdfCommand.RaiseCanExecuteChanged();
             if (!result.IsAvailable)
@@ -1031,7 +1031,7 @@ namespace MsaTool.App.ViewModels
                 proKavitaet.Add((kavitaet, gruppe));
                 // An empty cavity still gets a result, and BuildKavitaetAuswertungText reports it
                 // as not yet evaluable.
-                proKavitaetErgebnis[kavitaet] = SeriesEvaluationCalculator.Calculate(setup, gruppe, 40);
+                proKavitaetErgebnis[kavitaet] = SeriesEvaluationCalculator.Calculate(setup, gruppe, SeriesEvaluationCalculator.StandardFensterGroesse);
             }
 
             var regelkarte = SeriesControlChartCalculator.CalculatePooled(setup, proKavitaet);
