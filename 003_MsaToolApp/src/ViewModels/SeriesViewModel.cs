@@ -927,9 +927,9 @@ namespace MsaTool.App.ViewModels
             AktualisiereHistorie(messwerte);
 
             // From 500 stored values on, a notice recommends starting a new series.
-            ZeigeKapazitaetsHinweis = messwerte.Count >= 500;
+            ZeigeKapazitaetsHinweis = messwerte.Count >= SeriesRepository.EmpfohleneMaximalgroesse;
             KapazitaetsHinweis = ZeigeKapazitaetsHinweis
-                ? $"Diese Serie hat {messwerte.Count} Messwerte - Pelvotor empfiehlt ab ca. {500} eine neue Serie zu beginnen (siehe Button unten)."
+                ? $"Diese Serie hat {messwerte.Count} Messwerte - Pelvotor empfiehlt ab ca. {SeriesRepository.EmpfohleneMaximalgroesse} eine neue Serie zu beginnen (siehe Button unten)."
                 : "";
 
             if (messwerte.Count == 0)
