@@ -52,10 +52,10 @@ public sealed class SeriesChooserViewModel : ObservableObject
 
         bool geladen;
         SeriesSetup? setup;
-        long zeitpunkt;
+        long revision;
         try
         {
-            geladen = _repository.TryLoadSetup(nummer, out setup, out zeitpunkt);
+            geladen = _repository.TryLoadSetup(nummer, out setup, out revision);
         }
         catch (DataStorageException ex)
         {
@@ -70,7 +70,7 @@ public sealed class SeriesChooserViewModel : ObservableObject
         {
             // In this branch the part number comes from the loaded setup; the typed value is not
             // assigned.
-            viewModel.LoadFromSetup(setup, zeitpunkt);
+            viewModel.LoadFromSetup(setup, revision);
         }
         else
         {
