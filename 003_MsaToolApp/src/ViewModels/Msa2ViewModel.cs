@@ -206,15 +206,15 @@ public sealed class Msa2ViewModel : ObservableObject
         SavePdfCommand.RaiseCanExecuteChanged();
         // Running number across all rows. With 10 parts, 2 operators and 2 repetitions there are
         // 40 rows, and part 2, operator 1, repetition 1 gets number 5.
-        var laufendeTeilenummer = 1;
+        var laufendeNummer = 1;
         for (var t = 1; t <= PartCount; t++)
         {
             for (var p = 1; p <= OperatorCount; p++)
             {
                 for (var w = 1; w <= RepetitionCount; w++)
                 {
-                    Measurements.Add(new GageRRMeasurementRow(laufendeTeilenummer, t, p, w, null));
-                    laufendeTeilenummer++;
+                    Measurements.Add(new GageRRMeasurementRow(laufendeNummer, t, p, w, null));
+                    laufendeNummer++;
                 }
             }
         }
