@@ -253,8 +253,8 @@ public sealed class Msa2ViewModel : ObservableObject
         {
             // Only the first line is checked for a header. One unparsable token drops the whole
             // line, including any numbers on it.
-            var erstesToken = zeilen[0].Split(trennzeichen, StringSplitOptions.RemoveEmptyEntries);
-            var enthaeltNichtZahl = erstesToken.Any(t => TryParseMesswert(t) == null);
+            var ersteZeileTokens = zeilen[0].Split(trennzeichen, StringSplitOptions.RemoveEmptyEntries);
+            var enthaeltNichtZahl = ersteZeileTokens.Any(t => TryParseMesswert(t) == null);
             if (enthaeltNichtZahl)
             {
                 startIndex = 1; // Kopfzeile ueberspringen
