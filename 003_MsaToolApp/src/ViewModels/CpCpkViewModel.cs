@@ -1145,8 +1145,8 @@ namespace MsaTool.App.ViewModels
         /// </summary>
         private bool IstUnplausibel(double wert, double usl, double lsl)
         {
-            double toleranz = (usl - lsl) * AusreisserSchwellenfaktor;
-            return wert < lsl - toleranz || wert > usl + toleranz;
+            double grenze = (usl - lsl) * AusreisserSchwellenfaktor;
+            return wert < lsl - grenze || wert > usl + grenze;
         }
 
         /// <summary>

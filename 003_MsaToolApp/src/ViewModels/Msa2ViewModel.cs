@@ -507,8 +507,8 @@ public sealed class Msa2ViewModel : ObservableObject
     private bool IstUnplausibel(double wert, double usl, double lsl)
     {
         // Expects usl > lsl; Calculate only calls this when both limits are set in that order.
-        var toleranzbreite = (usl - lsl) * AusreisserSchwellenfaktor;
-        return wert < lsl - toleranzbreite || wert > usl + toleranzbreite;
+        var grenze = (usl - lsl) * AusreisserSchwellenfaktor;
+        return wert < lsl - grenze || wert > usl + grenze;
     }
 
     private void SavePdf()
