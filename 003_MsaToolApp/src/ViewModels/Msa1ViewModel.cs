@@ -297,7 +297,7 @@ public sealed class Msa1ViewModel : ObservableObject
     /// </summary>
     private void LoadExampleData()
     {
-        var cases = new[]
+        var values = new[]
         {
             499.997, 499.997, 499.998, 500.013, 499.998, 499.973, 500.006, 499.995, 499.996, 500.002,
             500.004, 500.021, 500.012, 500.002, 499.987, 499.982, 500.004, 500.024, 500.001, 499.998,
@@ -328,9 +328,9 @@ public sealed class Msa1ViewModel : ObservableObject
 
         // Replaces the whole table; the example rows are numbered 1..50.
         Measurements.Clear();
-        for (var i = 0; i < cases.Length; i++)
+        for (var i = 0; i < values.Length; i++)
         {
-            Measurements.Add(new MeasurementRow(i + 1, cases[i]));
+            Measurements.Add(new MeasurementRow(i + 1, values[i]));
         }
     }
 
