@@ -1154,6 +1154,6 @@ namespace MsaTool.App.ViewModels
         /// </summary>
         internal static double? TryParseValue(string token) => MeasurementValueParser.TryParse(token.Trim(), out double value)
             ? value
-            : (double?)null;
+            : null;
     }
 }

@@ -313,7 +313,7 @@ public sealed class Msa2ViewModel : ObservableObject
     internal static double? TryParseMesswert(string token) =>
         Shared.Validation.MeasurementValueParser.TryParse(token.Trim(), out var value)
             ? value
-            : (double?)null;
+            : null;
 
     /// <summary>
     /// Musterdatensatz fuer einen Schnellstart/Selbsttest:
