@@ -340,8 +340,7 @@ public sealed class AttributeMsaViewModel : ObservableObject
         foreach (var line in rawLines)
         {
             // A null result means the line is not a recognised pass/fail judgment.
-            var k = AttributeValueParser.TryParse(line);
-            if (k is { } v)
+            if (AttributeValueParser.TryParse(line) is { } v)
                 parsed.Add(v);
             else
                 unparseable.Add(line);

@@ -381,8 +381,7 @@ public sealed class Msa1ViewModel : ObservableObject
         {
             foreach (var tok in lines[i].Split(seps, StringSplitOptions.RemoveEmptyEntries))
             {
-                var parsed = ParseValue(tok);
-                if (parsed is { } v)
+                if (ParseValue(tok) is { } v)
                 {
                     values.Add(v);
                 }
