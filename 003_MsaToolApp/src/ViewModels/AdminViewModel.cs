@@ -133,7 +133,7 @@ public sealed class AdminViewModel : ObservableObject
     /// <summary>
     /// Uses the same product folder name as ProductFolderName.
     /// </summary>
-    private readonly DataStorageAdminService _datenspeicherService = new("QM-Toolbox");
+    private readonly DataStorageAdminService _datenspeicherService = new(ProductFolderName);
     private string _sicherungsZielpfad = "";
     private string _msaArchivOrdner = "";
     private string _sicherungsStatusText = "";
