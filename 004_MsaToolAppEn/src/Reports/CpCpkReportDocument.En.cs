@@ -52,7 +52,7 @@ public static class CpCpkReportDocument
                             c.Item().Text($"Part: {vm.Bauteil}");
                             c.Item().Text($"Characteristic: {vm.Merkmal}");
                             c.Item().Text($"Part Number: {vm.Teilenummer}");
-                            // [D32] new drawing field -- drawing revision of the assembly drawing.
+                            // Drawing revision of the assembly drawing.
                             c.Item().Text($"Drawing: {(string.IsNullOrWhiteSpace(vm.Zeichnungsrevision) ? "-" : vm.Zeichnungsrevision)}");
                             c.Item().Text($"Machine: {vm.Maschine}");
                         });
@@ -340,7 +340,7 @@ public static class CpCpkReportDocument
                     // Repeats the verdict box from the first page with the same text and colour,
                     // so the signature page stands on its own.
                     col.Item().Background(assessmentColor).Padding(12).Text($"ASSESSMENT: {freigabeLabel}").FontSize(14).Bold();
-                    // [D23] stability hint on the report.
+                    // Stability hint on the report.
                     if (!controlChart.IsStable)
                     {
                         col.Item().PaddingTop(10).Background(Colors.Orange.Lighten4).Border(0.75f).BorderColor(Colors.Orange.Darken2).Padding(10)
