@@ -17,10 +17,10 @@ namespace MsaTool.App.En
         /// </summary>
         private const string ProductFolderName = "QM-Toolbox English";
 
-        // S28: product folder shared with the administrator PIN reset.
+        // Product folder shared with the administrator PIN reset.
         internal const string AdminProductFolderName = "QM-Toolbox English";
 
-        // S26: resolved once at process start; an invalid test-mode configuration ends the process.
+        // Resolved once at process start; an invalid test-mode configuration ends the process.
         private static readonly bool TestModus = TestModeGuard.PruefeOderBeenden();
 
         /// <summary>
@@ -28,11 +28,11 @@ namespace MsaTool.App.En
         /// </summary>
         public static MsaTool.App.En.Licensing.LicenseGateService License { get; } = new();
 
-        // S31: persists the last unhandled crash so support can ask for it after a customer report.
+        // Persists the last unhandled crash so support can ask for it after a customer report.
         private static readonly MsaTool.App.Shared.CrashLog CrashLogger =
             MsaTool.App.Shared.CrashLog.ForProduct(ProductFolderName);
 
-        /// <summary>Test mode (S26): TEST MODE banner and TEST title prefix.</summary>
+        /// <summary>Test mode: TEST MODE banner and TEST title prefix.</summary>
         public static bool IstTestModus => TestModus;
 
         public App()
@@ -87,7 +87,7 @@ namespace MsaTool.App.En
         {
             base.OnStartup(e);
 
-            // S28: a UAC-elevated relaunch shows only the administrator PIN reset.
+            // A UAC-elevated relaunch shows only the administrator PIN reset.
             if (AdminElevatedPinReset.IsRequested(e.Args))
             {
                 // The SID may be null when the arguments carry none. The window accepts that.

@@ -20,7 +20,7 @@ namespace MsaTool.App.En
         {
             InitializeComponent();
 
-            // S26: clear test-mode marking.
+            // Clear test-mode marking.
             if (App.IstTestModus)
             {
                 Title = "TEST MODE - " + Title;

@@ -5,7 +5,7 @@ using MsaTool.Core.DataStorage;
 namespace MsaTool.App.En
 {
     /// <summary>
-    /// Startup check of the test mode (S26).
+    /// Startup check of the test mode.
     /// </summary>
     internal static class TestModeGuard
     {

@@ -7,7 +7,7 @@ using Wpf = System.Windows;
 namespace MsaTool.App.En.Views
 {
     /// <summary>
-    /// Elevated reset window (S28, UAC approach). This window only runs inside the
+    /// Elevated reset window (UAC approach). This window only runs inside the
     /// UAC-elevated process.
     /// </summary>
     public partial class AdminElevatedPinResetWindow : Wpf.Window
