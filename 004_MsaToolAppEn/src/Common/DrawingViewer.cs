@@ -42,14 +42,14 @@ namespace MsaTool.App.En.Common
                     ExternOeffnen(dateipfad);
                     return;
                 }
-                // The dialog text states 10 pages; it must agree with the limit that
-                // UeberschreitetAnzeigegrenze checks.
+                // The dialog text states MaxAnzeigeSeiten, the limit that UeberschreitetAnzeigegrenze
+                // checks.
                 if (PdfSeitenRenderer.UeberschreitetAnzeigegrenze(seiten))
                 {
                     var antwort = MessageBox.Show(
-                        $"This PDF has {seiten} pages. The toolbox displays at most {10} pages internally; the file itself is stored completely.\n\n" +
+                        $"This PDF has {seiten} pages. The toolbox displays at most {PdfSeitenRenderer.MaxAnzeigeSeiten} pages internally; the file itself is stored completely.\n\n" +
                         "Yes: open the complete file in the default program\n" +
-                        $"No: show only the first {10} pages in the toolbox\n" +
+                        $"No: show only the first {PdfSeitenRenderer.MaxAnzeigeSeiten} pages in the toolbox\n" +
                         "Cancel: do not open",
                         "Display limit",
                         MessageBoxButton.YesNoCancel,
