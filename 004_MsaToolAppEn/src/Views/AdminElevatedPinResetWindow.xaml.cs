@@ -66,7 +66,7 @@ namespace MsaTool.App.En.Views
             var neuePinWiederholung = NewPinConfirmBox.Password;
             if (!MsaTool.Core.Administration.AdminPinPolicy.IsValidPin(neuePin))
             {
-                EntryFehlerText.Text = string.Format("New PIN must have at least {0} digits (digits only).", 6);
+                EntryFehlerText.Text = string.Format("New PIN must have at least {0} digits (digits only).", MsaTool.Core.Administration.AdminPinPolicy.MinimumPinLength);
                 return;
             }
 
