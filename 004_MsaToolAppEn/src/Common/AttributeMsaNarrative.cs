@@ -25,9 +25,9 @@ public static class AttributeMsaNarrative
         {
             // Distinct lists each appraiser once even when several of their rows failed.
             string who = string.Join(", ", group.Select(r => appraiserDisplayName(r.OperatorNumber)).Distinct());
-            bool internal_ = group.Any(r => !r.IsSelfConsistent);
-            bool ref_ = group.Any(r => !r.MatchesReference);
-            string what = (internal_, ref_) switch
+            bool inconsistent = group.Any(r => !r.IsSelfConsistent);
+            bool deviates = group.Any(r => !r.MatchesReference);
+            string what = (inconsistent, deviates) switch
             {
                 (true, true) => "deviating and non-repeatable assessments",
                 (true, false) => "non-repeatable assessments (the repetitions do not agree)",
