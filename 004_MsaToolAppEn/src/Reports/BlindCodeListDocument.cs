@@ -90,13 +90,13 @@ public static class BlindCodeListDocument
                             // A part missing from the references and a part whose value is still
                             // null both print "not yet recorded", so the sheet cannot tell them
                             // apart.
-                            var ref_ = referenceByTeil.TryGetValue(teil, out var v)
+                            var referenceText = referenceByTeil.TryGetValue(teil, out var v)
                                 ? (v is null ? "not yet recorded" : (v.Value ? "Pass" : "Fail"))
                                 : "not yet recorded";
 
                             Cell($"{teil}", table);
                             CodeCell(plan.BlindCodes[teil], table);
-                            Cell(ref_, table);
+                            Cell(referenceText, table);
                         }
                     });
 
