@@ -676,11 +676,11 @@ public static class SeriesReportDocument
         double[] streuungDaten = BuildStreuungskartenDaten(regelkarte.ChartTyp, ergebnis.Messwerte);
         // Only points strictly above UCL or below LCL count as violations. A value exactly on a
         // limit still reads as in control.
-        bool hauptdiagrammVL = hauptDaten.Any(v => v > regelkarte.UpperControlLimit!.Value || v < regelkarte.LowerControlLimit!.Value);
-        bool streuungsdiagrammVL = streuungDaten.Any(v => v > regelkarte.StreuungUpperControlLimit!.Value || v < regelkarte.StreuungLowerControlLimit!.Value);
+        bool hauptdiagrammVerletzt = hauptDaten.Any(v => v > regelkarte.UpperControlLimit!.Value || v < regelkarte.LowerControlLimit!.Value);
+        bool streuungsdiagrammVerletzt = streuungDaten.Any(v => v > regelkarte.StreuungUpperControlLimit!.Value || v < regelkarte.StreuungLowerControlLimit!.Value);
         // Either chart alone is enough for OUT OF CONTROL. An empty data set has no violations and
         // reads IN CONTROL.
-        return !hauptdiagrammVL && !streuungsdiagrammVL ? "IN CONTROL" : "OUT OF CONTROL - control limits violated";
+        return !hauptdiagrammVerletzt && !streuungsdiagrammVerletzt ? "IN CONTROL" : "OUT OF CONTROL - control limits violated";
     }
 
     /// <summary>
