@@ -63,11 +63,11 @@ public static class AttributeMsaCharts
         // The triangle points down with its tip on the band's top edge (y 26). Its base is 5 units
         // higher and 12 wide.
         var tipY = 26.0;
-        var apexY = tipY - 5;
+        var baseY = tipY - 5;
         // Displayed text follows the current culture; only coordinates need invariant formatting.
         var valueText = value.ToString("0.0%", CultureInfo.CurrentCulture);
-        sb.Append(CultureInfo.InvariantCulture, $"<polygon points=\"{xp:F2},{tipY:F2} {xp - 6:F2},{apexY:F2} {xp + 6:F2},{apexY:F2}\" fill=\"#1E1E2F\"/>");
-        sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{xp:F2}\" y=\"{apexY - 3:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#1E1E2F\">{valueText}</text>");
+        sb.Append(CultureInfo.InvariantCulture, $"<polygon points=\"{xp:F2},{tipY:F2} {xp - 6:F2},{baseY:F2} {xp + 6:F2},{baseY:F2}\" fill=\"#1E1E2F\"/>");
+        sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{xp:F2}\" y=\"{baseY - 3:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#1E1E2F\">{valueText}</text>");
 
         sb.Append("</svg>");
         return sb.ToString();
