@@ -123,7 +123,7 @@ public static class CpCpkReportDocument
                         // Without short-term data the short-term standard deviation, Cp and Cpk
                         // all show n/a. The Standard Deviation row therefore reports the
                         // short-term value, not the overall one.
-                        string cpText = result.IsShortTermAvailable ? $"{result.StdDevShortTerm:0.00000}" : "n/a";
+                        string stdDevText = result.IsShortTermAvailable ? $"{result.StdDevShortTerm:0.00000}" : "n/a";
                         string cpValue = result.IsShortTermAvailable ? $"{result.Cp:0.000}" : "n/a";
                         string cpkValue = result.IsShortTermAvailable ? $"{result.Cpk:0.000}" : "n/a";
                         Cell("Mean");
@@ -132,7 +132,7 @@ public static class CpCpkReportDocument
                         Cell(cpValue);
 
                         Cell("Standard Deviation");
-                        Cell(cpText);
+                        Cell(stdDevText);
                         Cell(result.ShortTermIndexKLabel);
                         Cell(cpkValue);
 
