@@ -108,9 +108,9 @@ public static class Msa2Charts
             ("GRR", result.PercentStudyVarGrr),
             ("PV", result.PercentStudyVarPart)
         };
-        // Despite the name, this is the vertical scale: the tallest bar plus 20% headroom, at
-        // least 0.1 so an all-zero result still divides safely.
-        var xMax = Math.Max(components.Max(c => c.Item2) * 1.2, 0.1);
+        // The vertical scale: the tallest bar plus 20% headroom, at least 0.1 so an all-zero
+        // result still divides safely.
+        var yMax = Math.Max(components.Max(c => c.Item2) * 1.2, 0.1);
 
         // Axis label zones.
         const double leftLabelWidth = 55.0;
@@ -131,13 +131,13 @@ public static class Msa2Charts
 
         for (int i = 0; i <= 5; i++)
         {
-            var xVal = xMax * i / 5.0;
-            var py = 15.0 + plotHeight - (xVal / xMax) * plotHeight;
+            var yVal = yMax * i / 5.0;
+            var py = 15.0 + plotHeight - (yVal / yMax) * plotHeight;
             sb.Append(CultureInfo.InvariantCulture,
                 $"<line x1=\"{leftLabelWidth:F2}\" y1=\"{py:F2}\" x2=\"{width - rightLabelWidth:F2}\" y2=\"{py:F2}\" stroke=\"#eeeeee\" stroke-width=\"1\"/>");
             // The "0%" format multiplies by 100, so components are fractions: 0.25 prints as 25%.
             sb.Append(CultureInfo.InvariantCulture,
-                $"<text x=\"{leftLabelWidth - 6.0:F2}\" y=\"{py + 3.0:F2}\" font-size=\"8\" text-anchor=\"end\" fill=\"#333333\">{xVal:0%}</text>");
+                $"<text x=\"{leftLabelWidth - 6.0:F2}\" y=\"{py + 3.0:F2}\" font-size=\"8\" text-anchor=\"end\" fill=\"#333333\">{yVal:0%}</text>");
         }
 
         // Each component gets an equal slot with its bar centered in the middle half; at width 700
@@ -149,7 +149,7 @@ public static class Msa2Charts
         for (int i = 0; i < components.Length; i++)
         {
             var (label, value) = components[i];
-            var barHeight = (value / xMax) * plotHeight;
+            var barHeight = (value / yMax) * plotHeight;
             var px = leftLabelWidth + (barSlot * i) + ((barSlot - barWidth) / 2);
             var py = 15.0 + plotHeight - barHeight;
 
@@ -245,10 +245,10 @@ public static class Msa2Charts
         }
 
         // When there are many parts, show only a sparse subset of labels (every n-th) so they don't cram together on one row.
-        var part_label_step = Math.Max(1, partCount / 20);
+        var partLabelStep = Math.Max(1, partCount / 20);
         // Example: 60 parts give a step of 3 and labels 1, 4, ..., 58; below 40 parts every part
         // is labeled.
-        for (int i = 0; i < partCount; i += part_label_step)
+        for (int i = 0; i < partCount; i += partLabelStep)
         {
             var px = Px(i);
             // Labels are 1-based part numbers.
