@@ -122,14 +122,14 @@ public static class Msa2ReportDocument
                             columns.RelativeColumn(1.2f);
                         });
 
-                        static void Head(string text, ref TableDescriptor a)
+                        static void Head(string text, ref TableDescriptor table)
                         {
-                            a.Cell().Background(Colors.Grey.Lighten3).Border(0.75f).Padding(6).Text(text).Bold();
+                            table.Cell().Background(Colors.Grey.Lighten3).Border(0.75f).Padding(6).Text(text).Bold();
                         }
 
-                        static void Cell(string text, ref TableDescriptor a)
+                        static void Cell(string text, ref TableDescriptor table)
                         {
-                            a.Cell().Border(0.75f).Padding(6).Text(text);
+                            table.Cell().Border(0.75f).Padding(6).Text(text);
                         }
 
                         Head("Component", ref table);
@@ -232,14 +232,14 @@ public static class Msa2ReportDocument
                                 columns.RelativeColumn(1.3f);
                             });
 
-                            static void Head(string text, ref TableDescriptor a)
+                            static void Head(string text, ref TableDescriptor table)
                             {
-                                a.Cell().Background(Colors.Grey.Lighten3).Border(0.75f).Padding(3).Text(text).FontSize(9).Bold();
+                                table.Cell().Background(Colors.Grey.Lighten3).Border(0.75f).Padding(3).Text(text).FontSize(9).Bold();
                             }
 
-                            static void Cell(string text, ref TableDescriptor a)
+                            static void Cell(string text, ref TableDescriptor table)
                             {
-                                a.Cell().Border(0.75f).Padding(3).Text(text).FontSize(9);
+                                table.Cell().Border(0.75f).Padding(3).Text(text).FontSize(9);
                             }
 
                             Head("Source", ref table);
@@ -278,9 +278,9 @@ public static class Msa2ReportDocument
                                 }
                             });
 
-                            static void HeadCell(string header, ref TableDescriptor tableRef)
+                            static void HeadCell(string header, ref TableDescriptor table)
                             {
-                                tableRef.Cell().Background(Colors.Grey.Lighten3).Border(0.75f).PaddingVertical(3).PaddingHorizontal(5).Text(header).FontSize(8).Bold();
+                                table.Cell().Background(Colors.Grey.Lighten3).Border(0.75f).PaddingVertical(3).PaddingHorizontal(5).Text(header).FontSize(8).Bold();
                             }
 
                             // The header is written twice to match the two side-by-side halves.
@@ -292,9 +292,9 @@ public static class Msa2ReportDocument
                                 HeadCell("Value", ref table);
                             }
 
-                            static void Cell(string text, ref TableDescriptor tableRef)
+                            static void Cell(string text, ref TableDescriptor table)
                             {
-                                tableRef.Cell().Border(0.5f).PaddingVertical(2).PaddingHorizontal(5).Text(text).FontSize(8);
+                                table.Cell().Border(0.5f).PaddingVertical(2).PaddingHorizontal(5).Text(text).FontSize(8);
                             }
 
                             var rows = vm.Measurements.ToList();
