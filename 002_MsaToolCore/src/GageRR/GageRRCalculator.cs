@@ -147,15 +147,6 @@ public static class GageRRCalculator
         // --- Poolungsentscheidung: ist die Interaktion signifikant? ---
         // Die Interaktion wird in die Wiederholbarkeit gepoolt, wenn der p-Wert des F-Tests
         // F = MS(PO) / MS(residual) ueber dem Signifikanzniveau liegt.
-        var anovaDegreesOfFreedom = new
-        {
-            dfPart,
-            dfOperator,
-            dfPartOperator,
-            dfResidual,
-            dfTotal
-        };
-
         double pValueInteraction;
         // No F-test is possible when every cell's repetitions are identical (MS residual 0). p = 1
         // then forces pooling for any alpha below 1.
@@ -265,8 +256,8 @@ public static class GageRRCalculator
 
         var anovaTable = new List<GageRRAnovaRow>
         {
-            new() { Source = "Teil", DegreesOfFreedom = anovaDegreesOfFreedom.dfPart, SumOfSquares = ssPart, MeanSquare = msPart },
-            new() { Source = "Pruefer", DegreesOfFreedom = anovaDegreesOfFreedom.dfOperator, SumOfSquares = ssOperator, MeanSquare = msOperator }
+            new() { Source = "Teil", DegreesOfFreedom = dfPart, SumOfSquares = ssPart, MeanSquare = msPart },
+            new() { Source = "Pruefer", DegreesOfFreedom = dfOperator, SumOfSquares = ssOperator, MeanSquare = msOperator }
         };
 
         // This row is listed even after pooling, then with 0 df, 0 SS and no mean square.
@@ -291,7 +282,7 @@ public static class GageRRCalculator
         anovaTable.Add(new GageRRAnovaRow
         {
             Source = "Gesamt",
-            DegreesOfFreedom = anovaDegreesOfFreedom.dfTotal,
+            DegreesOfFreedom = dfTotal,
             SumOfSquares = ssTotal,
             MeanSquare = null
         });
