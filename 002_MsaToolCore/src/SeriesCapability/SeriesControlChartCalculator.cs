@@ -103,7 +103,7 @@ public static class SeriesControlChartCalculator
         // Each nest is grouped into rounds separately, so round numbering never mixes values from
         // different cavities.
         var rundenJeNest = jeKavitaet
-            .Select(k => (Kavitaet: k.Kavitaet, Runden: (IReadOnlyList<SeriesRunde>)SeriesRoundGrouper.GruppiereRunden(k.Messwerte)))
+            .Select(k => (Kavitaet: k.Kavitaet, Runden: SeriesRoundGrouper.GruppiereRunden(k.Messwerte)))
             .ToList();
 
         // Einlaufphase: massgeblich ist das Nest mit den wenigsten Runden.
