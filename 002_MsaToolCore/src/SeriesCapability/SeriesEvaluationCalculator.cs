@@ -51,18 +51,18 @@ public static class SeriesEvaluationCalculator
         // Runden-bewusstes Fenster: das Fenster waechst rundenweise bis wenigstens
         // windowSize Proben - eine Runde wird nie zerrissen, daher kann die
         // Fenster-Stichprobenanzahl ueber windowSize liegen.
-        var rundenText = SeriesRoundGrouper.GruppiereRunden(measurements);
+        var runden = SeriesRoundGrouper.GruppiereRunden(measurements);
         var shortTermRunden = new List<SeriesRunde>();
         var shortTermCount = 0;
         // Rounds are taken newest first until at least windowSize values are collected, so the
         // last round taken can overshoot. With a window of 40, rounds of 5 give 8 rounds and 40
         // values; rounds of 6 give 7 rounds and 42 values.
-        for (var i = rundenText.Count - 1; i >= 0 && shortTermCount < windowSize; i--)
+        for (var i = runden.Count - 1; i >= 0 && shortTermCount < windowSize; i--)
         {
             // Inserting at the front keeps the window in time order, which IsChronological = true
             // relies on.
-            shortTermRunden.Insert(0, rundenText[i]);
-            shortTermCount += rundenText[i].Werte.Count;
+            shortTermRunden.Insert(0, runden[i]);
+            shortTermCount += runden[i].Werte.Count;
         }
 
         var shortTermValues = shortTermRunden.SelectMany(r => r.Werte).ToArray();
