@@ -417,9 +417,9 @@ public sealed class SeriesRepository
             // and so on.
             var archived = Path.Combine(dir, $"messwerte_{DateTime.Now:yyyyMMdd-HHmmss}.csv");
             var n = 2;
-            while (System.IO.File.Exists(archived))
+            while (File.Exists(archived))
             {
-                var dir2 = Path.GetDirectoryName(path)!; archived = Path.Combine(dir2, $"messwerte_{DateTime.Now:yyyyMMdd-HHmmss}_{n++}.csv");
+                archived = Path.Combine(dir, $"messwerte_{DateTime.Now:yyyyMMdd-HHmmss}_{n++}.csv");
             }
             // Afterwards messwerte.csv is gone, so the next append creates it again with a header.
             // korrekturen.csv goes with it under the same time stamp: its row indexes belong to
