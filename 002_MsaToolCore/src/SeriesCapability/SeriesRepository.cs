@@ -115,7 +115,7 @@ public sealed class SeriesRepository
         EnsureAvailable();
         try
         {
-            using var lf = MaintenanceLock.AcquireShared(_guard.SystemDirectory);
+            using var maintenance = MaintenanceLock.AcquireShared(_guard.SystemDirectory);
             return body();
         }
         catch (Exception ex)
