@@ -75,10 +75,10 @@ public static class AttributeMsaCalculator
         var partRows = new List<AttributeMsaPartRow>(parts * operators);
         var repeatability = new double[operators + 1];
         var agreement = new double[operators + 1];
-        var matchedReference = new int[operators + 1];
-        var mismatchedReference = new int[operators + 1];
-        var matchedReferenceAlso = new int[operators + 1];
-        var mismatchedReferenceAlso = new int[operators + 1];
+        var schlechtVsRefSchlecht = new int[operators + 1];
+        var schlechtVsRefGut = new int[operators + 1];
+        var gutVsRefGut = new int[operators + 1];
+        var gutVsRefSchlecht = new int[operators + 1];
 
         double totalRepeatability = 0;
         int overallAgreementMatches = 0;
@@ -102,14 +102,13 @@ public static class AttributeMsaCalculator
                 totalRepeatability += selfConsistency;
                 repeatability[o] += selfConsistency;
 
-                // Each single trial is counted against the reference, not the cell as a whole. The
-                // Also counters hold trials judged Gut, the others trials judged Schlecht.
+                // Each single trial is counted against the reference, not the cell as a whole.
                 foreach (var t in cellTrials)
                 {
-                    if (t && reference) matchedReferenceAlso[o]++;
-                    else if (t) mismatchedReferenceAlso[o]++;
-                    else if (reference) mismatchedReference[o]++;
-                    else matchedReference[o]++;
+                    if (t && reference) gutVsRefGut[o]++;
+                    else if (t) gutVsRefSchlecht[o]++;
+                    else if (reference) schlechtVsRefGut[o]++;
+                    else schlechtVsRefSchlecht[o]++;
                 }
 
                 var row = new AttributeMsaPartRow
@@ -136,13 +135,13 @@ public static class AttributeMsaCalculator
         double overallAgreement = (double)overallAgreementMatches / totalCells;
 
         var appraiserResults = new List<AttributeMsaAppraiserResult>(operators);
-        int totalMatchedReference = 0, totalMismatchedReference = 0, totalMatchedAlso = 0, totalMismatchedAlso = 0;
+        int totalSchlechtVsRefSchlecht = 0, totalSchlechtVsRefGut = 0, totalGutVsRefGut = 0, totalGutVsRefSchlecht = 0;
         for (int o = 1; o <= operators; o++)
         {
-            totalMatchedReference += matchedReference[o];
-            totalMismatchedReference += mismatchedReference[o];
-            totalMatchedAlso += matchedReferenceAlso[o];
-            totalMismatchedAlso += mismatchedReferenceAlso[o];
+            totalSchlechtVsRefSchlecht += schlechtVsRefSchlecht[o];
+            totalSchlechtVsRefGut += schlechtVsRefGut[o];
+            totalGutVsRefGut += gutVsRefGut[o];
+            totalGutVsRefSchlecht += gutVsRefSchlecht[o];
 
             // Per-operator rates divide by the part count, e.g. 8 matching parts out of 10 give
             // 0.8.
@@ -151,13 +150,13 @@ public static class AttributeMsaCalculator
                 OperatorNumber = o,
                 RepeatabilityPercent = repeatability[o] / parts,
                 AgreementPercent = agreement[o] / parts,
-                KappaVsReference = CohenKappa.Compute(matchedReferenceAlso[o], mismatchedReferenceAlso[o], mismatchedReference[o], matchedReference[o]),
+                KappaVsReference = CohenKappa.Compute(gutVsRefGut[o], gutVsRefSchlecht[o], schlechtVsRefGut[o], schlechtVsRefSchlecht[o]),
             });
         }
 
         // Overall kappa uses the four counts summed over all operators, not a mean of the
         // per-operator kappas; the argument order matches the per-operator call.
-        var overallKappa = CohenKappa.Compute(totalMatchedAlso, totalMismatchedAlso, totalMismatchedReference, totalMatchedReference);
+        var overallKappa = CohenKappa.Compute(totalGutVsRefGut, totalGutVsRefSchlecht, totalSchlechtVsRefGut, totalSchlechtVsRefSchlecht);
 
         return new AttributeMsaResult
         {
