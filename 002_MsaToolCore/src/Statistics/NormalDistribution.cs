@@ -19,7 +19,7 @@ public static class NormalDistribution
             return double.NaN;
         }
 
-        double tail = LowerTailOfAbs(Math.Abs(z));
+        double tail = UpperTailOfAbs(Math.Abs(z));
         return z >= 0 ? tail : 1.0 - tail;
     }
 
@@ -96,7 +96,7 @@ public static class NormalDistribution
     /// P(Z &gt; x) for x ≥ 0, by Hart's double-precision algorithm (as given by G. West, "Better
     /// approximations to cumulative normal functions", 2005). Beyond 37 the result is 0.
     /// </summary>
-    private static double LowerTailOfAbs(double x)
+    private static double UpperTailOfAbs(double x)
     {
         if (x > 37.0)
         {
