@@ -222,8 +222,8 @@ public sealed class CpCpkSetupRepository
     /// Gibt die neue Revision zurueck.
     /// </summary>
     /// <exception cref="ArgumentException">Bei ungueltigem Record.</exception>
-    /// <exception cref="LibraryBusyException">Bibliothek gesperrt.</exception>
-    /// <exception cref="RevisionConflictException">Revision veraltet.</exception>
+    /// <exception cref="DataLockedException">Bibliothek gesperrt.</exception>
+    /// <exception cref="DataConflictException">Revision veraltet.</exception>
     /// <exception cref="DataRootUnavailableException">
     /// Der Datenwurzelordner (z. B. der Netzwerk-Freigabeordner) ist nicht erreichbar.
     /// </exception>
