@@ -17,7 +17,7 @@ public static class AdminBackupValidator
         List<string> details = [];
 
         // Exact, case-sensitive match; any other product name counts as unknown origin.
-        if (manifest.Produkt != "QM-Toolbox")
+        if (manifest.Produkt != AdminBackupManifest.ErwartetesProdukt)
         {
             probleme.Add(AdminBackupValidationProblem.UnbekannteHerkunft);
             details.Add($"Manifest nennt Produkt '{manifest.Produkt}', erwartet wurde 'QM-Toolbox'.");
@@ -25,7 +25,7 @@ public static class AdminBackupValidator
 
         // Only structure version 1 is accepted; zero, negative and newer versions are all
         // rejected.
-        if (manifest.Strukturversion <= 0 || manifest.Strukturversion > 1)
+        if (manifest.Strukturversion <= 0 || manifest.Strukturversion > AdminBackupManifest.AktuelleStrukturversion)
         {
             probleme.Add(AdminBackupValidationProblem.NichtUnterstuetzteStrukturversion);
             details.Add($"Strukturversion {manifest.Strukturversion} wird von dieser Programmversion nicht unterstuetzt (unterstuetzt bis 1).");
