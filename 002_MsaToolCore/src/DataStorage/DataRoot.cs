@@ -63,7 +63,7 @@ public sealed partial class DataRoot
             var full = folder.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // Any one of the three marks is enough.
             var looksLikeDataRoot =
-                File.Exists(Path.Combine(full, "_system", "data_format.json"))
+                File.Exists(Path.Combine(full, "_system", FormatFileName))
                 || Directory.Exists(Path.Combine(full, "SetupBibliothek"))
                 || Directory.Exists(Path.Combine(full, "SerienBibliothek"));
             if (!looksLikeDataRoot)
