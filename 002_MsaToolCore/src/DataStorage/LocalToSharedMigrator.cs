@@ -66,8 +66,7 @@ public static class LocalToSharedMigrator
         // counter alone.
         if (localReportCounter > 0)
         {
-            var sharedCounter = new CentralReportCounter(shared);
-            sharedCounter.EnsureAtLeast(localReportCounter);
+            new CentralReportCounter(shared).EnsureAtLeast(localReportCounter);
         }
         report.ZaehlerNachher = new CentralReportCounter(shared).PeekLast();
         return report;
