@@ -49,25 +49,25 @@ public static class CavityDataParser
         // One tab anywhere switches every line to tab-only splitting, so spaces inside a cell such
         // as "Cav 1" stay one token.
         var useTab = lines.Any(l => l.Contains('\t'));
-        string[] split(string line) => useTab ? line.Split('\t') : Regex.Split(line, @"\s+|;");
+        string[] SplitLine(string line) => useTab ? line.Split('\t') : Regex.Split(line, @"\s+|;");
 
-        var split0 = lines.Select(split).ToList();
+        var tokenRows = lines.Select(SplitLine).ToList();
         // Rows with an empty token, e.g. from "; " or a doubled tab, do not vote on the column
         // count.
-        var multi = split0.Where(tokens => tokens.Length > 0 && tokens.All(t => t.Length > 0)).Select(t => t.Length).ToList();
+        var tokenCounts = tokenRows.Where(tokens => tokens.Length > 0 && tokens.All(t => t.Length > 0)).Select(t => t.Length).ToList();
         // The most frequent token count wins; on a tie the count seen first wins. Example: rows of
         // 4, 4 and 3 tokens give 4. With no voting rows, the first line decides.
-        var cavityCount = multi.Count > 0
-            ? multi.GroupBy(x => x).OrderByDescending(g => g.Count()).First().Key
-            : split0[0].Length;
+        var cavityCount = tokenCounts.Count > 0
+            ? tokenCounts.GroupBy(x => x).OrderByDescending(g => g.Count()).First().Key
+            : tokenRows[0].Length;
 
         // Name row present if its cells cannot all be measurement values.
-        var first = split0[0];
-        var headerPresent = first.Length > 0 && first.All(t => double.TryParse(t, out _));
+        var first = tokenRows[0];
+        var firstRowNumeric = first.Length > 0 && first.All(t => double.TryParse(t, out _));
         var names = new string[cavityCount];
         int firstDataRow;
 
-        if (!headerPresent)
+        if (!firstRowNumeric)
         {
             // First-row tokens become names only if their count matches; an empty token falls back
             // to N1..Nk.
@@ -112,7 +112,7 @@ public static class CavityDataParser
 
         for (var r = firstDataRow; r < lines.Count; r++)
         {
-            var tokens = split0[r];
+            var tokens = tokenRows[r];
 
             // A row with the wrong count is skipped whole, so all columns keep the same length.
             if (tokens.Length != cavityCount)
