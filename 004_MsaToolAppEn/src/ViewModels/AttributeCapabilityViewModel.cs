@@ -506,7 +506,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
 
             // Stability check (p-/u-Chart, AIAG): with n>=2 subgroups a
             // center-line chart can be drawn - with n<2 the check is skipped.
-            if (Subgroups.Count >= 2)
+            if (Subgroups.Count >= AttributeControlChartAnalysis.MinimumSubgroupCount)
             {
                 // Uses the copied input rather than the live table, so the chart and the
                 // capability figures describe the same data.
@@ -545,7 +545,7 @@ public sealed class AttributeCapabilityViewModel : ObservableObject
                 // Clears any chart from an earlier run. Otherwise a stale unstable chart would
                 // still override the new status.
                 _lastControlChart = null;
-                lines.Add($"Stability check (control chart): requires at least {2} subgroups (currently {Subgroups.Count}).");
+                lines.Add($"Stability check (control chart): requires at least {AttributeControlChartAnalysis.MinimumSubgroupCount} subgroups (currently {Subgroups.Count}).");
                 lines.Add("");
             }
 
