@@ -47,7 +47,7 @@ namespace MsaTool.App.En.ViewModels
         /// <summary>
         /// The index is cast directly to CapabilityMethod, so its values must match that enum.
         /// </summary>
-        private int _selectedMethodIndex = 3; // Standard: Cp/Cpk (Index 3 = CpCapability)
+        private int _selectedMethodIndex = (int)CapabilityMethod.ProcessCapability; // Standard: Cp/Cpk
         private int _sampleGroupSize = 5;
         private bool _isChronological = true;
         private string _abweichungMassnahme = "";
