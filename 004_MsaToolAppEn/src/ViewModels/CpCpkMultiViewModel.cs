@@ -12,6 +12,7 @@ using MsaTool.App.En.Reports;
 using MsaTool.Core.DataStorage;
 using MsaTool.Core.ProcessCapability;
 using MsaTool.Core.SetupLibrary;
+using MsaTool.Core.Statistics;
 using QuestPDF.Fluent;
 
 namespace MsaTool.App.En.ViewModels
@@ -781,7 +782,7 @@ namespace MsaTool.App.En.ViewModels
             {
                 // A cavity with fewer than five values is skipped, not counted as a failure. The
                 // remaining cavities are still calculated and reported.
-                if (values.Count < 5)
+                if (values.Count < AndersonDarlingTest.MinimumSampleSize)
                 {
                     skippedNames.Add(name);
                     continue;
