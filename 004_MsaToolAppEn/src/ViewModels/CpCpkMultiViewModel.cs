@@ -1063,16 +1063,16 @@ namespace MsaTool.App.En.ViewModels
 
             // The weakest cavity, with the lowest relevant index, decides the overall verdict
             // text. The strongest is named only in the all-capable message.
-            var payload = _lastResults.OrderBy(r => r.Capability.RelevantIndex).First();
+            var weakest = _lastResults.OrderBy(r => r.Capability.RelevantIndex).First();
             var best = _lastResults.OrderByDescending(r => r.Capability.RelevantIndex).First();
-            var plausiblityProblemCavities = _lastResults.Where(r => r.Capability.HasZeroVarianceWarning).ToList();
+            var zeroVarianceCavities = _lastResults.Where(r => r.Capability.HasZeroVarianceWarning).ToList();
             var unstableCavities = _lastResults.Where(r => !r.Capability.IsStable).ToList();
             var normalityIssueCavities = _lastResults.Where(r => !r.Capability.IsNormalityConfirmed).ToList();
             var allCapable = _lastResults.All(r => r.Capability.IsCapable);
 
             // Eine Kavität ist nur dann wirklich fähig, wenn der Index ohne jeden Vorbehalt bewertbar ist.
             var capableUndInstability = allCapable &&
-                                        plausiblityProblemCavities.Count == 0 &&
+                                        zeroVarianceCavities.Count == 0 &&
                                         unstableCavities.Count == 0 &&
                                         normalityIssueCavities.Count == 0;
 
@@ -1086,22 +1086,22 @@ namespace MsaTool.App.En.ViewModels
             // Otherwise any instability, normality issue or missed requirement counts as a problem
             // that can be justified.
             bool hasRelevantProblem =
-                plausiblityProblemCavities.Count == 0 &&
+                zeroVarianceCavities.Count == 0 &&
                 (unstableCavities.Count > 0 || normalityIssueCavities.Count > 0 || !allCapable);
 
             // Precedence is zero variance, then instability, then normality, then the capability
             // verdict. Only the first matching condition is named, so cavities affected by a later
             // condition do not appear in the text.
             var statusTitle =
-                plausiblityProblemCavities.Count > 0
-                    ? "RESULT NOT PLAUSIBLE (ZERO VARIANCE) - check measurement data for: " + string.Join(", ", plausiblityProblemCavities.Select(r => r.Name))
+                zeroVarianceCavities.Count > 0
+                    ? "RESULT NOT PLAUSIBLE (ZERO VARIANCE) - check measurement data for: " + string.Join(", ", zeroVarianceCavities.Select(r => r.Name))
                     : unstableCavities.Count > 0
                         ? "UNSTABLE - CAPABILITY ASSESSMENT NOT RELIABLE - affected: " + string.Join(", ", unstableCavities.Select(r => r.Name))
                         : normalityIssueCavities.Count > 0
                             ? "LIMITED ASSESSABILITY - normality assumption rejected or not testable for: " + string.Join(", ", normalityIssueCavities.Select(r => r.Name))
                             : allCapable
-                                ? $"ALL {_lastResults.Count} CAVITIES CAPABLE (requirement {RequiredIndex:0.00} met) - weakest: {StatusLabel(payload)}, strongest: {StatusLabel(best)}"
-                                : $"NOT ALL CAVITIES CAPABLE - weakest: {StatusLabel(payload)}, requirement {RequiredIndex:0.00} not met";
+                                ? $"ALL {_lastResults.Count} CAVITIES CAPABLE (requirement {RequiredIndex:0.00} met) - weakest: {StatusLabel(weakest)}, strongest: {StatusLabel(best)}"
+                                : $"NOT ALL CAVITIES CAPABLE - weakest: {StatusLabel(weakest)}, requirement {RequiredIndex:0.00} not met";
 
             // The prefix appears only when a problem can be justified and IsConditionalRelease
             // holds: the checkbox is set, justification text is present, and at least one cavity
