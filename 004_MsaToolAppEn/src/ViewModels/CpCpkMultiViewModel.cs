@@ -1071,12 +1071,10 @@ namespace MsaTool.App.En.ViewModels
             var allCapable = _lastResults.All(r => r.Capability.IsCapable);
 
             // Eine Kavität ist nur dann wirklich fähig, wenn der Index ohne jeden Vorbehalt bewertbar ist.
-            var capableUndInstability = allCapable &&
-                                        zeroVarianceCavities.Count == 0 &&
-                                        unstableCavities.Count == 0 &&
-                                        normalityIssueCavities.Count == 0;
-
-            OverallIsCapable = capableUndInstability;
+            OverallIsCapable = allCapable &&
+                               zeroVarianceCavities.Count == 0 &&
+                               unstableCavities.Count == 0 &&
+                               normalityIssueCavities.Count == 0;
 
             string StatusLabel(CavityResult r) =>
                 $"{r.Name} ({r.Capability.ShortTermIndexKLabel}={r.Capability.Cpk:0.000})";
