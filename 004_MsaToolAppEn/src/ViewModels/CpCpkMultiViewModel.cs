@@ -939,7 +939,7 @@ namespace MsaTool.App.En.ViewModels
             // The creation time is set on the first save only and then kept. A loaded record
             // restores it in LoadFromSetup, so later saves, even of documents alone, never move it
             // forward.
-            var ersteller = _erstelltAm ??= jetzt;
+            var erstelltAm = _erstelltAm ??= jetzt;
             var record = new CpCpkSetupRecord
             {
                 Teilenummer = Teilenummer,
@@ -975,7 +975,7 @@ namespace MsaTool.App.En.ViewModels
                     Dateipfad = d.Dateipfad,
                     Originalname = d.Originalname
                 }).ToArray(),
-                ErstelltAm = ersteller,
+                ErstelltAm = erstelltAm,
                 GespeichertAm = jetzt
             };
 
