@@ -238,10 +238,10 @@ public sealed class SetupUebersichtViewModel : ObservableObject
         if (_seriesRepository is null) return;
         bool gefunden;
         SeriesSetup? setup;
-        long datenzeilenAnzahl;
+        long revision;
         try
         {
-            gefunden = _seriesRepository.TryLoadSetup(teilenummer, out setup, out datenzeilenAnzahl);
+            gefunden = _seriesRepository.TryLoadSetup(teilenummer, out setup, out revision);
         }
         catch (DataStorageException ex)
         {
@@ -252,8 +252,8 @@ public sealed class SetupUebersichtViewModel : ObservableObject
         if (!gefunden || setup is null) return;
 
         var vm = new SeriesViewModel(_seriesRepository);
-        // The row count from the same load call is handed on together with the setup.
-        vm.LoadFromSetup(setup, datenzeilenAnzahl);
+        // The revision from the same load call is handed on together with the setup.
+        vm.LoadFromSetup(setup, revision);
         _hostFrame.Navigate(new SeriesModulePage(_hostFrame, vm));
     }
 }
