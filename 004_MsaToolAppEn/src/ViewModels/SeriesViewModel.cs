@@ -1094,7 +1094,7 @@ public sealed partial class SeriesViewModel : ObservableObject
             _lastRegelkarte);
 
         // Calculate as soon as at least 2 values exist - early readings stay possible.
-        var evaluation = SeriesEvaluationCalculator.Calculate(BuildSetup(), messwerte, 40);
+        var evaluation = SeriesEvaluationCalculator.Calculate(BuildSetup(), messwerte, SeriesEvaluationCalculator.StandardFensterGroesse);
         _lastEvaluation = evaluation;
         SavePdfCommand.RaiseCanExecuteChanged();
 
@@ -1155,7 +1155,7 @@ public sealed partial class SeriesViewModel : ObservableObject
         {
             var werte = messwerte.Where(m => m.Kavitaet == kavitaet).ToList();
             proKavitaet.Add((kavitaet, werte));
-            ergebnisseProKavitaet[kavitaet] = SeriesEvaluationCalculator.Calculate(setup, werte, 40);
+            ergebnisseProKavitaet[kavitaet] = SeriesEvaluationCalculator.Calculate(setup, werte, SeriesEvaluationCalculator.StandardFensterGroesse);
         }
 
         // Common control limits pooled across all cavities.
