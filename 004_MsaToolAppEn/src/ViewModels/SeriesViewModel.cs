@@ -1047,7 +1047,7 @@ public sealed partial class SeriesViewModel : ObservableObject
         AktualisiereHistorie(messwerte);
 
         // The hint appears from 500 values on; the series itself is not limited.
-        ZeigeKapazitaetsHinweis = messwerte.Count >= 500;
+        ZeigeKapazitaetsHinweis = messwerte.Count >= SeriesRepository.EmpfohleneMaximalgroesse;
         KapazitaetsHinweis = ZeigeKapazitaetsHinweis
             ? $"This series has {messwerte.Count} measurement values - starting a new series is recommended from approx. 500 values (see button below)."
             : "";
