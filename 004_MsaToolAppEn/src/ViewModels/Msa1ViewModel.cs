@@ -468,8 +468,8 @@ namespace MsaTool.App.En.ViewModels
         {
             // Example: USL 501 and LSL 499 give a width of 2, so the band is 10 and only values
             // below 489 or above 511 are flagged. 499.953 from the example data passes.
-            var toleranz = (usl - lsl) * AusreisserSchwellenfaktor;
-            return wert < lsl - toleranz || wert > usl + toleranz;
+            var randabstand = (usl - lsl) * AusreisserSchwellenfaktor;
+            return wert < lsl - randabstand || wert > usl + randabstand;
         }
 
         /// <summary>

@@ -1011,8 +1011,8 @@ public sealed partial class SeriesViewModel : ObservableObject
     {
         // Example: LSL 9.9 and USL 10.1 give a width of 0.2, so the margin is 1.0. Values below
         // 8.9 or above 11.1 are flagged.
-        var toleranzbreite = (usl - lsl) * AusreisserSchwellenfaktor;
-        return wert < lsl - toleranzbreite || wert > usl + toleranzbreite;
+        var randabstand = (usl - lsl) * AusreisserSchwellenfaktor;
+        return wert < lsl - randabstand || wert > usl + randabstand;
     }
 
     private const double AusreisserSchwellenfaktor = 5; // Fixed 5x tolerance width in both directions.
