@@ -446,7 +446,7 @@ public sealed class CpCpkViewModel : ObservableObject
             .ToList();
         if (implausible.Count > 0)
         {
-            // The invariant culture format keeps the decimal point in the warning regardless of
+            // The en-US format keeps the decimal point in the warning regardless of
             // the user's regional settings, with four decimals.
             var liste = string.Join(", ", implausible.Select(w => w.ToString("0.0000", CultureInfo.GetCultureInfo("en-US"))));
             if (EnglishYesNoDialog.Show(
