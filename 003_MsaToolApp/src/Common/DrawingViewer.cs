@@ -46,9 +46,9 @@ public static class DrawingViewer
             if (PdfSeitenRenderer.UeberschreitetAnzeigegrenze(seiten))
             {
                 var antwort = MessageBox.Show(
-                    $"Diese PDF hat {seiten} Seiten. Die Toolbox zeigt intern höchstens {10} Seiten an; die Datei selbst ist vollständig hinterlegt.\n\n" +
+                    $"Diese PDF hat {seiten} Seiten. Die Toolbox zeigt intern höchstens {PdfSeitenRenderer.MaxAnzeigeSeiten} Seiten an; die Datei selbst ist vollständig hinterlegt.\n\n" +
                     "Ja: vollständige Datei im Standardprogramm öffnen\n" +
-                    $"Nein: nur die ersten {10} Seiten in der Toolbox anzeigen\n" +
+                    $"Nein: nur die ersten {PdfSeitenRenderer.MaxAnzeigeSeiten} Seiten in der Toolbox anzeigen\n" +
                     "Abbrechen: nicht öffnen",
                     "Anzeigegrenze",
                     MessageBoxButton.YesNoCancel,
