@@ -131,7 +131,7 @@ public partial class AdminPinGateWindow : Window
         // or not confirmed.
         if (!AdminPinPolicy.IsValidPin(pin))
         {
-            SetupFehlerText.Text = $"PIN muss mindestens {6} Ziffern haben (nur Ziffern).";
+            SetupFehlerText.Text = $"PIN muss mindestens {AdminPinPolicy.MinimumPinLength} Ziffern haben (nur Ziffern).";
             return;
         }
 
@@ -176,7 +176,7 @@ public partial class AdminPinGateWindow : Window
 
         if (!AdminPinPolicy.IsValidPin(neuePin))
         {
-            RecoveryFehlerText.Text = $"Neue PIN muss mindestens {6} Ziffern haben (nur Ziffern).";
+            RecoveryFehlerText.Text = $"Neue PIN muss mindestens {AdminPinPolicy.MinimumPinLength} Ziffern haben (nur Ziffern).";
             return;
         }
 
