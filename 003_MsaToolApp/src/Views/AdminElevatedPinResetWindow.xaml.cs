@@ -24,8 +24,8 @@ public partial class AdminElevatedPinResetWindow : Window
     {
         InitializeComponent();
         _userSid = userSid;
-        _pinService = new AdminPinService(AdminPinRepository.ForProduct("QM-Toolbox"), null);
-        _auditLog = AdminAuditLog.ForProduct("QM-Toolbox");
+        _pinService = new AdminPinService(AdminPinRepository.ForProduct(App.AdminProductFolderName), null);
+        _auditLog = AdminAuditLog.ForProduct(App.AdminProductFolderName);
 
         Loaded += OnLoaded;
         // Every close ends the process with _exitCode: 0 reset done, 2 cancelled, 3 not elevated,
