@@ -88,7 +88,7 @@ public static class Msa1Charts
         }
 
         // OSG / USG / Sollwert Referenzlinien
-        AppendHorizontalLine(sb, Py(usl), padLeft, width - padRight, "#C00000", 2.5, "10,5");
+        AppendHorizontalLine(sb, Py(usl), padLeft, width - padRight, ColorOsg, 2.5, "10,5");
         // The white box masks the dashed line behind the label, which sits above the USL line here
         // and below the LSL line further down.
         sb.Append(inv, $"<rect x=\"{padLeft:F2}\" y=\"{Py(usl) - 13:F2}\" width=\"28\" height=\"11\" fill=\"white\"/>");
