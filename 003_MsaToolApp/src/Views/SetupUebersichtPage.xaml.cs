@@ -26,6 +26,6 @@ public partial class SetupUebersichtPage : Page
     {
         // With an origin page, Back returns to that instance and its state. Without one, it
         // creates a new StartPage.
-        _hostFrame.Navigate(_herkunftsSeite ?? (Page)new StartPage(_hostFrame));
+        _hostFrame.Navigate(_herkunftsSeite ?? new StartPage(_hostFrame));
     }
 }
