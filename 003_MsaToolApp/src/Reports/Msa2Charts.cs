@@ -166,8 +166,8 @@ public static class Msa2Charts
         }
 
         // Bars with value above and component name below
-        var barWidth = plotWidth / componentRows.Length;
-        var barWidthWithSpacing = barWidth * 0.5;
+        var barSlot = plotWidth / componentRows.Length;
+        var barWidth = barSlot * 0.5;
         var colors = new[] { "#4472C4", "#ED7D31", "#C00000", "#548235" };
         for (var index = 0; index < componentRows.Length; index++)
         {
@@ -175,12 +175,12 @@ public static class Msa2Charts
             var barHeight = row.Pct / maxPctForScale * plotHeight;
             // Each bar takes half of its slot and is centred in it. For example, width 700 gives a
             // 156.25 slot, a 78.125 bar and a first x of 94.06.
-            var x = 55 + (barWidth * index) + ((barWidth - barWidthWithSpacing) / 2);
+            var x = 55 + (barSlot * index) + ((barSlot - barWidth) / 2);
             var y = 15 + plotHeight - barHeight;
-            sb.Append(CultureInfo.InvariantCulture, $"<rect x=\"{x:F2}\" y=\"{y:F2}\" width=\"{barWidthWithSpacing:F2}\" height=\"{barHeight:F2}\" fill=\"{colors[index % colors.Length]}\"/>");
-            sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{x + barWidthWithSpacing / 2:F2}\" y=\"{y - 4:F2}\" font-size=\"9\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{row.Pct:0.0%}</text>");
+            sb.Append(CultureInfo.InvariantCulture, $"<rect x=\"{x:F2}\" y=\"{y:F2}\" width=\"{barWidth:F2}\" height=\"{barHeight:F2}\" fill=\"{colors[index % colors.Length]}\"/>");
+            sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{x + barWidth / 2:F2}\" y=\"{y - 4:F2}\" font-size=\"9\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{row.Pct:0.0%}</text>");
             // Component name below the bar
-            sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{x + barWidthWithSpacing / 2:F2}\" y=\"{height - 30 + 14:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{row.Label}</text>");
+            sb.Append(CultureInfo.InvariantCulture, $"<text x=\"{x + barWidth / 2:F2}\" y=\"{height - 30 + 14:F2}\" font-size=\"10\" font-weight=\"bold\" text-anchor=\"middle\" fill=\"#333333\">{row.Label}</text>");
         }
 
         // Axes
