@@ -82,16 +82,16 @@ namespace MsaTool.App.Reports
             AppendStepLine(sb, points, p => p.UpperControlLimit, PX, PY, "#C55A11");
             AppendStepLine(sb, points, p => p.LowerControlLimit, PX, PY, "#C55A11");
             // OEG/UEG labels just above/below the first point's bound
-            var objectiveUpper = PY(points[0].UpperControlLimit);
+            var yUpperLimit = PY(points[0].UpperControlLimit);
             // If there is less room than that above the upper limit, the label moves below the
             // line. Example: a limit at y=20 puts the label at y=32.
-            var yUpperLabel = (objectiveUpper - 15 < 14) ? (objectiveUpper + 12) : (objectiveUpper - 4);
+            var yUpperLabel = (yUpperLimit - 15 < 14) ? (yUpperLimit + 12) : (yUpperLimit - 4);
             // Both limit labels use the first point's limits only.
             AppendLabelWithBackground(sb, margin + 2, yUpperLabel, "OEG", "#C55A11");
-            var objectiveLower = PY(points[0].LowerControlLimit);
+            var yLowerLimit = PY(points[0].LowerControlLimit);
             // Likewise, the lower label moves above the line when it is within 14 px of the x
             // axis.
-            var yLowerLabel = (height - bottomMargin - objectiveLower < 14) ? (objectiveLower - 4) : (objectiveLower + 11);
+            var yLowerLabel = (height - bottomMargin - yLowerLimit < 14) ? (yLowerLimit - 4) : (yLowerLimit + 11);
             AppendLabelWithBackground(sb, margin + 2, yLowerLabel, "UEG", "#C55A11");
 
             // main series, purple solid; outlier points get a larger red marker
