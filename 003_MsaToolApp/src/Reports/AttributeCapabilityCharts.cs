@@ -37,16 +37,16 @@ namespace MsaTool.App.Reports
             var yMin = Math.Max(0, minValue - padding);
             var yMax = maxValue + padding;
 
-            const double margin = 60d;
+            const double leftMargin = 60d;
             const double topMargin = 15d;
             const double bottomMargin = 34d;
             const double rightMargin = 20d;
             // With the defaults the plot area is 1120 × 181 px.
-            var plotWidth = width - margin - rightMargin;
+            var plotWidth = width - leftMargin - rightMargin;
             var plotHeight = height - topMargin - bottomMargin;
 
             // A single point is centered, which also avoids dividing by n - 1 = 0.
-            double PX(int index) => margin + (n == 1 ? plotWidth / 2d : plotWidth * index / (n - 1));
+            double PX(int index) => leftMargin + (n == 1 ? plotWidth / 2d : plotWidth * index / (n - 1));
             // SVG y grows downward, so yMin maps to the bottom edge of the plot.
             double PY(double y) => topMargin + plotHeight - ((y - yMin) / (yMax - yMin)) * plotHeight;
 
@@ -62,9 +62,9 @@ namespace MsaTool.App.Reports
             {
                 var v = yMin + (yMax - yMin) * i / gridSteps;
                 var py = PY(v);
-                sb.Append(FormattableString.Invariant($"<line x1=\"{margin:F2}\" y1=\"{py:F2}\" x2=\"{width - rightMargin:F2}\" y2=\"{py:F2}\" stroke=\"#eeeeee\" stroke-width=\"1\"/>"));
+                sb.Append(FormattableString.Invariant($"<line x1=\"{leftMargin:F2}\" y1=\"{py:F2}\" x2=\"{width - rightMargin:F2}\" y2=\"{py:F2}\" stroke=\"#eeeeee\" stroke-width=\"1\"/>"));
                 // Label text uses the current culture, unlike the coordinates.
-                sb.Append(FormattableString.Invariant($"<text x=\"{margin - 6:F2}\" y=\"{py + 3:F2}\" font-size=\"8\" text-anchor=\"end\" fill=\"#333333\">{FormatYAchse(chart, v)}</text>"));
+                sb.Append(FormattableString.Invariant($"<text x=\"{leftMargin - 6:F2}\" y=\"{py + 3:F2}\" font-size=\"8\" text-anchor=\"end\" fill=\"#333333\">{FormatYAchse(chart, v)}</text>"));
             }
 
             // x labels
@@ -77,7 +77,7 @@ namespace MsaTool.App.Reports
             }
 
             // CL green solid
-            AppendHorizontalLine(sb, PY(chart.CenterLine), margin, width - rightMargin, "#548235", 1.5);
+            AppendHorizontalLine(sb, PY(chart.CenterLine), leftMargin, width - rightMargin, "#548235", 1.5);
             // OEG and UEG orange dashed
             AppendStepLine(sb, points, p => p.UpperControlLimit, PX, PY, "#C55A11");
             AppendStepLine(sb, points, p => p.LowerControlLimit, PX, PY, "#C55A11");
@@ -87,12 +87,12 @@ namespace MsaTool.App.Reports
             // line. Example: a limit at y=20 puts the label at y=32.
             var yUpperLabel = (yUpperLimit - 15 < 14) ? (yUpperLimit + 12) : (yUpperLimit - 4);
             // Both limit labels use the first point's limits only.
-            AppendLabelWithBackground(sb, margin + 2, yUpperLabel, "OEG", "#C55A11");
+            AppendLabelWithBackground(sb, leftMargin + 2, yUpperLabel, "OEG", "#C55A11");
             var yLowerLimit = PY(points[0].LowerControlLimit);
             // Likewise, the lower label moves above the line when it is within 14 px of the x
             // axis.
             var yLowerLabel = (height - bottomMargin - yLowerLimit < 14) ? (yLowerLimit - 4) : (yLowerLimit + 11);
-            AppendLabelWithBackground(sb, margin + 2, yLowerLabel, "UEG", "#C55A11");
+            AppendLabelWithBackground(sb, leftMargin + 2, yLowerLabel, "UEG", "#C55A11");
 
             // main series, purple solid; outlier points get a larger red marker
             sb.Append("<polyline fill=\"none\" stroke=\"#7030A0\" stroke-width=\"1.5\" points=\"");
@@ -112,9 +112,9 @@ namespace MsaTool.App.Reports
             }
 
             // axes
-            sb.Append(FormattableString.Invariant($"<line x1=\"{margin:F2}\" y1=\"{topMargin:F2}\" x2=\"{margin:F2}\" y2=\"{height - bottomMargin:F2}\" stroke=\"black\" stroke-width=\"1\"/>"));
+            sb.Append(FormattableString.Invariant($"<line x1=\"{leftMargin:F2}\" y1=\"{topMargin:F2}\" x2=\"{leftMargin:F2}\" y2=\"{height - bottomMargin:F2}\" stroke=\"black\" stroke-width=\"1\"/>"));
             // The axes are appended last so they are painted over the series and the limit lines.
-            sb.Append(FormattableString.Invariant($"<line x1=\"{margin:F2}\" y1=\"{height - bottomMargin:F2}\" x2=\"{width - rightMargin:F2}\" y2=\"{height - bottomMargin:F2}\" stroke=\"black\" stroke-width=\"1\"/>"));
+            sb.Append(FormattableString.Invariant($"<line x1=\"{leftMargin:F2}\" y1=\"{height - bottomMargin:F2}\" x2=\"{width - rightMargin:F2}\" y2=\"{height - bottomMargin:F2}\" stroke=\"black\" stroke-width=\"1\"/>"));
             sb.Append("</svg>");
 
             return sb.ToString();
