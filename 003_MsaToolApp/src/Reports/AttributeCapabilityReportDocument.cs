@@ -120,31 +120,30 @@ namespace MsaTool.App.Reports
                             columns.RelativeColumn(1);
                         });
 
-                        // Cells fill the four-column table row by row, so each Cell/Head call pair
+                        // Cells fill the four-column table row by row, so each Cell/ValueCell call pair
                         // is one label and its value, with two pairs per row. The eight pairs
                         // below give four rows, and an odd number of pairs would leave the last
                         // row half filled.
                         void Cell(string text) => table.Cell().Border(0.75f).Padding(6).Text(text);
-                        // Despite its name, this helper formats the value cells, shown bold on a
-                        // blue background.
-                        void Head(string text) => table.Cell().Background(Colors.Blue.Lighten5).Border(0.75f).Padding(6).Text(text).Bold();
+                        // This helper formats the value cells, shown bold on a blue background.
+                        void ValueCell(string text) => table.Cell().Background(Colors.Blue.Lighten5).Border(0.75f).Padding(6).Text(text).Bold();
 
                         Cell("Geprüft gesamt");
-                        Head($"{result.TotalInspected}");
+                        ValueCell($"{result.TotalInspected}");
                         Cell("Fehler gesamt");
-                        Head($"{result.TotalDefects}");
+                        ValueCell($"{result.TotalDefects}");
                         Cell("Fehlerrate");
                         // The percent format multiplies by 100. For example, 0.0012 prints as
                         // 0.1200%, with the decimal separator taken from the current culture.
-                        Head($"{result.DefectRate:0.0000%}");
+                        ValueCell($"{result.DefectRate:0.0000%}");
                         Cell("PPM");
-                        Head($"{result.Ppm:0}");
+                        ValueCell($"{result.Ppm:0}");
                         Cell("Sigma-Level (Z-Bench)");
-                        Head($"{result.ZBench:0.000}");
+                        ValueCell($"{result.ZBench:0.000}");
                         Cell("Cpk-Aequivalent");
-                        Head($"{result.CpkEquivalent:0.000}");
+                        ValueCell($"{result.CpkEquivalent:0.000}");
                         Cell("Anforderung");
-                        Head($"{result.RequiredIndex:0.00}");
+                        ValueCell($"{result.RequiredIndex:0.00}");
                         Cell("Verfahren");
                         // The method is written with Cell, so this value is not highlighted like
                         // the other results.
