@@ -95,20 +95,20 @@ public static class Msa1ReportDocument
                     // Every cell of this table goes through here. Cells fill the four columns left
                     // to right, so the calls below must alternate label and value, which gives
                     // three rows. Reordering them shifts the pairs.
-                    void HeaderCell(string text) => table.Cell().Border(0.75f).Padding(6).Text(text);
+                    void Cell(string text) => table.Cell().Border(0.75f).Padding(6).Text(text);
 
-                    HeaderCell("Mittelwert");
-                    HeaderCell($"{result.Mean:0.0000}");
-                    HeaderCell("Cg");
-                    HeaderCell($"{result.Cg:0.000}");
-                    HeaderCell("Standardabweichung");
-                    HeaderCell($"{result.StdDev:0.00000}");
-                    HeaderCell("Cgk");
-                    HeaderCell($"{result.Cgk:0.000}");
-                    HeaderCell("Stichprobengröße");
-                    HeaderCell($"{result.SampleSize}");
-                    HeaderCell("Cgk-Anforderung");
-                    HeaderCell($"{result.RequiredIndex:0.00}");
+                    Cell("Mittelwert");
+                    Cell($"{result.Mean:0.0000}");
+                    Cell("Cg");
+                    Cell($"{result.Cg:0.000}");
+                    Cell("Standardabweichung");
+                    Cell($"{result.StdDev:0.00000}");
+                    Cell("Cgk");
+                    Cell($"{result.Cgk:0.000}");
+                    Cell("Stichprobengröße");
+                    Cell($"{result.SampleSize}");
+                    Cell("Cgk-Anforderung");
+                    Cell($"{result.RequiredIndex:0.00}");
                 });
 
                 // IsCapable takes precedence. IsConditionalRelease only changes the wording when
