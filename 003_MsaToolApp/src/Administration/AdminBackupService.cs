@@ -132,8 +132,8 @@ public sealed class AdminBackupService
 
             var manifest = new AdminBackupManifest
             {
-                Produkt = "QM-Toolbox",
-                Strukturversion = 1,
+                Produkt = AdminBackupManifest.ErwartetesProdukt,
+                Strukturversion = AdminBackupManifest.AktuelleStrukturversion,
                 ErstelltAmUtc = DateTimeOffset.UtcNow,
                 Grund = grund,
                 Dateien = dateienImArchiv
